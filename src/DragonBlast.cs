@@ -384,14 +384,14 @@ namespace DragonLord
             ref float longest, System.Text.StringBuilder note)
         {
             if (note.Length > 0) note.Append("; ");
-            GameObject prefab = DragonBlastFx.FindPrefab(layer.Prefab);
+            GameObject prefab = DragonFx.FindPrefab(layer.Prefab);
             if (prefab == null)
             {
                 note.Append(layer.Prefab).Append(" MISSING");
                 return -1;
             }
             // Clones are made at the fireball's position under it, so they rise with it.
-            GameObject clone = DragonBlastFx.SpawnLocal(prefab, asset.position, Quaternion.identity, asset);
+            GameObject clone = DragonFx.SpawnLocal(prefab, asset.position, Quaternion.identity, asset);
             if (clone == null)
             {
                 note.Append(layer.Prefab).Append(" could not be cloned");
@@ -563,7 +563,7 @@ namespace DragonLord
             if (!(flashSetting > 0.001f)) return "off (FlashStrength 0)";
             GameObject prefab = DragonBlastFx.FindChild(HaloPrefab, HaloChild);
             if (prefab == null) return "none ('" + HaloPrefab + "/" + HaloChild + "' is not in this game)";
-            GameObject clone = DragonBlastFx.SpawnLocal(prefab, asset.position, Quaternion.identity, asset);
+            GameObject clone = DragonFx.SpawnLocal(prefab, asset.position, Quaternion.identity, asset);
             if (clone == null) return "none (it could not be cloned)";
             try
             {

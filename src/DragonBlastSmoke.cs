@@ -189,7 +189,7 @@ internal static class DragonBlastSmoke
             return null;
         }
 
-        GameObject clone = DragonBlastFx.SpawnLocal(donor, point, Quaternion.identity, rig);
+        GameObject clone = DragonFx.SpawnLocal(donor, point, Quaternion.identity, rig);
         if (clone == null)
         {
             note = "none (the smoke could not be cloned)";

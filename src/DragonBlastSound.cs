@@ -127,8 +127,8 @@ internal static class DragonBlastSound
     private static bool TryAdd(Transform rig, Vector3 point, float radius, float arrival, in Layer layer, string prefabName, string child, float delay, out float ends)
     {
         ends = 0f;
-        GameObject prefab = child == null ? DragonBlastFx.FindPrefab(prefabName) : DragonBlastFx.FindChild(prefabName, child);
-        GameObject instance = DragonBlastFx.SpawnLocal(prefab, point, Quaternion.identity, rig);
+        GameObject prefab = child == null ? DragonFx.FindPrefab(prefabName) : DragonBlastFx.FindChild(prefabName, child);
+        GameObject instance = DragonFx.SpawnLocal(prefab, point, Quaternion.identity, rig);
         if (instance == null)
         {
             return false;

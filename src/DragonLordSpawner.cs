@@ -1150,7 +1150,7 @@ namespace DragonLord
             // Force dismount first if mounted
             if (DragonLordMount.Instance != null && DragonLordMount.IsMounted())
             {
-                DragonLordMount.Instance.Dismount(forceLand: true);
+                DragonLordMount.Instance.Dismount(force: true);
             }
 
             if (DragonLordPlugin.currentMount != null)

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using DragonLordHost;
+using Xunit;
+
+// The stand-ins hold global state (the engine's objects, Harmony patches): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DragonLord.Tests
+{
+    /// <summary>Each test starts the example host on a fresh config folder, as `dotnet run --project host` does,
+    /// and reads what it prints.</summary>
+    public abstract class HostTest : IDisposable
+    {
+        protected readonly string ConfigPath;
+        protected readonly HostSession Session;
+        private readonly StringWriter output = new StringWriter();
+        private readonly TextWriter savedOut;
+
+        protected HostTest()
+        {
+            ConfigPath = Path.Combine(Path.GetTempPath(), "dragonlord-tests", Guid.NewGuid().ToString("N"));
+            savedOut = System.Console.Out;
+            System.Console.SetOut(output);
+            Session = HostSession.Start(ConfigPath);
+        }
+
+        /// <summary>Everything printed so far.</summary>
+        protected string Printed => output.ToString();
+
+        protected void Run(params string[] lines)
+        {
+            foreach (string line in lines)
+            {
+                Session.Run(line);
+            }
+        }
+
+        /// <summary>Summons the dragon by shout and waits until it has landed.</summary>
+        protected void Summon()
+        {
+            Run("say /s dragon", "wait 12");
+            Assert.Contains("Summon: descent complete, transitioning to Grounded", Printed);
+        }
+
+        public void Dispose()
+        {
+            Session.End();
+            System.Console.SetOut(savedOut);
+            try
+            {
+                Directory.Delete(ConfigPath, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
