@@ -187,6 +187,13 @@ namespace DragonLordHost
         public string Status()
         {
             string text = "[Status] player " + (Player != null ? Player.transform.position + " health " + Player.GetHealth().ToString("0", CultureInfo.InvariantCulture) : "none");
+            foreach (Character creature in Character.GetAllCharacters())
+            {
+                if (creature != Player && creature.gameObject != DragonLordPlugin.currentMount)
+                {
+                    text += " | " + creature.gameObject.name + " " + creature.transform.position + " health " + creature.GetHealth().ToString("0", CultureInfo.InvariantCulture);
+                }
+            }
             GameObject dragon = DragonLordPlugin.currentMount;
             DragonLordMount mount = DragonLordMount.Instance;
             if (dragon == null)

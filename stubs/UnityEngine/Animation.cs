@@ -172,6 +172,53 @@ namespace UnityEngine
 
         private static readonly ConditionalWeakTable<Animator, Runtime> s_runtimes = new ConditionalWeakTable<Animator, Runtime>();
 
+        // The bones below the animator as they were the first frame it ran. Every frame the animator writes that
+        // pose again before LateUpdate, as the engine's animation pass does, so what a script adds to a bone in
+        // LateUpdate lasts one frame and does not pile up.
+        private sealed class RestPose
+        {
+            public readonly List<Transform> bones = new List<Transform>();
+            public readonly List<Vector3> positions = new List<Vector3>();
+            public readonly List<Quaternion> rotations = new List<Quaternion>();
+        }
+
+        private static readonly ConditionalWeakTable<Animator, RestPose> s_restPoses = new ConditionalWeakTable<Animator, RestPose>();
+
+        /// <summary>The animation pass of a frame (called by EngineLoop between Update and LateUpdate).</summary>
+        internal static void PoseAll()
+        {
+            foreach (Animator animator in Resources.FindObjectsOfTypeAll<Animator>())
+            {
+                if (animator == null || !animator.isActiveAndEnabled)
+                {
+                    continue;
+                }
+                if (!s_restPoses.TryGetValue(animator, out RestPose pose))
+                {
+                    pose = new RestPose();
+                    foreach (Transform bone in animator.GetComponentsInChildren<Transform>(true))
+                    {
+                        if (bone != animator.transform)
+                        {
+                            pose.bones.Add(bone);
+                            pose.positions.Add(bone.localPosition);
+                            pose.rotations.Add(bone.localRotation);
+                        }
+                    }
+                    s_restPoses.Add(animator, pose);
+                    continue;
+                }
+                for (int i = 0; i < pose.bones.Count; i++)
+                {
+                    if (pose.bones[i] != null)
+                    {
+                        pose.bones[i].localPosition = pose.positions[i];
+                        pose.bones[i].localRotation = pose.rotations[i];
+                    }
+                }
+            }
+        }
+
         private Runtime State
         {
             get

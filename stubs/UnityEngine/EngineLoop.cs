@@ -67,6 +67,7 @@ namespace UnityEngine
             RunStarts();
             RunPhase(Msg.Update);
             RunCoroutines(false);
+            Animator.PoseAll();
             RunPhase(Msg.LateUpdate);
 
             GUIRecorder.BeginFrame();

@@ -66,7 +66,7 @@ namespace UnityEngine
         /// <summary>Arms a click: the next Button with this text returns true once, or the next Toggle with this label flips once.</summary>
         public static void Click(string text)
         {
-            s_clicks.Add(text ?? "");
+            s_clicks.Add((text ?? "").Trim());
         }
 
         /// <summary>The index-th HorizontalSlider of the next pass (counted in call order) returns this value once.</summary>
@@ -89,7 +89,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            int i = s_clicks.IndexOf(text ?? "");
+            int i = s_clicks.IndexOf((text ?? "").Trim());
             if (i < 0)
             {
                 return false;

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): renderers, meshes, materials, shaders, textures and lights as plain
 // holders (setters store, getters return; nothing is drawn). A material keeps its properties in a table, seeded
-// from its shader's declared properties, so HasProperty/GetColor answer from data. There is no GPU, so
-// SystemInfo.graphicsDeviceType is GraphicsDeviceType.Null.
+// from its shader's declared properties, so HasProperty/GetColor answer from data. SystemInfo stands for the
+// game's client, which has a graphics device (nothing is drawn here).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -39,8 +39,8 @@ namespace UnityEngine
 {
     public static class SystemInfo
     {
-        /// <summary>A headless host has no graphics device.</summary>
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        /// <summary>The game's client runs with a display (a dedicated server would answer Null).</summary>
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
     }
 
     public class Shader : Object

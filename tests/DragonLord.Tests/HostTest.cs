@@ -13,7 +13,7 @@ namespace DragonLord.Tests
     public abstract class HostTest : IDisposable
     {
         protected readonly string ConfigPath;
-        protected readonly HostSession Session;
+        protected HostSession Session;
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter savedOut;
 
@@ -34,6 +34,34 @@ namespace DragonLord.Tests
             {
                 Session.Run(line);
             }
+        }
+
+        /// <summary>Ends the game, changes entries of the main .cfg file ("Section.Key=value") and starts again.</summary>
+        protected void Restart(params string[] settings)
+        {
+            Session.End();
+            string path = Path.Combine(ConfigPath, "com.bellarex.dragonlord.cfg");
+            string[] lines = File.ReadAllLines(path);
+            foreach (string setting in settings)
+            {
+                string name = setting.Substring(0, setting.IndexOf('='));
+                string section = "[" + name.Substring(0, name.LastIndexOf('.')) + "]";
+                string key = name.Substring(name.LastIndexOf('.') + 1);
+                bool inSection = false;
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    if (lines[i].StartsWith("["))
+                    {
+                        inSection = lines[i].Trim() == section;
+                    }
+                    else if (inSection && lines[i].StartsWith(key + " ="))
+                    {
+                        lines[i] = key + " = " + setting.Substring(setting.IndexOf('=') + 1);
+                    }
+                }
+            }
+            File.WriteAllLines(path, lines);
+            Session = HostSession.Start(ConfigPath);
         }
 
         /// <summary>Summons the dragon by shout and waits until it has landed.</summary>
