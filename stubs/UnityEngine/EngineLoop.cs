@@ -86,6 +86,7 @@ namespace UnityEngine
 
         public static void Reset()
         {
+            Random.Reseed();
             List<GameObject> roots = new List<GameObject>();
             foreach (Object o in new List<Object>(s_objects.Values))
             {
@@ -974,7 +975,13 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_rng = new System.Random();
+        // One fixed seed, drawn again at every EngineLoop.Reset, so a run of the host or a test repeats itself.
+        private static System.Random s_rng = new System.Random(1);
+
+        internal static void Reseed()
+        {
+            s_rng = new System.Random(1);
+        }
 
         public static float value
         {
