@@ -82,6 +82,10 @@ namespace DragonLordHost
                     case "type": TextInput.Submit(rest); Wait(FrameTime); break;
                     case "aim": GameCamera.instance.AimAt(words.Length >= 3 ? Point(words, 0) : Center(Find(rest))); Wait(FrameTime); break;
                     case "place": Place(words); Wait(FrameTime); break;
+                    case "load": Load(words); Wait(FrameTime); break;
+                    case "teleport": Player.TeleportTo(Point(words, 0), Player.transform.rotation, true); Wait(FrameTime); break;
+                    case "respawn": Respawn(); break;
+                    case "without": ZNetScene.instance.RemovePrefab(rest); break;
                     case "screen": PrintScreen(); break;
                     case "click": GUIRecorder.Click(rest); Wait(FrameTime); break;
                     case "status": System.Console.WriteLine(Status()); break;
@@ -159,19 +163,62 @@ namespace DragonLordHost
         /// <summary>place PREFAB X Y Z, or place PREFAB ahead DISTANCE (in front of the player, on the ground).</summary>
         private void Place(string[] words)
         {
-            Vector3 at;
+            GameObject placed = GameWorld.Place(words[0], Spot(words));
+            System.Console.WriteLine("[Host] placed " + placed.name + " at " + placed.transform.position);
+        }
+
+        /// <summary>The spot after the prefab name: X Y Z, or ahead DISTANCE (in front of the player).</summary>
+        private Vector3 Spot(string[] words)
+        {
             if (words.Length >= 3 && words[1] == "ahead")
             {
                 Vector3 forward = Player.transform.forward;
                 forward.y = 0f;
-                at = Player.transform.position + forward.normalized * Number(words[2]);
+                return Player.transform.position + forward.normalized * Number(words[2]);
             }
-            else
+            return Point(words, 1);
+        }
+
+        /// <summary>load PREFAB X Y Z|ahead D [KEY=VALUE ...]: the world re-creates an object from its save, a
+        /// persistent ZDO of the prefab holding the values (`me` = the local player's id, whole numbers as long,
+        /// else text).</summary>
+        private void Load(string[] words)
+        {
+            if (ZNetScene.instance.GetPrefab(words[0]) == null)
             {
-                at = Point(words, 1);
+                throw new ArgumentException("no prefab named " + words[0]);
             }
-            GameObject placed = GameWorld.Place(words[0], at);
-            System.Console.WriteLine("[Host] placed " + placed.name + " at " + placed.transform.position);
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(Spot(words), words[0].GetStableHashCode());
+            zdo.Persistent = true;
+            foreach (string pair in words.Where(w => w.Contains('=')))
+            {
+                string key = pair.Substring(0, pair.IndexOf('='));
+                string value = pair.Substring(pair.IndexOf('=') + 1);
+                if (value == "me")
+                {
+                    zdo.Set(key, Player.GetPlayerID());
+                }
+                else if (long.TryParse(value, out long whole))
+                {
+                    zdo.Set(key, whole);
+                }
+                else
+                {
+                    zdo.Set(key, value);
+                }
+            }
+            GameObject loaded = ZNetScene.instance.CreateObject(zdo);
+            System.Console.WriteLine("[Host] loaded " + loaded.name + " at " + loaded.transform.position);
+        }
+
+        /// <summary>Death and respawn as the game does them: the body leaves the world, a new player spawns at the
+        /// start (Player.OnSpawned).</summary>
+        private void Respawn()
+        {
+            Object.Destroy(Player.gameObject);
+            Wait(FrameTime);
+            Player = GameWorld.SpawnLocalPlayer(PlayerStart);
+            Wait(FrameTime);
         }
 
         public void PrintScreen()

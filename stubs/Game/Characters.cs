@@ -200,7 +200,7 @@ public class Character : MonoBehaviour, IDestructible
     // The walking velocity the body is brought toward, remembered between fixed steps.
     private Vector3 m_currentVel = Vector3.zero;
     // The highest point since the feet last touched the ground: the fall is measured from it.
-    private float m_maxAirAltitude;
+    protected float m_maxAirAltitude;
     private float m_staggerUntil;
     // When something last steered the look direction: only a steered (or moving) body turns.
     private float m_lookSetTime = -100f;

@@ -1,5 +1,6 @@
 // Stand-in for the game's world start-up and shut-down (global namespace): the one place where the host
-// and the tests build the same world. Create makes a flat ground at y 30 with the sea at y 28, the
+// and the tests build the same world. Create makes a flat ground at y 30 with the sea at y 28 (the ground
+// goes down into it west of x -150, 1 m per 4 m, to a floor at y 18), the
 // network, scene (with every prefab), zone, object database, session, chat, HUD and camera objects;
 // SpawnLocalPlayer puts the local player in it; Place puts a served prefab on the ground; End closes the
 // session (Game.OnDestroy) and clears the engine.
@@ -11,6 +12,7 @@ public static class GameWorld
 {
     public const float GroundHeight = 30f;
     public const float WaterLevel = 28f;
+    public const float CoastX = -150f;
 
     private static GameObject s_session;
 
@@ -21,7 +23,9 @@ public static class GameWorld
 
         GameObject ground = new GameObject("Heightmap");
         ground.layer = LayerMask.NameToLayer("terrain");
-        ground.AddComponent<Heightmap>().m_baseHeight = GroundHeight;
+        Heightmap heightmap = ground.AddComponent<Heightmap>();
+        heightmap.m_baseHeight = GroundHeight;
+        heightmap.m_coastX = CoastX;
 
         GameObject net = new GameObject("_NetSystems");
         net.AddComponent<ZNet>();

@@ -580,6 +580,37 @@ public class ZNetScene : MonoBehaviour
         return true;
     }
 
+    /// <summary>
+    /// The world re-creates the object of a ZDO it holds (one read from the world save, or one that comes
+    /// into range): a copy of the ZDO's prefab at its position that takes that ZDO.
+    /// </summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = zdo != null && !HaveInstance(zdo) ? GetPrefab(zdo.GetPrefab()) : null;
+        if (prefab == null)
+        {
+            return null;
+        }
+        ZNetView.s_initZDO = zdo;
+        try
+        {
+            return Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
+        }
+        finally
+        {
+            ZNetView.s_initZDO = null;
+        }
+    }
+
+    /// <summary>Host side: stops serving a prefab, as a game version without it.</summary>
+    public void RemovePrefab(string name)
+    {
+        if (m_namedPrefabs.Remove(name.GetStableHashCode()))
+        {
+            m_prefabNames.Remove(name);
+        }
+    }
+
     internal void AddInstance(ZDO zdo, ZNetView view)
     {
         m_instances[zdo] = view;
@@ -604,20 +635,28 @@ public class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
 
+    internal static ZDO s_initZDO;
+
     private ZDO m_zdo;
 
     private void Awake()
     {
         // A copy made by Instantiate starts with the original's field values: it must not share the ZDO.
         m_zdo = null;
+        ZDO held = s_initZDO;
+        s_initZDO = null;
         if (m_forceDisableInit || ZDOMan.instance == null)
         {
             return;
         }
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, PrefabName(gameObject.name).GetStableHashCode());
-        m_zdo.Persistent = m_persistent;
-        m_zdo.Distant = m_distant;
-        m_zdo.Type = m_type;
+        // An object the world re-creates (ZNetScene.CreateObject) takes the ZDO the world holds.
+        m_zdo = held ?? ZDOMan.instance.CreateNewZDO(transform.position, PrefabName(gameObject.name).GetStableHashCode());
+        if (held == null)
+        {
+            m_zdo.Persistent = m_persistent;
+            m_zdo.Distant = m_distant;
+            m_zdo.Type = m_type;
+        }
         m_zdo.m_view = this;
         if (ZNetScene.instance != null)
         {

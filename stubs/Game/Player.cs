@@ -115,6 +115,19 @@ public class Player : Humanoid
         }
     }
 
+    /// <summary>A portal or a dungeon door (dungeons are 5000 m up): the player stands at once at the spot,
+    /// and no fall counts from the old one.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.SetPositionAndRotation(pos, rot);
+        if (m_body != null)
+        {
+            m_body.linearVelocity = Vector3.zero;
+        }
+        m_maxAirAltitude = pos.y;
+        return true;
+    }
+
     // ---- states the stand-in world never enters (no ships, roofs, build mode, cutscenes or portals) ----
 
     public MonoBehaviour GetControlledShip()
@@ -314,6 +327,12 @@ public class Player : Humanoid
         {
             // The mouse steers the body: it keeps turning toward where the player looks.
             SetLookDir(GetLookDir());
+            // The eye (a child of the body) looks where the player looks, however far the body turned in
+            // this frame's fixed steps: the camera reads it in its LateUpdate.
+            if (m_eye != null)
+            {
+                m_eye.rotation = Quaternion.LookRotation(GetLookDir(), Vector3.up);
+            }
         }
         bool typing = (Chat.instance != null && Chat.instance.HasFocus()) || TextInput.IsVisible() || Console.IsVisible();
         Vector3 movedir = Vector3.zero;

@@ -1,5 +1,6 @@
 // Stand-in for the game's terrain (Heightmap, TerrainComp, TerrainOp, TerrainModifier): a flat ground at
-// a base height, edited on a 1 m grid of vertices (whole-metre x and z) and read by bilinear interpolation.
+// a base height (west of a coast line it goes down to a sea floor), edited on a 1 m grid of vertices
+// (whole-metre x and z) and read by bilinear interpolation.
 // The heightmap owns the engine stand-in's TerrainCollider (layer "terrain"), so physics sees the edits.
 using System;
 using System.Collections.Generic;
@@ -8,8 +9,8 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 /// <summary>
-/// The ground: m_baseHeight everywhere plus the height changes and the paint that its terrain
-/// compiler applied. One heightmap covers the whole (flat) world.
+/// The ground: m_baseHeight everywhere (the sea floor west of the coast) plus the height changes and
+/// the paint that its terrain compiler applied. One heightmap covers the whole world.
 /// </summary>
 public class Heightmap : MonoBehaviour
 {
@@ -17,6 +18,10 @@ public class Heightmap : MonoBehaviour
 
     /// <summary>The height of the untouched ground.</summary>
     public float m_baseHeight = 30f;
+
+    /// <summary>The coast: west of this x the untouched ground falls 1 m per 4 m down to the sea floor.</summary>
+    public float m_coastX = float.NegativeInfinity;
+    public float m_seaFloor = 18f;
 
     // Applied edits, by vertex: height change, and paint (no entry: unpainted, all channels 0).
     private Dictionary<long, float> m_heightDelta = new Dictionary<long, float>();
@@ -48,9 +53,15 @@ public class Heightmap : MonoBehaviour
         return ((long)x << 32) | (uint)z;
     }
 
+    /// <summary>The untouched ground at vertex column x: the base height, or the slope and floor of the sea.</summary>
+    internal float GetUntouchedHeight(int x)
+    {
+        return x >= m_coastX ? m_baseHeight : Mathf.Max(m_seaFloor, m_baseHeight - (m_coastX - x) * 0.25f);
+    }
+
     internal float GetVertexHeight(int x, int z)
     {
-        return m_baseHeight + (m_heightDelta.TryGetValue(VertexKey(x, z), out float delta) ? delta : 0f);
+        return GetUntouchedHeight(x) + (m_heightDelta.TryGetValue(VertexKey(x, z), out float delta) ? delta : 0f);
     }
 
     /// <summary>The ground height at world x, z.</summary>
@@ -292,12 +303,12 @@ public class TerrainComp : MonoBehaviour
 
     private float GetHeight(int x, int z)
     {
-        return m_hmap.m_baseHeight + (m_levelDelta.TryGetValue(Heightmap.VertexKey(x, z), out float delta) ? delta : 0f);
+        return m_hmap.GetUntouchedHeight(x) + (m_levelDelta.TryGetValue(Heightmap.VertexKey(x, z), out float delta) ? delta : 0f);
     }
 
     private void SetHeight(int x, int z, float height)
     {
-        m_levelDelta[Heightmap.VertexKey(x, z)] = height - m_hmap.m_baseHeight;
+        m_levelDelta[Heightmap.VertexKey(x, z)] = height - m_hmap.GetUntouchedHeight(x);
     }
 
     private float GroundHeight(float x, float z)

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): Animator and what it reads (RuntimeAnimatorController, AnimationClip,
-// AnimationEvent, parameters, state and transition info). Nothing is posed. The animator keeps a parameter table
+// AnimationEvent, parameters, state and transition info). No clip is played: each frame the bones are put back in their rest pose. The animator keeps a parameter table
 // (the controller's declared parameters, plus any set by name that it did not declare) and one layer's state: the
 // current state, a cross-fade in progress and their times, advanced on the game clock (times speed) while the
 // animator is enabled. A copied animator starts fresh from its controller, as in the engine.

@@ -731,15 +731,12 @@ namespace UnityEngine
             s_smoothDeltaTime = s_frameCount == 1 ? s_deltaTime : s_smoothDeltaTime + (s_deltaTime - s_smoothDeltaTime) * 0.2f;
         }
 
+        // The clocks go on across a Reset, as the engine's do when the game loads another world in the same process.
         internal static void ResetState()
         {
-            s_time = 0;
-            s_fixedTime = 0;
-            s_unscaledTime = 0;
             s_deltaTime = 0f;
             s_unscaledDeltaTime = 0f;
             s_smoothDeltaTime = 0f;
-            s_frameCount = 0;
             s_inFixedStep = false;
             s_timeScale = 1f;
             s_fixedDeltaTime = 0.02f;

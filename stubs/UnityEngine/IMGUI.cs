@@ -38,6 +38,7 @@ namespace UnityEngine
         private static readonly List<string> s_clicks = new List<string>();
         private static readonly Dictionary<int, float> s_sliders = new Dictionary<int, float>();
         private static int s_sliderIndex;
+        private static string s_lastLabel = "";
 
         /// <summary>The controls of the last finished OnGUI pass.</summary>
         public static List<Control> Controls { get; private set; } = new List<Control>();
@@ -47,6 +48,7 @@ namespace UnityEngine
         {
             s_pass = new List<Control>();
             s_sliderIndex = 0;
+            s_lastLabel = "";
             GUI.color = Color.white;
             GUI.backgroundColor = Color.white;
             GUI.contentColor = Color.white;
@@ -63,7 +65,8 @@ namespace UnityEngine
             s_pass = new List<Control>();
         }
 
-        /// <summary>Arms a click: the next Button with this text returns true once, or the next Toggle with this label flips once.</summary>
+        /// <summary>Arms a click: the next Button with this text returns true once, or the next Toggle with this label flips once.
+        /// "ROW > TEXT" names the row: only a control whose last Label before it in the pass is ROW matches.</summary>
         public static void Click(string text)
         {
             s_clicks.Add((text ?? "").Trim());
@@ -78,6 +81,10 @@ namespace UnityEngine
         internal static Control Record(string kind, string text, float value = 0f, bool on = false)
         {
             Control c = new Control { Kind = kind, Text = text ?? "", Value = value, On = on };
+            if (kind == "Label")
+            {
+                s_lastLabel = c.Text.Trim();
+            }
             s_pass.Add(c);
             return c;
         }
@@ -90,6 +97,10 @@ namespace UnityEngine
                 return false;
             }
             int i = s_clicks.IndexOf((text ?? "").Trim());
+            if (i < 0)
+            {
+                i = s_clicks.IndexOf(s_lastLabel + " > " + (text ?? "").Trim());
+            }
             if (i < 0)
             {
                 return false;

@@ -851,12 +851,13 @@ namespace UnityEngine
             return false;
         }
 
-        // Rotations are kept unit length; a zero or NaN quaternion is refused.
+        // Rotations are kept unit length; a zero or NaN quaternion is refused with the engine's error.
         private void SetLocalRotation(Quaternion q)
         {
             float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
             if (!(n > 1e-6f) || !float.IsFinite(n))
             {
+                Debug.LogError("Invalid input rotation, Rotation quaternions must be unit length.");
                 return;
             }
             m_localRotation = Math.Abs(n - 1f) < 1e-5f ? q : new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);

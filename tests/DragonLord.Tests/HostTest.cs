@@ -73,6 +73,11 @@ namespace DragonLord.Tests
 
         public void Dispose()
         {
+            // The window's open flag is the plug-in's own static state, which outlives the game in one process.
+            if (DragonLordGUI.IsOpen)
+            {
+                DragonLordGUI.Instance?.Toggle();
+            }
             Session.End();
             System.Console.SetOut(savedOut);
             try
