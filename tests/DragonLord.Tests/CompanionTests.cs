@@ -282,7 +282,7 @@ namespace DragonLord.Tests
                 DragonLordPlugin.currentMount.GetComponent<ZNetView>().Destroy();
                 Run("wait 12");
                 Assert.Contains("auto-resummon (" + loss + "/3 this minute), lost for 3.0 s", Printed);
-                Assert.NotNull(DragonLordPlugin.currentMount);
+                Assert.True(DragonLordPlugin.currentMount != null);
                 Assert.True(Flat(DragonAt, PlayerAt) < 30f, "back near the player: " + DragonAt);
             }
             Assert.Contains("the dragon was destroyed by the world (portal, dungeon, distance or respawn)", Printed);
