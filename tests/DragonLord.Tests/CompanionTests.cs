@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -19,20 +17,6 @@ namespace DragonLord.Tests
             a.y = 0f;
             b.y = 0f;
             return Vector3.Distance(a, b);
-        }
-
-        /// <summary>
-        /// The plug-in's static clocks (times read from the engine's clock) outlive a session in this test process,
-        /// while the engine's clock starts again at 0 with every session: a time left by an earlier test lies in
-        /// this session's future. A game starts them with its process; set them as a new process has them.
-        /// </summary>
-        private static void ClocksOfANewProcess(Type type, params string[] fields)
-        {
-            foreach (string name in fields)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
-                field.SetValue(null, Convert.ChangeType(0, field.FieldType));
-            }
         }
 
         /// <summary>What was printed by these commands.</summary>
@@ -234,7 +218,6 @@ namespace DragonLord.Tests
         [Fact]
         public void TheFireShowBurnsLinesOfFireAwayFromThePlayer()
         {
-            ClocksOfANewProcess(typeof(DragonBreath), "nextGroundPrefabLookup");
             Summon();
             Run("say /s dracarys");
             Assert.Contains("[DragonLord][Brain] SHOW start (unridden, order Follow, from the ground)", Printed);
@@ -270,11 +253,12 @@ namespace DragonLord.Tests
             Assert.Contains("[Center] Dragon: done", Printed);
         }
 
-        /// <summary>J4 and its rate limit in one test: the limit's window is the plug-in's own (static) clock.</summary>
         [Fact]
         public void ALostDragonReturnsAndTheReturnPausesAfterThreeLossesInAMinute()
         {
-            ClocksOfANewProcess(typeof(DragonBrain), "nextCheck", "nextAttempt", "windowStart", "attemptsInWindow");
+            // The losses of the last minute are counted for the whole game (a test before this one may have lost its
+            // dragon): a minute later none counts.
+            Run("wait 61");
             Summon();
             for (int loss = 1; loss <= 3; loss++)
             {
