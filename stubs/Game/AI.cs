@@ -677,11 +677,6 @@ public class Sadle : MonoBehaviour, IDoodadController
         return m_hoverText + "\n[E] Ride";
     }
 
-    public string GetHoverName()
-    {
-        return m_hoverText;
-    }
-
     /// <summary>The rider let go.</summary>
     public void OnUseStop(Player player)
     {

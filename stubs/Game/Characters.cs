@@ -24,24 +24,8 @@ public class HitData
         EnemyHit = 1,
         PlayerHit = 2,
         Fall = 3,
-        Drowning = 4,
-        Burning = 5,
-        Freezing = 6,
-        Poisoned = 7,
-        Water = 8,
-        Smoke = 9,
-        EdgeOfWorld = 10,
-        Impact = 11,
-        Cart = 12,
         Tree = 13,
-        Self = 14,
-        Structural = 15,
-        Turret = 16,
-        Boat = 17,
-        Stalagtite = 18,
-        Catapult = 19,
-        CinderFire = 20,
-        AshlandsOcean = 21
+        CinderFire = 20
     }
 
     public enum DamageModifier
@@ -123,25 +107,14 @@ public class Character : MonoBehaviour, IDestructible
         Players,
         AnimalsVeg,
         ForestMonsters,
-        Undead,
-        Demon,
-        MountainMonsters,
-        SeaMonsters,
-        PlainsMonsters,
         Boss,
-        MistlandsMonsters,
-        Dverger,
         PlayerSpawned,
         TrainingDummy
     }
 
     public enum GroundTiltType
     {
-        None,
-        Pitch,
-        Full,
-        PitchRaycast,
-        FullRaycast
+        None
     }
 
     // The game's dungeons sit far above the world; a position up there counts as indoors.
@@ -817,8 +790,6 @@ public class RandomAnimation : MonoBehaviour
 /// <summary>An item lying in the world, and the description of an item.</summary>
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
-
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
@@ -838,33 +809,20 @@ public class FootStep : MonoBehaviour
     {
         Walk = 1,
         Run = 2,
-        Sneak = 4,
-        Climbing = 8,
-        Swimming = 16,
-        Land = 32,
-        Jog = 64
+        Land = 32
     }
 
     [Flags]
     public enum GroundMaterial
     {
-        None = 0,
         Default = 1,
         Water = 2,
-        Stone = 4,
-        Wood = 8,
-        Snow = 16,
-        Mud = 32,
-        Grass = 64,
-        GenericGround = 128,
-        Metal = 256,
         Everything = 511
     }
 
     [Serializable]
     public class StepEffect
     {
-        public string m_name = "";
         public MotionType m_motionType = MotionType.Run;
         public GroundMaterial m_material = GroundMaterial.Default;
         public GameObject[] m_effectPrefabs = new GameObject[0];
@@ -988,11 +946,6 @@ public class Projectile : MonoBehaviour
         {
             transform.rotation = Quaternion.LookRotation(velocity.normalized);
         }
-    }
-
-    public Vector3 GetVelocity()
-    {
-        return m_vel;
     }
 
     private void FixedUpdate()

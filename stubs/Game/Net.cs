@@ -43,31 +43,6 @@ public struct Vector2s : IEquatable<Vector2s>
     {
         return x == other.x && y == other.y;
     }
-
-    public override bool Equals(object obj)
-    {
-        return obj is Vector2s other && Equals(other);
-    }
-
-    public override int GetHashCode()
-    {
-        return (x << 16) ^ (ushort)y;
-    }
-
-    public static bool operator ==(Vector2s a, Vector2s b)
-    {
-        return a.Equals(b);
-    }
-
-    public static bool operator !=(Vector2s a, Vector2s b)
-    {
-        return !a.Equals(b);
-    }
-
-    public override string ToString()
-    {
-        return "(" + x + ", " + y + ")";
-    }
 }
 
 /// <summary>How far around the player the world is simulated, in zones.</summary>
@@ -98,11 +73,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public long UserID { get; }
     public uint ID { get; }
-
-    public bool IsNone()
-    {
-        return UserID == 0L && ID == 0u;
-    }
 
     public bool Equals(ZDOID other)
     {
@@ -139,14 +109,6 @@ public struct ZDOID : IEquatable<ZDOID>
 public static class ZDOVars
 {
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_haveSaddle = "HaveSaddle".GetStableHashCode();
-    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
-    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
-    public static readonly int s_follow = "follow".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
-    public static readonly int s_user = "user".GetStableHashCode();
 }
 
 /// <summary>
@@ -158,8 +120,6 @@ public class ZDO
     public enum ObjectType
     {
         Default,
-        Prioritized,
-        Solid,
         Terrain
     }
 
@@ -239,22 +199,14 @@ public class ZDO
     // --- writes: by name or by the name's stable hash ---
 
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, long value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, ZDOID value) { Set(name.GetStableHashCode(), value); }
 
     public void Set(int hash, bool value) { m_values[hash] = value; }
-    public void Set(int hash, int value) { m_values[hash] = value; }
     public void Set(int hash, long value) { m_values[hash] = value; }
     public void Set(int hash, float value) { m_values[hash] = value; }
     public void Set(int hash, string value) { m_values[hash] = value; }
-    public void Set(int hash, Vector3 value) { m_values[hash] = value; }
-    public void Set(int hash, Quaternion value) { m_values[hash] = value; }
-    public void Set(int hash, ZDOID value) { m_values[hash] = value; }
 
     // --- reads: the stored value, converted between the number kinds, or the default ---
 
@@ -263,9 +215,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) { return GetLong(name.GetStableHashCode(), defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
-    public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
-    public ZDOID GetZDOID(string name) { return GetZDOID(name.GetStableHashCode()); }
 
     public bool GetBool(int hash, bool defaultValue = false)
     {
@@ -332,26 +281,6 @@ public class ZDO
     {
         return m_values.TryGetValue(hash, out object value) && value is string s ? s : defaultValue;
     }
-
-    public Vector3 GetVec3(int hash, Vector3 defaultValue)
-    {
-        return m_values.TryGetValue(hash, out object value) && value is Vector3 v ? v : defaultValue;
-    }
-
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue)
-    {
-        return m_values.TryGetValue(hash, out object value) && value is Quaternion q ? q : defaultValue;
-    }
-
-    public ZDOID GetZDOID(int hash)
-    {
-        return m_values.TryGetValue(hash, out object value) && value is ZDOID id ? id : ZDOID.None;
-    }
-
-    public override string ToString()
-    {
-        return m_uid.ToString();
-    }
 }
 
 /// <summary>Keeps every ZDO of the world by id; this peer owns what it creates.</summary>
@@ -402,11 +331,6 @@ public class ZDOMan
         }
         m_objectsByID.Remove(zdo.m_uid);
         zdo.Invalidate();
-    }
-
-    public int NrOfObjects()
-    {
-        return m_objectsByID.Count;
     }
 
     /// <summary>
@@ -466,11 +390,6 @@ public class ZNet : MonoBehaviour
         return StartTime.AddSeconds(Time.time);
     }
 
-    public double GetTimeSeconds()
-    {
-        return GetTime().Ticks / (double)TimeSpan.TicksPerSecond;
-    }
-
     public bool IsServer()
     {
         return true;
@@ -479,11 +398,6 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated()
     {
         return false;
-    }
-
-    public long GetUID()
-    {
-        return ZDOMan.GetSessionID();
     }
 
     public SimulationDistance GetSyncedSimulationDistance()
@@ -557,16 +471,6 @@ public class ZNetScene : MonoBehaviour
     public bool HaveInstance(ZDO zdo)
     {
         return zdo != null && m_instances.ContainsKey(zdo);
-    }
-
-    public GameObject FindInstance(ZDO zdo)
-    {
-        return zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
-    }
-
-    public GameObject FindInstance(ZDOID id)
-    {
-        return ZDOMan.instance != null ? FindInstance(ZDOMan.instance.GetZDO(id)) : null;
     }
 
     public int NrOfInstances()

@@ -438,9 +438,6 @@ public class TerrainModifier : MonoBehaviour
     {
         Dirt,
         Cultivate,
-        Paved,
-        Reset
+        Paved
     }
-
-    public PaintType m_paintType = PaintType.Dirt;
 }

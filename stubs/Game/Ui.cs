@@ -15,8 +15,7 @@ public class Talker : MonoBehaviour
     {
         Whisper,
         Normal,
-        Shout,
-        Ping
+        Shout
     }
 }
 
@@ -26,12 +25,10 @@ public class ConsoleEventArgs
     public string[] Args;
     public string ArgsAll;
     public string FullLine;
-    public Terminal Context;
 
-    public ConsoleEventArgs(string line, Terminal context)
+    public ConsoleEventArgs(string line)
     {
         FullLine = line ?? "";
-        Context = context;
         Args = FullLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         int space = FullLine.IndexOf(' ');
         ArgsAll = space < 0 ? "" : FullLine.Substring(space + 1).Trim();
@@ -83,18 +80,13 @@ public class Terminal : MonoBehaviour
     /// <summary>Runs "word args" when a command of that name exists.</summary>
     public bool TryRunCommand(string text)
     {
-        ConsoleEventArgs args = new ConsoleEventArgs(text, this);
+        ConsoleEventArgs args = new ConsoleEventArgs(text);
         if (args.Length == 0 || !commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand command))
         {
             return false;
         }
         command.RunAction(args);
         return true;
-    }
-
-    public virtual void AddString(string text)
-    {
-        System.Console.WriteLine("[Console] " + text);
     }
 }
 
@@ -130,7 +122,7 @@ public class Chat : Terminal
         return false;
     }
 
-    public override void AddString(string text)
+    public void AddString(string text)
     {
         m_hideTimer = 0f;
         System.Console.WriteLine("[Chat] " + text);

@@ -67,39 +67,10 @@ public class ZoneSystem : MonoBehaviour
         return Heightmap.GetHeight(point, out height);
     }
 
-    public float GetGroundHeight(Vector3 point)
-    {
-        return Heightmap.GetHeight(point, out float height) ? height : point.y;
-    }
-
     public bool IsLava(Vector3 point, bool defaultTrue = false)
     {
         Heightmap map = Heightmap.FindHeightmap(point);
         return map != null ? map.GetLava(point) > 0.6f : defaultTrue;
-    }
-
-    public void SetGlobalKey(string name)
-    {
-        string key = name.Trim().ToLowerInvariant();
-        int space = key.IndexOf(' ');
-        if (space < 0)
-        {
-            m_globalKeys[key] = "";
-        }
-        else
-        {
-            m_globalKeys[key.Substring(0, space)] = key.Substring(space + 1).Trim();
-        }
-    }
-
-    public void SetGlobalKey(GlobalKeys key, float value)
-    {
-        m_globalKeys[KeyName(key)] = value.ToString(CultureInfo.InvariantCulture);
-    }
-
-    public void RemoveGlobalKey(string name)
-    {
-        m_globalKeys.Remove(name.Trim().ToLowerInvariant());
     }
 
     public bool GetGlobalKey(string name)
@@ -319,14 +290,7 @@ public class EffectArea : MonoBehaviour
     public enum Type
     {
         None = 0,
-        Heat = 1,
-        Fire = 2,
-        PlayerBase = 4,
-        Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
-        WarmCozyArea = 64,
-        PrivateProperty = 128
+        PlayerBase = 4
     }
 
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
@@ -450,8 +414,6 @@ public class Piece : MonoBehaviour
 {
     private static readonly List<Piece> s_allPieces = new List<Piece>();
 
-    public string m_name = "";
-
     private long m_creator;
 
     private void Awake()
@@ -502,11 +464,9 @@ public class Piece : MonoBehaviour
 [Flags]
 public enum DestructibleType
 {
-    None = 0,
     Default = 1,
     Tree = 2,
-    Character = 4,
-    Everything = Default | Tree | Character
+    Character = 4
 }
 
 /// <summary>Something a hit can damage.</summary>
@@ -659,18 +619,6 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects()
-    {
-        foreach (EffectData effect in m_effectPrefabs)
-        {
-            if (effect != null && effect.m_enabled && effect.m_prefab != null)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     /// <summary>Spawns every enabled effect (of the variant, when given) at the spot; returns the copies.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
@@ -712,12 +660,6 @@ public class TimedDestruction : MonoBehaviour
         m_running = m_triggerOnAwake;
     }
 
-    public void Trigger()
-    {
-        m_elapsed = 0f;
-        m_running = true;
-    }
-
     private void Update()
     {
         if (!m_running)
@@ -741,12 +683,9 @@ public class TimedDestruction : MonoBehaviour
     }
 }
 
-/// <summary>An area-of-effect damage volume of an effect (held values; the stand-in effects carry no damage).</summary>
+/// <summary>An area-of-effect damage volume of an effect (the stand-in effects carry no damage).</summary>
 public class Aoe : MonoBehaviour
 {
-    public float m_radius = 4f;
-    public float m_ttl = 4f;
-    public bool m_useTriggers;
 }
 
 /// <summary>
@@ -888,11 +827,6 @@ public class ZSFX : MonoBehaviour
     {
         m_volumeModifier = modifier;
         ApplyVolume();
-    }
-
-    public float GetVolumeModifier()
-    {
-        return m_volumeModifier;
     }
 
     private void Update()

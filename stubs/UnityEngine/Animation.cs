@@ -20,9 +20,7 @@ namespace UnityEngine
 
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
+        AlwaysAnimate = 0
     }
 
     public class AnimatorControllerParameter
@@ -39,9 +37,6 @@ namespace UnityEngine
     {
         public string functionName { get; set; } = "";
         public float time { get; set; }
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
         public Object objectReferenceParameter { get; set; }
     }
 
@@ -89,17 +84,8 @@ namespace UnityEngine
         }
 
         public int shortNameHash => m_shortNameHash;
-        public int fullPathHash => m_fullPathHash;
         /// <summary>Time in the state over its length; the whole part counts the loops.</summary>
         public float normalizedTime => m_normalizedTime;
-        public float length => m_length;
-        public float speed => m_speed;
-
-        public bool IsName(string name)
-        {
-            int h = Animator.StringToHash(name);
-            return h == m_shortNameHash || h == m_fullPathHash;
-        }
     }
 
     public struct AnimatorTransitionInfo
@@ -340,16 +326,11 @@ namespace UnityEngine
         public bool GetBool(string name) => Read(StringToHash(name)) != 0f;
         public bool GetBool(int id) => Read(id) != 0f;
 
-        public void SetInteger(string name, int value) => Write(StringToHash(name), name, AnimatorControllerParameterType.Int, value);
-        public void SetInteger(int id, int value) => Write(id, null, AnimatorControllerParameterType.Int, value);
         public int GetInteger(string name) => (int)Read(StringToHash(name));
         public int GetInteger(int id) => (int)Read(id);
 
-        /// <summary>Sets the trigger; it stays set until ResetTrigger (no transition graph consumes it here).</summary>
+        /// <summary>Sets the trigger; it stays set (no transition graph consumes it here).</summary>
         public void SetTrigger(string name) => Write(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 1f);
-        public void SetTrigger(int id) => Write(id, null, AnimatorControllerParameterType.Trigger, 1f);
-        public void ResetTrigger(string name) => Write(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 0f);
-        public void ResetTrigger(int id) => Write(id, null, AnimatorControllerParameterType.Trigger, 0f);
 
         // ---- states ----
 
@@ -483,39 +464,9 @@ namespace UnityEngine
             rt.transitionElapsed = 0f;
         }
 
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-        {
-            CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
-        }
-
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
             GoTo(stateHashName, fixedTransitionDuration, Math.Max(0f, fixedTimeOffset));
-        }
-
-        /// <summary>The duration is a fraction of the current state's length.</summary>
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-        }
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            Runtime rt = Sync();
-            float seconds = normalizedTransitionDuration * StateLength(rt.current);
-            float offset = float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset * StateLength(stateHashName);
-            GoTo(stateHashName, seconds, offset);
-        }
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            Play(StringToHash(stateName), layer, normalizedTime);
-        }
-
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            float offset = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * StateLength(stateNameHash);
-            GoTo(stateNameHash, 0f, offset);
         }
     }
 }

@@ -8,8 +8,7 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
+        Linear = 1
     }
 
     public class AudioClip : Object
@@ -186,30 +185,6 @@ namespace UnityEngine
             m_paused = false;
             m_startTime = Time.time + Math.Max(0f, delay);
             m_heldPosition = 0f;
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null)
-            {
-                return;
-            }
-            float end = Time.time + clip.length / Math.Max(1e-4f, Math.Abs(pitch));
-            m_oneShotsEnd = Math.Max(m_oneShotsEnd, end);
-        }
-
-        public void Pause()
-        {
-            if (m_playing && !m_paused)
-            {
-                m_heldPosition = time;
-                m_paused = true;
-            }
         }
 
         public void Stop()

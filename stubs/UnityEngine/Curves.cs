@@ -67,27 +67,6 @@ namespace UnityEngine
             m_keys.AddRange(sorted);
         }
 
-        /// <summary>Adds a key; returns its index, or -1 when a key already sits at that time.</summary>
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_keys.Count; i++)
-            {
-                if (m_keys[i].time == key.time)
-                {
-                    return -1;
-                }
-            }
-            int index = 0;
-            while (index < m_keys.Count && m_keys[index].time < key.time)
-            {
-                index++;
-            }
-            m_keys.Insert(index, key);
-            return index;
-        }
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
         /// <summary>
         /// Sets the key's in and out tangents from the slopes to its neighbours. Weight 0 gives both the same
         /// slope (the one across the two neighbours); a weight towards 1 leans each side to its own neighbour.
@@ -173,23 +152,11 @@ namespace UnityEngine
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
-        }
     }
 
     public enum GradientMode
     {
-        Blend = 0,
-        Fixed = 1,
-        PerceptualBlend = 2
+        Blend = 0
     }
 
     public struct GradientColorKey
@@ -245,61 +212,6 @@ namespace UnityEngine
             Array.Sort(a, (p, q) => p.time.CompareTo(q.time));
             m_colorKeys = c;
             m_alphaKeys = a;
-        }
-
-        public Color Evaluate(float time)
-        {
-            time = Mathf.Clamp01(time);
-            int n = m_colorKeys.Length;
-            Color c = Color.white;
-            if (n > 0)
-            {
-                int i = Upper(n, k => m_colorKeys[k].time, time);
-                if (i == 0 || mode == GradientMode.Fixed || i == n)
-                {
-                    c = m_colorKeys[Math.Min(i, n - 1)].color;
-                }
-                else
-                {
-                    GradientColorKey a = m_colorKeys[i - 1];
-                    GradientColorKey b = m_colorKeys[i];
-                    c = Color.LerpUnclamped(a.color, b.color, Fraction(a.time, b.time, time));
-                }
-            }
-            float alpha = 1f;
-            int m = m_alphaKeys.Length;
-            if (m > 0)
-            {
-                int i = Upper(m, k => m_alphaKeys[k].time, time);
-                if (i == 0 || mode == GradientMode.Fixed || i == m)
-                {
-                    alpha = m_alphaKeys[Math.Min(i, m - 1)].alpha;
-                }
-                else
-                {
-                    GradientAlphaKey a = m_alphaKeys[i - 1];
-                    GradientAlphaKey b = m_alphaKeys[i];
-                    alpha = Mathf.LerpUnclamped(a.alpha, b.alpha, Fraction(a.time, b.time, time));
-                }
-            }
-            c.a = alpha;
-            return c;
-        }
-
-        // Index of the first key whose time is at or after 'time' (n when none is).
-        private static int Upper(int n, Func<int, float> timeOf, float time)
-        {
-            int i = 0;
-            while (i < n && timeOf(i) < time)
-            {
-                i++;
-            }
-            return i;
-        }
-
-        private static float Fraction(float t0, float t1, float t)
-        {
-            return t1 > t0 ? (t - t0) / (t1 - t0) : 1f;
         }
     }
 }

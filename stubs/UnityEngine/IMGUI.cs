@@ -72,12 +72,6 @@ namespace UnityEngine
             s_clicks.Add((text ?? "").Trim());
         }
 
-        /// <summary>The index-th HorizontalSlider of the next pass (counted in call order) returns this value once.</summary>
-        public static void SetSlider(int index, float value)
-        {
-            s_sliders[index] = value;
-        }
-
         internal static Control Record(string kind, string text, float value = 0f, bool on = false)
         {
             Control c = new Control { Kind = kind, Text = text ?? "", Value = value, On = on };
@@ -128,18 +122,8 @@ namespace UnityEngine
         MouseUp = 1,
         MouseMove = 2,
         MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
-        Repaint = 7,
         Layout = 8,
-        DragUpdated = 9,
-        DragPerform = 10,
-        Ignore = 11,
         Used = 12,
-        ValidateCommand = 13,
-        ExecuteCommand = 14,
-        DragExited = 15,
         ContextClick = 16,
         MouseEnterWindow = 20,
         MouseLeaveWindow = 21
@@ -174,8 +158,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-
         /// <summary>Marks the event as handled.</summary>
         public void Use()
         {
@@ -185,9 +167,7 @@ namespace UnityEngine
 
     public enum CursorLockMode
     {
-        None = 0,
-        Locked = 1,
-        Confined = 2
+        None = 0
     }
 
     public static class Cursor
@@ -206,22 +186,13 @@ namespace UnityEngine
     public enum FontStyle
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public enum TextAnchor
     {
         UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        MiddleCenter = 4
     }
 
     public class GUIStyleState
@@ -232,10 +203,6 @@ namespace UnityEngine
 
     public class GUIStyle
     {
-        public GUIStyle()
-        {
-        }
-
         /// <summary>A copy of another style, with its own states and offsets.</summary>
         public GUIStyle(GUIStyle other)
         {
@@ -352,11 +319,6 @@ namespace UnityEngine
         {
         }
 
-        public static void Label(Rect position, string text)
-        {
-            GUIRecorder.Record("Label", text);
-        }
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             GUIRecorder.Record("Label", text);
@@ -372,8 +334,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1f : 0f);
 
         // Layout groups and spacing place controls; nothing is placed here, so they record nothing.
         public static void BeginHorizontal(params GUILayoutOption[] options)
@@ -381,14 +341,6 @@ namespace UnityEngine
         }
 
         public static void EndHorizontal()
-        {
-        }
-
-        public static void BeginVertical(params GUILayoutOption[] options)
-        {
-        }
-
-        public static void EndVertical()
         {
         }
 
@@ -404,11 +356,6 @@ namespace UnityEngine
 
         public static void FlexibleSpace()
         {
-        }
-
-        public static void Label(string text, params GUILayoutOption[] options)
-        {
-            GUIRecorder.Record("Label", text);
         }
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)

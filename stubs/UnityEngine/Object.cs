@@ -96,11 +96,6 @@ namespace UnityEngine
             return !(x == y);
         }
 
-        public static implicit operator bool(Object exists)
-        {
-            return !IsNullOrDestroyed(exists);
-        }
-
         internal Object CloneShallow()
         {
             return (Object)MemberwiseClone();
@@ -147,11 +142,6 @@ namespace UnityEngine
 
         // ---- instantiation ----
 
-        public static Object Instantiate(Object original)
-        {
-            return Cloner.Instantiate(original, null, false, false, default(Vector3), default(Quaternion));
-        }
-
         public static Object Instantiate(Object original, Transform parent)
         {
             return Cloner.Instantiate(original, parent, true, false, default(Vector3), default(Quaternion));
@@ -165,11 +155,6 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
         {
             return Cloner.Instantiate(original, parent, true, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Instantiate((Object)original);
         }
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -212,11 +197,6 @@ namespace UnityEngine
         public Transform transform
         {
             get { return m_transform; }
-        }
-
-        public GameObject gameObject
-        {
-            get { return this; }
         }
 
         public int layer
@@ -311,18 +291,6 @@ namespace UnityEngine
                 }
             }
             return default(T);
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
         }
 
         public T[] GetComponents<T>()
@@ -446,11 +414,6 @@ namespace UnityEngine
             return m_gameObject.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return m_gameObject.GetComponent(type);
-        }
-
         public T[] GetComponents<T>()
         {
             return m_gameObject.GetComponents<T>();
@@ -479,11 +442,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             return m_gameObject.GetComponentInParent<T>(false);
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentInParent<T>(includeInactive);
         }
 
         // Called when the component joins a GameObject (AddComponent or a clone) and when it is destroyed.
@@ -551,16 +509,6 @@ namespace UnityEngine
             {
                 routine.m_done = true;
             }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            EngineLoop.StopCoroutines(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            EngineLoop.StopCoroutines(this, null);
         }
 
         // Nothing here schedules Invoke calls, so there is never one to cancel.
@@ -815,12 +763,6 @@ namespace UnityEngine
         {
             Vector3 inParent = ReferenceEquals(m_parent, null) ? p : m_parent.InverseTransformPoint(p);
             return InvScale(Quaternion.Inverse(m_localRotation) * (inParent - m_localPosition), m_localScale);
-        }
-
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 local = m_localRotation * Vector3.Scale(m_localScale, v);
-            return ReferenceEquals(m_parent, null) ? local : m_parent.TransformVector(local);
         }
 
         public Vector3 InverseTransformVector(Vector3 v)
@@ -1172,11 +1114,6 @@ namespace UnityEngine.SceneManagement
 
         internal static readonly Scene MainScene = new Scene { m_handle = 1, m_name = "main" };
         internal static readonly Scene DontDestroyOnLoadScene = new Scene { m_handle = 2, m_name = "DontDestroyOnLoad" };
-
-        public string name
-        {
-            get { return m_name; }
-        }
 
         public bool IsValid()
         {

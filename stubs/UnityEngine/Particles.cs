@@ -29,23 +29,18 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemScalingMode
     {
         Hierarchy = 0,
-        Local = 1,
-        Shape = 2
+        Local = 1
     }
 
     public enum ParticleSystemStopAction
     {
-        None = 0,
-        Disable = 1,
-        Destroy = 2,
-        Callback = 3
+        None = 0
     }
 
     public enum ParticleSystemStopBehavior
@@ -57,65 +52,39 @@ namespace UnityEngine
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        Hemisphere = 2,
         Cone = 4,
-        Box = 5,
-        Mesh = 6,
         ConeShell = 7,
         ConeVolume = 8,
         ConeVolumeShell = 9,
-        Circle = 10,
-        CircleEdge = 11,
-        SingleSidedEdge = 12,
-        MeshRenderer = 13,
-        SkinnedMeshRenderer = 14,
-        BoxShell = 15,
-        BoxEdge = 16,
-        Donut = 17,
-        Rectangle = 18
+        Circle = 10
     }
 
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
+        Stretch = 1
     }
 
     public enum ParticleSystemRenderSpace
     {
-        View = 0,
-        World = 1,
-        Local = 2,
-        Facing = 3,
-        Velocity = 4
+        View = 0
     }
 
     public enum ParticleSystemSortMode
     {
-        None = 0,
-        Distance = 1,
-        OldestInFront = 2,
-        YoungestInFront = 3,
-        Depth = 4
+        None = 0
     }
 
     public enum ParticleSystemCullingMode
     {
         Automatic = 0,
-        PauseAndCatchup = 1,
-        Pause = 2,
         AlwaysSimulate = 3
     }
 
     public enum ParticleSystemEmitterVelocityMode
     {
         Transform = 0,
-        Rigidbody = 1,
-        Custom = 2
+        Rigidbody = 1
     }
 
     public enum ParticleSystemCustomData
@@ -127,7 +96,6 @@ namespace UnityEngine
     public enum ParticleSystemCustomDataMode
     {
         Disabled = 0,
-        Vector = 1,
         Color = 2
     }
 
@@ -135,43 +103,8 @@ namespace UnityEngine
     {
         Position = 0,
         Normal,
-        Tangent,
-        Color,
-        UV,
-        UV2,
-        UV3,
-        UV4,
-        AnimBlend,
-        AnimFrame,
-        Center,
-        VertexID,
-        SizeX,
-        SizeXY,
-        SizeXYZ,
-        Rotation,
-        Rotation3D,
-        RotationSpeed,
-        RotationSpeed3D,
-        Velocity,
-        Speed,
-        AgePercent,
-        InvStartLifetime,
-        StableRandomX,
-        StableRandomXY,
-        StableRandomXYZ,
-        StableRandomXYZW,
-        VaryingRandomX,
-        VaryingRandomXY,
-        VaryingRandomXYZ,
-        VaryingRandomXYZW,
-        Custom1X,
-        Custom1XY,
-        Custom1XYZ,
-        Custom1XYZW,
-        Custom2X,
-        Custom2XY,
-        Custom2XYZ,
-        Custom2XYZW
+        Color = 3,
+        UV = 4
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -201,11 +134,6 @@ namespace UnityEngine
             }
             streams.Clear();
             streams.AddRange(m_streams);
-        }
-
-        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> streams)
-        {
-            m_streams = streams != null ? streams.ToArray() : new ParticleSystemVertexStream[0];
         }
     }
 
@@ -269,8 +197,6 @@ namespace UnityEngine
                 get => curveMax;
                 set => curveMax = value;
             }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             /// <summary>The value at 'time' (0..1 of the cycle); lerpFactor picks between the two bounds of the random modes.</summary>
             public float Evaluate(float time, float lerpFactor)
@@ -346,18 +272,12 @@ namespace UnityEngine
             }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public struct Burst
         {
             public Burst(float _time, short _count)
                 : this(_time, new MinMaxCurve(_count), 1, 0.01f)
-            {
-            }
-
-            public Burst(float _time, MinMaxCurve _count)
-                : this(_time, _count, 1, 0.01f)
             {
             }
 
@@ -1061,15 +981,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isStopped
-        {
-            get
-            {
-                Sync();
-                return !m_playing && !m_paused;
-            }
-        }
-
         /// <summary>The particles alive now.</summary>
         public int particleCount
         {
@@ -1201,16 +1112,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop()
-        {
-            Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        }
-
-        public void Stop(bool withChildren)
-        {
-            Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-        }
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in Family(withChildren))
@@ -1227,37 +1128,6 @@ namespace UnityEngine
                 {
                     ps.m_playing = false;
                 }
-            }
-        }
-
-        public void Pause()
-        {
-            Pause(true);
-        }
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-            {
-                ps.Sync();
-                if (ps.m_playing)
-                {
-                    ps.m_paused = true;
-                }
-            }
-        }
-
-        public void Clear()
-        {
-            Clear(true);
-        }
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem ps in Family(withChildren))
-            {
-                ps.Sync();
-                ps.m_deaths.Clear();
             }
         }
 

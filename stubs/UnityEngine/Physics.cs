@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): plain physics. Queries (raycasts, sphere/capsule casts, overlaps,
-// checks) answer from the live colliders (sphere, capsule, box) and the terrain height field; Rigidbody integrates
+// checks) answer from the live colliders (sphere, capsule) and the terrain height field; Rigidbody integrates
 // its velocity in the fixed step and rests on the ground. Layers come from one fixed name table (LayerMask).
 using System;
 using System.Collections.Generic;
@@ -17,16 +17,13 @@ namespace UnityEngine
     public enum RigidbodyInterpolation
     {
         None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        Interpolate = 1
     }
 
     public enum CollisionDetectionMode
     {
         Discrete = 0,
-        Continuous = 1,
-        ContinuousDynamic = 2,
-        ContinuousSpeculative = 3
+        ContinuousDynamic = 2
     }
 
     [Flags]
@@ -39,23 +36,17 @@ namespace UnityEngine
         FreezeRotationX = 16,
         FreezeRotationY = 32,
         FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
+        FreezeRotation = 112
     }
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public struct LayerMask
     {
         private static readonly string[] s_names = BuildNames();
-
-        private int m_Mask;
 
         private static string[] BuildNames()
         {
@@ -83,24 +74,6 @@ namespace UnityEngine
             n[28] = "vehicle";
             n[29] = "smoke";
             return n;
-        }
-
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
-
-        public static implicit operator int(LayerMask mask)
-        {
-            return mask.m_Mask;
-        }
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask m;
-            m.m_Mask = intVal;
-            return m;
         }
 
         public static int NameToLayer(string layerName)
@@ -158,18 +131,6 @@ namespace UnityEngine
         {
             get { return m_Center; }
             set { m_Center = value; }
-        }
-
-        public Vector3 size
-        {
-            get { return m_Extents * 2f; }
-            set { m_Extents = value * 0.5f; }
-        }
-
-        public Vector3 extents
-        {
-            get { return m_Extents; }
-            set { m_Extents = value; }
         }
 
         public Vector3 min
@@ -408,119 +369,6 @@ namespace UnityEngine
         }
     }
 
-    public class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-
-        internal void World(out Vector3 c, out Quaternion rot, out Vector3 half)
-        {
-            Transform t = transform;
-            Vector3 s = t.lossyScale;
-            c = t.TransformPoint(center);
-            rot = t.rotation;
-            Vector3 sz = size;
-            half = new Vector3(Math.Abs(sz.x * s.x), Math.Abs(sz.y * s.y), Math.Abs(sz.z * s.z)) * 0.5f;
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 c;
-                Quaternion rot;
-                Vector3 h;
-                World(out c, out rot, out h);
-                Vector3 ax = rot * new Vector3(h.x, 0f, 0f);
-                Vector3 ay = rot * new Vector3(0f, h.y, 0f);
-                Vector3 az = rot * new Vector3(0f, 0f, h.z);
-                Vector3 e = new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
-                    Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
-                    Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
-                return new Bounds(c, e * 2f);
-            }
-        }
-
-        internal override float Distance(Vector3 p, out Vector3 closest)
-        {
-            Vector3 c;
-            Quaternion rot;
-            Vector3 h;
-            World(out c, out rot, out h);
-            Vector3 local = Quaternion.Inverse(rot) * (p - c);
-            Vector3 clamped = new Vector3(Math.Clamp(local.x, -h.x, h.x), Math.Clamp(local.y, -h.y, h.y),
-                Math.Clamp(local.z, -h.z, h.z));
-            closest = c + rot * clamped;
-            return (local - clamped).magnitude;
-        }
-
-        internal override bool Raycast(Vector3 origin, Vector3 dir, float maxDistance, out float t, out Vector3 normal)
-        {
-            Vector3 c;
-            Quaternion rot;
-            Vector3 h;
-            World(out c, out rot, out h);
-            Quaternion inv = Quaternion.Inverse(rot);
-            Vector3 o = inv * (origin - c);
-            Vector3 d = inv * dir;
-            float tMin = 0f;
-            float tMax = maxDistance;
-            int axis = -1;
-            float sign = 0f;
-            for (int i = 0; i < 3; i++)
-            {
-                float oi = o[i];
-                float di = d[i];
-                float hi = h[i];
-                if (Math.Abs(di) < 1e-9f)
-                {
-                    if (oi < -hi || oi > hi)
-                    {
-                        t = 0f;
-                        normal = Vector3.zero;
-                        return false;
-                    }
-                    continue;
-                }
-                float t1 = (-hi - oi) / di;
-                float t2 = (hi - oi) / di;
-                float s = -1f;
-                if (t1 > t2)
-                {
-                    float tmp = t1;
-                    t1 = t2;
-                    t2 = tmp;
-                    s = 1f;
-                }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    axis = i;
-                    sign = s;
-                }
-                tMax = Math.Min(tMax, t2);
-                if (tMin > tMax)
-                {
-                    t = 0f;
-                    normal = Vector3.zero;
-                    return false;
-                }
-            }
-            if (axis < 0)
-            {
-                // The origin is inside the box: a ray from inside does not hit it.
-                t = 0f;
-                normal = Vector3.zero;
-                return false;
-            }
-            Vector3 n = Vector3.zero;
-            n[axis] = sign;
-            t = tMin;
-            normal = rot * n;
-            return true;
-        }
-    }
-
     // The ground: an infinite height field given by heightAt(x, z) (non-Unity member set by the game stand-in).
     public class TerrainCollider : Collider
     {
@@ -662,11 +510,6 @@ namespace UnityEngine
             set { transform.rotation = value; }
         }
 
-        public void AddForce(Vector3 force)
-        {
-            AddForce(force, ForceMode.Force);
-        }
-
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic)
@@ -689,11 +532,6 @@ namespace UnityEngine
                     linearVelocity += force;
                     break;
             }
-        }
-
-        public void MovePosition(Vector3 pos)
-        {
-            transform.position = pos;
         }
 
         public void MoveRotation(Quaternion rot)

@@ -11,26 +11,18 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum GraphicsDeviceType
     {
-        Direct3D11 = 2,
         Null = 4,
-        Metal = 16,
-        OpenGLCore = 17,
-        Direct3D12 = 18,
         Vulkan = 21
     }
 }
@@ -112,12 +104,6 @@ namespace UnityEngine
             set => m_renderQueue = value;
         }
 
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
         public bool HasProperty(string name)
         {
             return name != null && (m_values.ContainsKey(name) || (m_shader != null && m_shader.m_defaults.ContainsKey(name)));
@@ -140,16 +126,6 @@ namespace UnityEngine
         }
 
         public Color GetColor(string name) => Get(name) is Color c ? c : new Color(0f, 0f, 0f, 0f);
-
-        public float GetFloat(string name)
-        {
-            object v = Get(name);
-            if (v is float f)
-            {
-                return f;
-            }
-            return v is int i ? i : 0f;
-        }
 
         public void SetColor(string name, Color value) => m_values[name] = value;
         public void SetFloat(string name, float value) => m_values[name] = value;
@@ -198,17 +174,6 @@ namespace UnityEngine
             {
                 m_pixels[y * width + x] = color;
             }
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (m_pixels.Length == 0)
-            {
-                return new Color(0f, 0f, 0f, 0f);
-            }
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return m_pixels[y * width + x];
         }
 
         /// <summary>Uploads the pixels to the graphics device; there is none here.</summary>
@@ -302,12 +267,6 @@ namespace UnityEngine
             m_subMeshes[submesh] = triangles != null ? (int[])triangles.Clone() : new int[0];
         }
 
-        public Bounds bounds
-        {
-            get => m_bounds;
-            set => m_bounds = value;
-        }
-
         public void RecalculateBounds()
         {
             if (m_vertices.Length == 0)
@@ -390,24 +349,6 @@ namespace UnityEngine
                 m_meshIsOwnCopy = false;
             }
         }
-
-        /// <summary>This filter's own copy of the mesh (made on first use), as the engine does.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh != null && !m_meshIsOwnCopy)
-                {
-                    Mesh copy = new Mesh();
-                    copy.CopyFrom(m_mesh);
-                    copy.name = m_mesh.name + " Instance";
-                    m_mesh = copy;
-                    m_meshIsOwnCopy = true;
-                }
-                return m_mesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -449,19 +390,6 @@ namespace UnityEngine
         {
             get => Instanced(0);
             set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_materials.Length; i++)
-                {
-                    Instanced(i);
-                }
-                return (Material[])m_materials.Clone();
-            }
-            set => sharedMaterials = value;
         }
 
         private Material Instanced(int slot)
@@ -533,17 +461,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3
+        Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public class Light : Behaviour
