@@ -69,18 +69,12 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         private int m_shortNameHash;
-        private int m_fullPathHash;
         private float m_normalizedTime;
-        private float m_length;
-        private float m_speed;
 
-        internal AnimatorStateInfo(int shortNameHash, int fullPathHash, float normalizedTime, float length, float speed)
+        internal AnimatorStateInfo(int shortNameHash, float normalizedTime)
         {
             m_shortNameHash = shortNameHash;
-            m_fullPathHash = fullPathHash;
             m_normalizedTime = normalizedTime;
-            m_length = length;
-            m_speed = speed;
         }
 
         public int shortNameHash => m_shortNameHash;
@@ -403,9 +397,7 @@ namespace UnityEngine
             {
                 return default(AnimatorStateInfo);
             }
-            string name = StateName(shortHash);
-            float length = StateLength(shortHash);
-            return new AnimatorStateInfo(shortHash, StringToHash(LayerPrefix + name), time / length, length, m_speed);
+            return new AnimatorStateInfo(shortHash, time / StateLength(shortHash));
         }
 
         public bool HasState(int layerIndex, int stateID) => layerIndex == 0 && StateName(stateID) != null;

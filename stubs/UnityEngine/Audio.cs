@@ -42,12 +42,10 @@ namespace UnityEngine
     public class AudioSource : AudioBehaviour
     {
         // Playback: m_playing while started and not stopped; the clip position is measured from m_startTime
-        // (game time at which position 0 was, or will be, reached); while paused it is held in m_heldPosition.
+        // (game time at which position 0 was, or will be, reached); while not playing it is held in m_heldPosition.
         private bool m_playing;
-        private bool m_paused;
         private float m_startTime;
         private float m_heldPosition;
-        private float m_oneShotsEnd = float.NegativeInfinity;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -71,8 +69,6 @@ namespace UnityEngine
         {
             m_live = false;
             m_playing = false;
-            m_paused = false;
-            m_oneShotsEnd = float.NegativeInfinity;
             RefreshLive();
         }
 
@@ -112,17 +108,7 @@ namespace UnityEngine
 
         private float ClipLength => clip != null ? clip.length : 0f;
 
-        private float RawPosition
-        {
-            get
-            {
-                if (m_paused)
-                {
-                    return m_heldPosition;
-                }
-                return (Time.time - m_startTime) * Math.Abs(pitch);
-            }
-        }
+        private float RawPosition => (Time.time - m_startTime) * Math.Abs(pitch);
 
         /// <summary>Seconds into the clip.</summary>
         public float time
@@ -145,7 +131,7 @@ namespace UnityEngine
             set
             {
                 m_heldPosition = Math.Max(0f, value);
-                if (m_playing && !m_paused)
+                if (m_playing)
                 {
                     m_startTime = Time.time - m_heldPosition / Math.Max(1e-4f, Math.Abs(pitch));
                 }
@@ -157,11 +143,7 @@ namespace UnityEngine
             get
             {
                 RefreshLive();
-                if (Time.time < m_oneShotsEnd)
-                {
-                    return true;
-                }
-                if (!m_playing || m_paused || clip == null)
+                if (!m_playing || clip == null)
                 {
                     return false;
                 }
@@ -182,7 +164,6 @@ namespace UnityEngine
                 return;
             }
             m_playing = true;
-            m_paused = false;
             m_startTime = Time.time + Math.Max(0f, delay);
             m_heldPosition = 0f;
         }
@@ -190,9 +171,7 @@ namespace UnityEngine
         public void Stop()
         {
             m_playing = false;
-            m_paused = false;
             m_heldPosition = 0f;
-            m_oneShotsEnd = float.NegativeInfinity;
         }
     }
 }

@@ -768,19 +768,18 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static bool s_reset;
 
         // Host side (not Unity): press or release a key or mouse button for the coming frame.
         public static void SetKey(KeyCode key, bool down)
         {
-            if (down && s_held.Add(key))
+            if (!down)
+            {
+                s_held.Remove(key);
+            }
+            else if (s_held.Add(key))
             {
                 s_down.Add(key);
-            }
-            else if (!down && s_held.Remove(key))
-            {
-                s_up.Add(key);
             }
         }
 
@@ -813,7 +812,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             s_reset = false;
         }
 

@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine): the immediate-mode GUI (GUI, GUILayout, styles, skin, Event, Cursor,
 // Screen). Nothing is drawn. Each OnGUI pass is recorded by GUIRecorder (a stand-in extra): every control call
 // appends a Control (kind, text, value, on), and the list of the last finished pass is GUIRecorder.Controls, which
-// the host prints. The host clicks by text (GUIRecorder.Click) and sets sliders by index (GUIRecorder.SetSlider);
-// the matching control then answers as if the player had used it.
+// the host prints. The host clicks by text (GUIRecorder.Click); the matching control then answers as if the player
+// had used it.
 using System;
 using System.Collections.Generic;
 
@@ -36,8 +36,6 @@ namespace UnityEngine
 
         private static List<Control> s_pass = new List<Control>();
         private static readonly List<string> s_clicks = new List<string>();
-        private static readonly Dictionary<int, float> s_sliders = new Dictionary<int, float>();
-        private static int s_sliderIndex;
         private static string s_lastLabel = "";
 
         /// <summary>The controls of the last finished OnGUI pass.</summary>
@@ -47,7 +45,6 @@ namespace UnityEngine
         public static void BeginFrame()
         {
             s_pass = new List<Control>();
-            s_sliderIndex = 0;
             s_lastLabel = "";
             GUI.color = Color.white;
             GUI.backgroundColor = Color.white;
@@ -101,18 +98,6 @@ namespace UnityEngine
             }
             s_clicks.RemoveAt(i);
             return true;
-        }
-
-        internal static float Slider(float value, float min, float max)
-        {
-            int index = s_sliderIndex++;
-            if (GUI.enabled && s_sliders.TryGetValue(index, out float set))
-            {
-                s_sliders.Remove(index);
-                value = min <= max ? Mathf.Clamp(set, min, max) : Mathf.Clamp(set, max, min);
-            }
-            Record("Slider", "", value);
-            return value;
         }
     }
 
@@ -392,10 +377,11 @@ namespace UnityEngine
             return Toggle(value, text, options);
         }
 
-        /// <summary>The value, or the one the host set for this slider's index in the pass (clamped to the range).</summary>
+        /// <summary>The value it is given (recorded as a Slider).</summary>
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
         {
-            return GUIRecorder.Slider(value, leftValue, rightValue);
+            GUIRecorder.Record("Slider", "", value);
+            return value;
         }
     }
 }

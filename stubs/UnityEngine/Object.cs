@@ -1110,10 +1110,9 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int m_handle;
-        internal string m_name;
 
-        internal static readonly Scene MainScene = new Scene { m_handle = 1, m_name = "main" };
-        internal static readonly Scene DontDestroyOnLoadScene = new Scene { m_handle = 2, m_name = "DontDestroyOnLoad" };
+        internal static readonly Scene MainScene = new Scene { m_handle = 1 };
+        internal static readonly Scene DontDestroyOnLoadScene = new Scene { m_handle = 2 };
 
         public bool IsValid()
         {

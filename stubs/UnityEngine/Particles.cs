@@ -956,7 +956,6 @@ namespace UnityEngine
         // ---- playback, followed on the game clock ----
 
         private bool m_playing;
-        private bool m_paused;
         private bool m_emitting;
         private float m_systemTime;      // seconds of system time since Play (scaled by simulationSpeed)
         private float m_syncedAt;        // Time.time of the last catch-up
@@ -968,7 +967,7 @@ namespace UnityEngine
             get
             {
                 Sync();
-                return m_playing && !m_paused;
+                return m_playing;
             }
         }
 
@@ -1007,7 +1006,6 @@ namespace UnityEngine
             m_deaths.Clear();
             m_playing = false;
             m_emitting = false;
-            m_paused = false;
             m_live = false;
         }
 
@@ -1029,7 +1027,6 @@ namespace UnityEngine
             // A copied system starts from rest, with the settings it was copied with.
             m_deaths = new List<float>();
             m_playing = false;
-            m_paused = false;
             m_emitting = false;
             m_live = false;
             m_systemTime = 0f;
@@ -1087,11 +1084,6 @@ namespace UnityEngine
                 // An inactive system does not play.
                 return;
             }
-            if (m_paused)
-            {
-                m_paused = false;
-                return;
-            }
             if (m_playing && m_emitting)
             {
                 return;
@@ -1118,7 +1110,6 @@ namespace UnityEngine
             {
                 ps.Sync();
                 ps.m_emitting = false;
-                ps.m_paused = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
                 {
                     ps.m_deaths.Clear();
@@ -1177,7 +1168,7 @@ namespace UnityEngine
             float now = Time.time;
             float dt = now - m_syncedAt;
             m_syncedAt = now;
-            if (dt <= 0f || m_paused)
+            if (dt <= 0f)
             {
                 return;
             }

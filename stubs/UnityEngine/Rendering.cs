@@ -337,18 +337,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh m_mesh;
-        private bool m_meshIsOwnCopy;
-
-        public Mesh sharedMesh
-        {
-            get => m_mesh;
-            set
-            {
-                m_mesh = value;
-                m_meshIsOwnCopy = false;
-            }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
