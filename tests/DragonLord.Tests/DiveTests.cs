@@ -441,7 +441,7 @@ namespace DragonLord.Tests
             Session.End();
             DragonBlast.Detonate(new Vector3(0f, 30f, 40f), 12f, Look(1f));
             Assert.Contains("[DragonLord][Blast] at (0.0, 30.0, 40.0) radius=12.0: no world is loaded (or it is closing), nothing shown", Printed);
-            Assert.Empty(Resources.FindObjectsOfTypeAll<GameObject>().Where(go => go.name == "DragonLordBlast"));
+            Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<GameObject>(), go => go.name == "DragonLordBlast");
         }
-}
+    }
 }
