@@ -384,14 +384,7 @@ public class Character : MonoBehaviour, IDestructible
     /// <summary>Dead: the creature leaves the world through its ZNetView.</summary>
     protected virtual void OnDied()
     {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.Destroy();
-        }
-        else
-        {
-            Object.Destroy(gameObject);
-        }
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     public void Stagger(Vector3 forceDirection)
@@ -1106,14 +1099,6 @@ public class Projectile : MonoBehaviour
     private void Remove()
     {
         m_didHit = true;
-        ZNetView nview = GetComponent<ZNetView>();
-        if (nview != null && nview.IsValid())
-        {
-            nview.Destroy();
-        }
-        else
-        {
-            Object.Destroy(gameObject);
-        }
+        ZNetScene.instance.Destroy(gameObject);
     }
 }

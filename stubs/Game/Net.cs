@@ -453,6 +453,20 @@ public class ZNetScene : MonoBehaviour
         m_namedPrefabs[hash] = prefab;
     }
 
+    /// <summary>Takes an object out of the world: through its ZNetView (the object and its ZDO), else the object alone.</summary>
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null)
+        {
+            view.Destroy();
+        }
+        else
+        {
+            Object.Destroy(go);
+        }
+    }
+
     public GameObject GetPrefab(string name)
     {
         return string.IsNullOrEmpty(name) ? null : GetPrefab(name.GetStableHashCode());

@@ -504,15 +504,7 @@ public abstract class WorldDestructible : MonoBehaviour, IDestructible
         m_health -= amount;
         if (m_health <= 0f)
         {
-            ZNetView view = GetComponent<ZNetView>();
-            if (view != null)
-            {
-                view.Destroy();
-            }
-            else
-            {
-                Object.Destroy(gameObject);
-            }
+            ZNetScene.instance.Destroy(gameObject);
         }
     }
 }
@@ -670,15 +662,7 @@ public class TimedDestruction : MonoBehaviour
         if (m_elapsed >= m_timeout)
         {
             m_running = false;
-            ZNetView view = GetComponent<ZNetView>();
-            if (view != null && view.IsValid())
-            {
-                view.Destroy();
-            }
-            else
-            {
-                Object.Destroy(gameObject);
-            }
+            ZNetScene.instance.Destroy(gameObject);
         }
     }
 }
