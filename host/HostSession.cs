@@ -87,7 +87,14 @@ namespace DragonLordHost
                     case "respawn": Respawn(); break;
                     case "without": ZNetScene.instance.RemovePrefab(rest); break;
                     case "screen": PrintScreen(); break;
-                    case "click": GUIRecorder.Click(rest); Wait(FrameTime); break;
+                    case "click":
+                        GUIRecorder.Click(rest);
+                        Wait(FrameTime);
+                        if (GUIRecorder.MissedClicks.Count > 0)
+                        {
+                            System.Console.WriteLine("[Host] click " + rest + ": no such control on the screen");
+                        }
+                        break;
                     case "status": System.Console.WriteLine(Status()); break;
                     default: System.Console.WriteLine("[Host] unknown command: " + verb); break;
                 }

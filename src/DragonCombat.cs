@@ -1483,8 +1483,9 @@ namespace DragonLord {
                 return;
             }
 
-            if (riddenTarget != null) {
-                bool dead = riddenTarget.IsDead();
+            // a destroyed prey still counts here, as dead
+            if (!ReferenceEquals(riddenTarget, null)) {
+                bool dead = riddenTarget == null || riddenTarget.IsDead();
                 string ignored;
                 // Ridden prey is allowed 30 % past the rampage radius before it is let go, 65 m
                 // with the defaults.

@@ -25,6 +25,8 @@ public class Player : Humanoid
     private bool m_attachWasKinematic;
     private bool m_crouching;
     private float m_punchReadyAt;
+    // The floor of the dungeon the player stands in (a door above 4000 m leads into one); none outside.
+    private float m_dungeonFloor = float.NegativeInfinity;
 
     protected override void Awake()
     {
@@ -125,6 +127,7 @@ public class Player : Humanoid
             m_body.linearVelocity = Vector3.zero;
         }
         m_maxAirAltitude = pos.y;
+        m_dungeonFloor = InInterior(pos) ? pos.y : float.NegativeInfinity;
         return true;
     }
 
@@ -454,6 +457,12 @@ public class Player : Humanoid
     {
         FollowAttachPoint();
         base.FixedUpdate();
+        // The body rests on the terrain by itself; a dungeon floor holds the player up here.
+        if (transform.position.y < m_dungeonFloor && m_body != null)
+        {
+            transform.position = new Vector3(transform.position.x, m_dungeonFloor, transform.position.z);
+            m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
+        }
     }
 
     private void LateUpdate()

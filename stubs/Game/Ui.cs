@@ -153,8 +153,7 @@ public class Chat : Terminal
     }
 
     /// <summary>
-    /// Host side: a line typed into the chat input, as the game reads it. "/s text" (or "/shout text")
-    /// shouts, "/w text" whispers, another "/word args" runs that console command, plain text is said.
+    /// Host side: a line typed into the chat input, as the game reads it. "/s text" shouts, "/w text" whispers, another "/word args" runs that console command, plain text is said.
     /// </summary>
     public void TypeLine(string line)
     {
@@ -172,7 +171,7 @@ public class Chat : Terminal
         int space = body.IndexOf(' ');
         string word = (space < 0 ? body : body.Substring(0, space)).ToLowerInvariant();
         string rest = space < 0 ? "" : body.Substring(space + 1).Trim();
-        if (word == "s" || (word == "shout" && !commands.ContainsKey("shout")))
+        if (word == "s")
         {
             if (rest.Length > 0)
             {

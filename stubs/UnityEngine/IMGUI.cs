@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine): the immediate-mode GUI (GUI, GUILayout, styles, skin, Event, Cursor,
 // Screen). Nothing is drawn. Each OnGUI pass is recorded by GUIRecorder (a stand-in extra): every control call
 // appends a Control (kind, text, value, on), and the list of the last finished pass is GUIRecorder.Controls, which
-// the host prints. The host clicks by text (GUIRecorder.Click); the matching control then answers as if the player
-// had used it.
+// the host prints. The host clicks by text (GUIRecorder.Click); the matching control of the next pass then answers as
+// if the player had used it.
 using System;
 using System.Collections.Generic;
 
@@ -41,6 +41,9 @@ namespace UnityEngine
         /// <summary>The controls of the last finished OnGUI pass.</summary>
         public static List<Control> Controls { get; private set; } = new List<Control>();
 
+        /// <summary>The clicks that no control of the last finished pass took; they were dropped.</summary>
+        public static List<string> MissedClicks { get; private set; } = new List<string>();
+
         /// <summary>Called by the frame loop before the OnGUI phase: starts a fresh list.</summary>
         public static void BeginFrame()
         {
@@ -55,14 +58,17 @@ namespace UnityEngine
             e.keyCode = KeyCode.None;
         }
 
-        /// <summary>Called by the frame loop after the OnGUI phase: publishes the pass as Controls.</summary>
+        /// <summary>Called by the frame loop after the OnGUI phase: publishes the pass as Controls and drops the clicks
+        /// that no control took as MissedClicks.</summary>
         public static void EndFrame()
         {
             Controls = s_pass;
             s_pass = new List<Control>();
+            MissedClicks = new List<string>(s_clicks);
+            s_clicks.Clear();
         }
 
-        /// <summary>Arms a click: the next Button with this text returns true once, or the next Toggle with this label flips once.
+        /// <summary>Arms a click for the next pass: a Button with this text returns true once, or a Toggle with this label flips once.
         /// "ROW > TEXT" names the row: only a control whose last Label before it in the pass is ROW matches.</summary>
         public static void Click(string text)
         {

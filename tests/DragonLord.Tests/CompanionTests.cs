@@ -216,6 +216,16 @@ namespace DragonLord.Tests
         }
 
         [Fact]
+        public void ARiddenRampageCountsTheBurnedPrey()
+        {
+            Summon();
+            Run("aim Dragon", "press W", "wait 2.5", "release W", "use DragonLordSaddle", "wait 1");
+            Run("place Greyling ahead 20", "say /s rampage", "wait 20");
+            Assert.Contains("[DragonLord][Combat] rampage prey done: Greyling (dead)", Printed);
+            Assert.Contains("RAMPAGE end: nothing left to burn (1 kill(s), reins back to the rider)", Printed);
+        }
+
+        [Fact]
         public void TheFireShowBurnsLinesOfFireAwayFromThePlayer()
         {
             Summon();
