@@ -153,7 +153,8 @@ public class Chat : Terminal
     }
 
     /// <summary>
-    /// Host side: a line typed into the chat input, as the game reads it. "/s text" shouts, "/w text" whispers, another "/word args" runs that console command, plain text is said.
+    /// Host side: a line typed into the chat input, as the game reads it. "/s text" shouts, "/w text"
+    /// whispers, another "/word args" runs that console command, plain text is said.
     /// </summary>
     public void TypeLine(string line)
     {
