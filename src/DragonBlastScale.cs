@@ -181,7 +181,9 @@ namespace DragonLord
 
             ParticleSystem.LightsModule lights = system.lights;
 
-            if (lights.enabled)
+            // When range follows particle size it already grows with the start size, as the
+            // trails' width does.
+            if (lights.enabled && !lights.sizeAffectsRange)
                 lights.rangeMultiplier *= size;
         }
 

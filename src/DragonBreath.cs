@@ -983,6 +983,7 @@ namespace DragonLord
             testActive = false;
             effectsLive = false;
             burstActive = false;
+            ResetDamageCadence();
             ShowBoost = false;
             SuppressWorldDamage = false;
         }

@@ -202,6 +202,10 @@ namespace DragonLord
             public bool dragEnabled;
             public ParticleSystem.MinMaxCurve drag;
             public bool velocityEnabled;
+            public ParticleSystem.MinMaxCurve velocityX;
+            public ParticleSystem.MinMaxCurve velocityY;
+            public ParticleSystem.MinMaxCurve velocityZ;
+            public ParticleSystem.MinMaxCurve speedModifier;
             public bool isCore;
             /// <summary>
             /// The emission state StartStream and StopAndClearAll restore. For the core, ShapeCore
@@ -577,6 +581,10 @@ namespace DragonLord
                 info.dragEnabled = ps.limitVelocityOverLifetime.enabled;
                 info.drag = ps.limitVelocityOverLifetime.drag;
                 info.velocityEnabled = ps.velocityOverLifetime.enabled;
+                info.velocityX = ps.velocityOverLifetime.x;
+                info.velocityY = ps.velocityOverLifetime.y;
+                info.velocityZ = ps.velocityOverLifetime.z;
+                info.speedModifier = ps.velocityOverLifetime.speedModifier;
 
                 ParticleSystem.CustomDataModule customData = ps.customData;
                 // A system is recolorable only when its Custom1 stream is in Color mode. Those
@@ -954,14 +962,13 @@ namespace DragonLord
             ParticleSystem.LimitVelocityOverLifetimeModule limit = p.ps.limitVelocityOverLifetime;
             limit.enabled = p.dragEnabled;
             ParticleSystem.VelocityOverLifetimeModule velocity = p.ps.velocityOverLifetime;
-            // The speed modifier is reset only when the enabled state is being restored to a
-            // different value. ShapeJet writes the size curve and the renderer's length scale
-            // afresh.
-            if (velocity.enabled != p.velocityEnabled)
-            {
-                velocity.speedModifier = new ParticleSystem.MinMaxCurve(1f);
-                velocity.enabled = p.velocityEnabled;
-            }
+            // The vanilla velocity curves and speed modifier come back. ShapeJet writes the size
+            // curve and the renderer's length scale afresh.
+            velocity.x = p.velocityX;
+            velocity.y = p.velocityY;
+            velocity.z = p.velocityZ;
+            velocity.speedModifier = p.speedModifier;
+            velocity.enabled = p.velocityEnabled;
             p.focusLife = -1f;
             p.focusCurveLength = -1f;
         }

@@ -1419,16 +1419,21 @@ namespace DragonLord {
                 rampageQuietSince = -1f;
                 return;
             }
-            // Every pick interval the current prey is replaced by whatever creature is nearest the
-            // dragon, even when the current one is still alive.
+            // Every pick interval the current target is replaced by whatever creature is nearest
+            // the dragon, even when the current one is still alive. When that creature is already
+            // the target, it is kept and only becomes rampage prey.
             if (now >= rampageNextPick) {
                 rampageNextPick = now + RampagePickInterval;
                 Character prey = FindRampageTarget(player, now);
                 if (prey != null) {
-                    if (currentTarget != null) {
-                        EndTargetKeepOutputs("replaced by rampage prey", 0f);
+                    if (prey == currentTarget) {
+                        commanded = true;
+                    } else {
+                        if (currentTarget != null) {
+                            EndTargetKeepOutputs("replaced by rampage prey", 0f);
+                        }
+                        Acquire(prey, 0, true, now);
                     }
-                    Acquire(prey, 0, true, now);
                     rampageQuietSince = -1f;
                     return;
                 }

@@ -380,6 +380,9 @@ namespace DragonLord
             {
                 ownColliders = tf.GetComponentsInChildren<Collider>();
             }
+            // An earlier prey whose restore is still pending gets its collisions back now.
+            SetCollisions(restoreColliders, false);
+            restoreColliders = null;
             SetCollisions(carriedColliders, true);
 
             if (mount.animator != null)

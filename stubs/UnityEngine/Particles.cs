@@ -527,6 +527,7 @@ namespace UnityEngine
         internal bool m_rotationOverLifetimeEnabled;
         internal bool m_lightsEnabled;
         internal float m_lightsRangeMultiplier = 1f;
+        internal bool m_lightsSizeAffectsRange = true;
         internal bool m_customDataEnabled;
         internal ParticleSystemCustomDataMode m_custom1Mode;
         internal ParticleSystemCustomDataMode m_custom2Mode;
@@ -879,6 +880,7 @@ namespace UnityEngine
 
             public bool enabled { get => m_ps.m_lightsEnabled; set => m_ps.m_lightsEnabled = value; }
             public float rangeMultiplier { get => m_ps.m_lightsRangeMultiplier; set => m_ps.m_lightsRangeMultiplier = value; }
+            public bool sizeAffectsRange { get => m_ps.m_lightsSizeAffectsRange; set => m_ps.m_lightsSizeAffectsRange = value; }
         }
 
         public struct CollisionModule

@@ -216,6 +216,17 @@ namespace DragonLord.Tests
         }
 
         [Fact]
+        public void ARampageTakesTheGuardsTargetAsPreyWithoutDroppingIt()
+        {
+            Summon();
+            Run("place Greyling -20 30 -20", "wait 2");
+            Assert.Contains("target acquired: Greyling (tier 1: attacking the player or the dragon)", Printed);
+            Run("say /s rampage", "wait 0.2");
+            Assert.DoesNotContain("replaced by rampage prey", Printed);
+            Assert.True(DragonCombat.Instance.TargetIsCommanded);
+        }
+
+        [Fact]
         public void ARiddenRampageCountsTheBurnedPrey()
         {
             Summon();

@@ -336,6 +336,20 @@ namespace DragonLord.Tests
             Assert.Throws<System.ArgumentException>(() => Session.Find("DragonLordBlastFlash"));
         }
 
+        [Fact]
+        public void ABlastLayersParticleLightsGrowWithItsSizeOnce()
+        {
+            ParticleSystem system = new GameObject("layer").AddComponent<ParticleSystem>();
+            ParticleSystem.LightsModule lights = system.lights;
+            lights.enabled = true;
+            // the range follows the particles' doubled size, so its multiplier stays
+            DragonBlastScale.ApplyAll(system.gameObject, 2f);
+            Assert.Equal(1f, lights.rangeMultiplier);
+            lights.sizeAffectsRange = false;
+            DragonBlastScale.ApplyAll(system.gameObject, 2f);
+            Assert.Equal(2f, lights.rangeMultiplier);
+        }
+
         private static DragonBlast.Look Look(float flash) => new DragonBlast.Look { Size = 1f, Height = 1f, Flash = flash, Shake = 1f, ShockSpeed = 60f };
 
         /// <summary>A point on the ground the given distance ahead of the camera, level with it.</summary>
