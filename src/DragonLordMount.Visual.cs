@@ -1,7 +1,6 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using static DragonLord.DragonLordConfig;
 using static DragonLord.DragonLordPlugin;
 
 namespace DragonLord

@@ -34,7 +34,7 @@ namespace DragonLord
             return me != 0 && owner == me;
         }
 
-        // v3.1: Ground-stomp audio references
+        // Ground-stomp audio references
         public static bool spawningDragonLord = false;
         private FootStep[] stompFootSteps;
         private CharacterAnimEvent[] stompAnimEvents;
@@ -70,13 +70,13 @@ namespace DragonLord
             // currentMount is null.
             if (DragonLordPlugin.currentMount != null)
             {
-                // v3.4: Blocked while airborne or landing
+                // Blocked while airborne or landing
                 if (DragonLordMount.IsFlying() || DragonLordMount.IsLandingMounted())
                 {
                     player.Message(MessageHud.MessageType.Center, "Land before dismissing the dragon");
                     return;
                 }
-                // V2: Force dismount and despawn dragon if already summoned
+                // Force dismount and despawn dragon if already summoned
                 if (DragonLordMount.IsMounted())
                 {
                     player.StopDoodadControl(); // Force detach from Sadle doodad
@@ -124,7 +124,7 @@ namespace DragonLord
             // and Z survive, because Y is overwritten just below.
             if (DragonBrain.TryGetAutoSummonPoint(out pinPoint)) spawnPos = pinPoint;
 
-            // v3.5: Noticeable descent -- spawn high above ground and fly down to the caster.
+            // Noticeable descent -- spawn high above ground and fly down to the caster.
             groundY = 0f;
             // groundY and hasGround are fields, not locals, because SetupDragonDeferred reads them
             // frames later to work out the landing height.
@@ -221,26 +221,26 @@ namespace DragonLord
                 // Non-persistent on both the ZNetView and the ZDO, so the dragon is not saved with
                 // the world.
                 nview.m_persistent = false;
-                // v3: Set non-persistent on both ZNetView and ZDO
+                // Set non-persistent on both ZNetView and ZDO
                 nview.GetZDO().Persistent = false;
                 nview.GetZDO().Set("tamed", true);
                 // The saddle flag is keyed by the stable hash of "HaveSaddle". "tamed" and
                 // "TamedName" are set by string key.
                 nview.GetZDO().Set("HaveSaddle".GetStableHashCode(), true);
                 nview.GetZDO().Set("TamedName", DragonShouts.DisplayName);
-                // Owner UID: scopes this dragon to the local player (v3).
+                // Owner UID: scopes this dragon to the local player.
                 nview.GetZDO().Set("DragonLord_OwnerUID", player.GetPlayerID());
 
                 Debug.Log("[DragonLord] ZNetView configured: non-persistent, tamed, saddled");
             }
 
-            // v3.1: Gather audio references BEFORE disabling components.
+            // Gather audio references BEFORE disabling components.
             GatherStompAudioRefs(mount);
 
-            // v3.6: Disable boss VFX: ParticleSystems, Lights, AudioSources, LineRenderers, TrailRenderers
+            // Disable boss VFX: ParticleSystems, Lights, AudioSources, LineRenderers, TrailRenderers
             DisableBossVFX(mount);
 
-            // v3: Apply custom dragon scale to the visual model.
+            // Apply custom dragon scale to the visual model.
             float scale = DragonLordPlugin.DragonScale.Value;
             Transform dragonVisual = mount.transform.Find("Visual");
             // A scale of exactly 1 leaves the model's own localScale untouched.
@@ -251,13 +251,13 @@ namespace DragonLord
 
             MonsterAI cachedAI = mount.GetComponent<MonsterAI>();
 
-            // v3.3.1: Reuse an existing Tameable if there is one.
+            // Reuse an existing Tameable if there is one.
             Tameable tameable = mount.GetComponent<Tameable>();
             // AddComponent is only a fallback. A Tameable already on the prefab is reused, so
             // there are never two of them.
             if (tameable == null) tameable = mount.AddComponent<Tameable>();
 
-            // v3: Set taming to instant
+            // Set taming to instant
             tameable.m_tamingTime = 0f;
             tameable.m_commandable = true;
             tameable.m_fedDuration = 999999f;
@@ -273,7 +273,7 @@ namespace DragonLord
             FieldInfo nvField = AccessTools.Field(typeof(Tameable), "m_nview");
             if (nvField != null && nview != null) nvField.SetValue(tameable, nview);
 
-            // v3: Tame the creature
+            // Tame the creature
             if (cachedAI != null)
                 cachedAI.MakeTame();
             else if (character != null)
@@ -444,7 +444,7 @@ namespace DragonLord
             sadle.m_detachOffset = attachPoint.transform.InverseTransformVector(saddleWorldOffset);
             Debug.Log($"[DragonLord] Sadle detach offset: local {sadle.m_detachOffset:F4} (mount point lossy scale {attachPoint.transform.lossyScale:F1})");
 
-            // v3.2: Report Sadle's private field wiring
+            // Report Sadle's private field wiring
             FieldInfo nvField = AccessTools.Field(typeof(Sadle), "m_nview");
             FieldInfo chField = AccessTools.Field(typeof(Sadle), "m_character");
             FieldInfo tamField = AccessTools.Field(typeof(Sadle), "m_tambable");
@@ -453,7 +453,7 @@ namespace DragonLord
             // here.
             Debug.Log($"[DragonLord] Sadle wiring: nview={nvField != null && nvField.GetValue(sadle) != null}, char={chField != null && chField.GetValue(sadle) != null}, tamb={tamField != null && tamField.GetValue(sadle) != null}, ai={faiField != null && faiField.GetValue(sadle) != null}");
 
-            // v3.2: Wire Sadle to Tameable
+            // Wire Sadle to Tameable
             if (tameable != null)
             {
                 // The saddle is assigned before SetSaddle(true) is called, and it is kept on
@@ -467,7 +467,7 @@ namespace DragonLord
                 Debug.Log("[DragonLord] Tameable.SetSaddle(true) called");
             }
 
-            // v3.2: Create visual-only saddle mesh
+            // Create visual-only saddle mesh
             saddleVisualTransform = CreateSaddleVisual(saddleGO.transform);
             
             // Add DragonLordMount component to main prefab
@@ -477,16 +477,16 @@ namespace DragonLord
             // Find neck bones for head aiming
             FindAndAssignNeckBones(mount, llMount);
 
-            // v3.6: Apply saved GUI values
+            // Apply saved GUI values
             DragonLordGUI.ApplySavedValues(llMount);
             // Runs after ApplySavedValues, because the colours are read from the DragonLordMount
             // instance those values were just applied to.
             ApplyDragonColors(mount);
             
-            // v3: Preload fire-breath prefabs
+            // Preload fire-breath prefabs
             llMount.PreloadFireBreath();
             
-            // v3.1: Configure ground stomp audio from the gathered refs
+            // Configure ground stomp audio from the gathered refs
             if (stompFootSteps != null)
                 llMount.ConfigureGroundStomp(stompFootSteps, stompAnimEvents, stompAudioSources, stompOrigMute, stompOrigVol);
 
@@ -517,7 +517,7 @@ namespace DragonLord
             if (DragonLordPlugin.DiagnosticsEnabled.Value)
                 LogDiagnostics(mount, llMount.animator, hipsBone);
 
-            // v3.5: Glide down to 1 m above the ground (or above the player's height).
+            // Glide down to 1 m above the ground (or above the player's height).
             float landingY = hasGround ? groundY + 1f : player.transform.position.y + 1f;
             Vector3 groundPos = new Vector3(spawnPos.x, landingY, spawnPos.z);
             summonCoroutine = StartCoroutine(SummonCoroutine(mount, groundPos));
@@ -526,7 +526,7 @@ namespace DragonLord
         }
 
         // ---------------------------------------------------------------
-        // v3.7: Anti-flicker disables
+        // Anti-flicker disables
         // ---------------------------------------------------------------
         private static void DisableBossVFX(GameObject mount)
         {
@@ -568,7 +568,7 @@ namespace DragonLord
             Debug.Log($"[DragonLord] Disabled {disabled} expensive components");
         }
         
-        // v3.1: Cache audio references for ground stomp, with their original mute/volume.
+        // Cache audio references for ground stomp, with their original mute/volume.
         private void GatherStompAudioRefs(GameObject mount)
         {
             // Collect FootStep and CharacterAnimEvent from the entire hierarchy
@@ -644,7 +644,7 @@ namespace DragonLord
         }
 
         // ---------------------------------------------------------------
-        // Smooth descent instead of instant teleport (v3.5: noticeable)
+        // Smooth descent instead of instant teleport
         // ---------------------------------------------------------------
 
         private Vector3 spawnPos;
@@ -688,7 +688,7 @@ namespace DragonLord
 
                 elapsed += Time.deltaTime;
                 float t = Mathf.Clamp01(elapsed / duration);
-                // v3.5: Ease-in: a steady glide that accelerates as it nears the ground.
+                // Ease-in: a steady glide that accelerates as it nears the ground.
                 float ease = t * t;  // ease-in
                 // The flying parameters are re-sent every frame. Parameters missing from the
                 // controller are skipped by SetAnimatorSafe.
@@ -739,7 +739,7 @@ namespace DragonLord
 
             yield return new WaitForSeconds(3.0f);
 
-            // v3.6: Re-enable MonsterAI + Sadle after the landing roar.
+            // Re-enable MonsterAI + Sadle after the landing roar.
             if (ai != null) ai.enabled = aiWasEnabled;
             if (sadle != null) sadle.enabled = sadleWasEnabled;
             Debug.Log("[DragonLord] Summon: AI/Sadle re-enabled after landing roar");
@@ -755,7 +755,7 @@ namespace DragonLord
 
 
         // ---------------------------------------------------------------
-        // Cached Saddle mesh visual (v3.2: taken from the Asksvin prefab once)
+        // Cached Saddle mesh visual (taken from the Asksvin prefab once)
         // ---------------------------------------------------------------
         private static Mesh cachedSaddleMesh;
         private static Material[] cachedSaddleMaterials;
@@ -1049,7 +1049,7 @@ namespace DragonLord
         }
 
         // ---------------------------------------------------------------
-        // v3.2: Diagnostics helpers
+        // Diagnostics helpers
         // ---------------------------------------------------------------
         public static void LogBoneHierarchy(Transform root, int depth)
         {
