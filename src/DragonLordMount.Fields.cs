@@ -198,8 +198,8 @@ namespace DragonLord {
             Landing,
             FreeFlight
         }
-        private float probeClearance = 1000f;
-        private float probeHoverClearance = 1000f;
+        private float probeClearance = FarClearance;
+        private float probeHoverClearance = FarClearance;
         /// <summary>
         /// Marks that no water was found below; any real water height is far above this value.
         /// </summary>
@@ -269,7 +269,7 @@ namespace DragonLord {
         /// <summary>
         /// Point the roll rotates around, 4.4 units above the dragon's origin.
         /// </summary>
-        private Vector3 rollPivot = new Vector3(0f, 4.4f, 0f);
+        private Vector3 rollPivot = new Vector3(0f, RollBodyHeight, 0f);
         private float lastRollEnd = -100f;
         private float lastLeftTap = -10f;
         private float lastRightTap = -10f;
@@ -412,7 +412,7 @@ namespace DragonLord {
                     // is clamped to 0..8 so an extreme setting cannot exceed 8.
                     cam.AddShake(
                         fallback,
-                        60f,
+                        LandingShakeRange,
                         Mathf.Clamp(DragonLordMount.LandingShake, 0f, 8f),
                         false
                     );

@@ -131,9 +131,9 @@ namespace DragonLord
                 if (breathRoarPrefabs != null && breathRoarPrefabs.Length > 0 && UnityEngine.Random.value < 0.35f)
                 {
                     var randomRoar = breathRoarPrefabs[UnityEngine.Random.Range(0, breathRoarPrefabs.Length)];
-                    var rg = DragonFx.SpawnLocal(randomRoar, mouth, Quaternion.identity, null);
+                    var roarInstance = DragonFx.SpawnLocal(randomRoar, mouth, Quaternion.identity, null);
                     // Roar instances are not tracked, so each one is destroyed after 3 seconds.
-                    UnityEngine.Object.Destroy(rg, 3f);
+                    UnityEngine.Object.Destroy(roarInstance, 3f);
                 }
                 // Arms the 0.3 second delay before the mouth-open sound is swapped for the
                 // fire-out sound.
@@ -190,8 +190,8 @@ namespace DragonLord
                 {
                     var randomRoar = breathRoarPrefabs[UnityEngine.Random.Range(0, breathRoarPrefabs.Length)];
                     Vector3 pos = jawBone != null ? jawBone.position : transform.position;
-                    var rg = DragonFx.SpawnLocal(randomRoar, pos, Quaternion.identity, null);
-                    UnityEngine.Object.Destroy(rg, 3f);
+                    var roarInstance = DragonFx.SpawnLocal(randomRoar, pos, Quaternion.identity, null);
+                    UnityEngine.Object.Destroy(roarInstance, 3f);
                 }
             }
         }
@@ -225,9 +225,9 @@ namespace DragonLord
 
             // Follow the player (only if very far away)
             float dist = Vector3.Distance(transform.position, p.transform.position);
-            // The dragon walks only when the player is farther than StreamWingsFull. Closer than
+            // The dragon walks only when the player is farther than 20. Closer than
             // that, it stays where it is.
-            if (dist > StreamWingsFull)
+            if (dist > 20f)
             {
                 // Face toward player
                 Vector3 toPlayer = p.transform.position - transform.position;
@@ -343,7 +343,7 @@ namespace DragonLord
             ProbeGroundFromBody();
             // Every clearance-based limit below uses the hover clearance from this probe, so the
             // probe must run first.
-            float smoothedClearance = probeHoverClearance;
+            float hoverClearance = probeHoverClearance;
 
             float input = Mathf.Clamp(pilot.vertical, -1f, 1f);
             Vector3 cmdHeading = Vector3.zero;
@@ -429,7 +429,7 @@ namespace DragonLord
             float maxVertical = Mathf.Max(verticalForce, 0.5f);
             // Effective terrain clearance for the descent limit below. Defaults
             // to the probe clearance; a thrust dive uses the skim floor instead.
-            float verticalClearance = smoothedClearance;
+            float verticalClearance = hoverClearance;
 
             // Plunge: glide horizontally toward the target point while
             // descending at full speed.
@@ -439,12 +439,12 @@ namespace DragonLord
                 toTgt.y = 0f;
                 // The horizontal pull is 1.6 times the distance, capped at 14, then halved. For
                 // example, 5 units away gives 4. The rigidbody doubling below makes that 8.
-                targetVel = Vector3.ClampMagnitude(toTgt * 1.6f, 14f) * 0.5f;
+                targetVel = Vector3.ClampMagnitude(toTgt * PlungeHoming, PlungeMaxDrift) * 0.5f;
                 targetVel.y = -speed;
                 // Without raising this cap, the descent limiter would clamp the plunge to the
                 // normal cruise vertical speed.
                 maxVertical = Mathf.Max(maxVertical, speed); // allow fast descent
-                desiredSmoothTime = 0.2f;
+                desiredSmoothTime = PlungeAccelTime;
                 // Rider climb and descend are ignored during a plunge, so the plunge keeps full
                 // descent speed.
                 input = 0f;           // suppress rider vertical input
@@ -466,26 +466,26 @@ namespace DragonLord
                     if (fwdY < 0f)
                     {
                         maxVertical = Mathf.Max(maxVertical, -fwdY);
-                        // ground is the clearance left above the skim floor, which sits
+                        // skimClearance is the clearance left above the skim floor, which sits
                         // DiveSkimHeight above the terrain.
-                        float ground = smoothedClearance - Mathf.Max(0f, DiveSkimHeight);
+                        float skimClearance = hoverClearance - Mathf.Max(0f, DiveSkimHeight);
                         // Holding Ctrl while diving measures the limit against the true terrain
                         // clearance, so the dragon can go below the skim floor.
                         if (input < -0.05f)
-                            fwdY = -Mathf.Min(-fwdY, DescentLimit(smoothedClearance, dt, maxVertical));
+                            fwdY = -Mathf.Min(-fwdY, DescentLimit(hoverClearance, dt, maxVertical));
                         else
                         {
                             // Within the last unit above the skim floor, the descent fades to
                             // zero. Below the floor, the dragon climbs at 1.5 times the depth, at
                             // most half of speed. For example, 2 units under the floor gives a
                             // climb of 3.
-                            if (ground > 0f)
-                                fwdY = -Mathf.Min(-fwdY, DescentLimit(ground, dt, maxVertical)) * Mathf.Clamp01(ground);
+                            if (skimClearance > 0f)
+                                fwdY = -Mathf.Min(-fwdY, DescentLimit(skimClearance, dt, maxVertical)) * Mathf.Clamp01(skimClearance);
                             else
-                                fwdY = Mathf.Min(speed * 0.5f, (-ground) * 1.5f);
+                                fwdY = Mathf.Min(speed * 0.5f, (-skimClearance) * 1.5f);
                             // The descent limit after smoothing must use the skim floor too, or it
                             // would undo the climb set above.
-                            verticalClearance = ground;
+                            verticalClearance = skimClearance;
                         }
                     }
 
@@ -513,7 +513,7 @@ namespace DragonLord
 
             // Landing assists, skipped for attack runs and plunges.
             if (!pilot.attackRun && !pilot.plunge)
-                ApplyLandingBrake(ref targetVel, input, smoothedClearance);
+                ApplyLandingBrake(ref targetVel, input, hoverClearance);
 
             // Rider/AI vertical input
             if (Mathf.Abs(input) > 0.001f)
@@ -528,7 +528,7 @@ namespace DragonLord
                 desiredSmoothTime = Mathf.Min(desiredSmoothTime, accelTime);
             }
 
-            ApplyVerticalAssists(ref targetVel, ref desiredSmoothTime, input, smoothedClearance);
+            ApplyVerticalAssists(ref targetVel, ref desiredSmoothTime, input, hoverClearance);
 
             // Smooth inertia used on every branch.
             flightVel = Vector3.SmoothDamp(flightVel, targetVel, ref velocitySmoothRef,
@@ -539,7 +539,7 @@ namespace DragonLord
             {
                 // The plunge has its own limiter, because the normal one would cap the raised
                 // descent.
-                PlungeLimit(smoothedClearance, dt);
+                PlungeLimit(hoverClearance, dt);
             }
             else
             {
@@ -556,7 +556,7 @@ namespace DragonLord
             float flatSpeed = flatVel.magnitude;
 
             // Roll (aerobatic barrel roll) + coordinated entry bank.
-            UpdateAutoRoll(yawError, pilot.thrust && HasRider && !reinsTaken, flatSpeed * 2f, dt);
+            UpdateAutoRoll(yawError, pilot.thrust && HasRider && !reinsTaken, flatSpeed * FlightSpeedGain, dt);
 
             // The bob fades with speed. It is full at a flat speed of 0, half at 2.5, and gone
             // from 5 up.
@@ -565,12 +565,12 @@ namespace DragonLord
 
             // flightVel is half scale. The body moves at twice the commanded value, so the cmd in
             // telemetry reads half the speed.
-            Vector3 rbVel = flightVel * 2f;
+            Vector3 rbVel = flightVel * FlightSpeedGain;
             rbVel.y += hoverOffset;
 
             // Never sink further in one step than the clearance above the
             // floor skin allows.
-            float skin = Mathf.Max(0f, smoothedClearance - FloorSkin);
+            float skin = Mathf.Max(0f, hoverClearance - FloorSkin);
             // This caps the sink rate so that one step never passes the floor skin. For example,
             // 0.5 units of skin at dt 0.02 allows at most 25 per second downward.
             float floorLift = skin / Mathf.Max(dt, 0.0001f);
@@ -586,7 +586,7 @@ namespace DragonLord
 
             // Ease pitch/bank to level as the dragon settles on the ground,
             // so it never lands nose-down with wings tilted.
-            float levelFactor = LandingLevelFactor(smoothedClearance);
+            float levelFactor = LandingLevelFactor(hoverClearance);
             float targetPitch = 0f;
             float shownTargetPitch = 0f;
             // The shown pitch may exceed maxPitchAngle, up to ShownMaxPitch as
@@ -601,16 +601,16 @@ namespace DragonLord
                 targetPitch = Mathf.Clamp(travelPitch,
                     -maxPitchAngle, maxPitchAngle) * levelFactor;
                 // The shown pitch cap rises from maxPitchAngle at 8 units of clearance to
-                // ShownMaxPitch at StreamWingsFull.
+                // ShownMaxPitch at 20.
                 float displayCap = Mathf.Lerp(maxPitchAngle, Mathf.Max(maxPitchAngle, ShownMaxPitch),
-                    Mathf.InverseLerp(8f, StreamWingsFull, smoothedClearance));
+                    Mathf.InverseLerp(8f, 20f, hoverClearance));
                 shownTargetPitch = Mathf.Clamp(travelPitch, -displayCap, displayCap) * levelFactor;
             }
             // Plunge: show the plunge target pose but keep the body rotation
             // inside the pitch clamp.
             if (pilot.plunge)
             {
-                shownTargetPitch = PlungeShownPitch(smoothedClearance, speed * 2f);
+                shownTargetPitch = PlungeShownPitch(hoverClearance, speed * FlightSpeedGain);
                 // The body never pitches past maxPitchAngle during a plunge, however steep the
                 // shown pose is.
                 targetPitch = Mathf.Min(shownTargetPitch, maxPitchAngle) * levelFactor;
@@ -653,9 +653,9 @@ namespace DragonLord
             // forward, offset by stick yaw.
             flightDesiredDir = flatForward;
             if (pilot.thrust && hasHeading)
-                flightDesiredDir = Quaternion.Euler(0f, yawInput * TreeGuardSeconds, 0f) * cmdHeading;
+                flightDesiredDir = Quaternion.Euler(0f, yawInput * 30f, 0f) * cmdHeading;
             else if (Mathf.Abs(yawInput) > 0.001f)
-                flightDesiredDir = Quaternion.Euler(0f, yawInput * TreeGuardSeconds, 0f) * flatForward;
+                flightDesiredDir = Quaternion.Euler(0f, yawInput * 30f, 0f) * flatForward;
 
             // When the dragon is almost still, the last direction falls back to the facing, never
             // to a zero vector.
@@ -876,7 +876,7 @@ namespace DragonLord
             if (breathRoarPrefabs == null || breathRoarPrefabs.Length == 0) return;
 
             // All pre-loaded roar prefabs except the breath-in sound
-            List<GameObject> combined = new List<GameObject>();
+            List<GameObject> filtered = new List<GameObject>();
             GameObject pickedPreferred = null;
             for (int i = 0; i < breathRoarPrefabs.Length; i++)
             {
@@ -884,17 +884,17 @@ namespace DragonLord
                 // The breath-in sound is left out of landing roars. A preferred name that matches
                 // it is never picked.
                 if (breathRoarPrefabs[i].name.Contains("firebreath_in")) continue;
-                combined.Add(breathRoarPrefabs[i]);
+                filtered.Add(breathRoarPrefabs[i]);
                 if (preferred != null && breathRoarPrefabs[i].name == preferred)
                     pickedPreferred = breathRoarPrefabs[i];
             }
 
             // If every entry was filtered out, the unfiltered pool is used instead. The earlier
             // check ensures that pool is not empty.
-            GameObject[] extended = combined.Count > 0 ? combined.ToArray() : breathRoarPrefabs;
+            GameObject[] pool = filtered.Count > 0 ? filtered.ToArray() : breathRoarPrefabs;
             Vector3 pos = jawBone != null ? jawBone.position :
                           headBone != null ? headBone.position : transform.position;
-            GameObject prefab = pickedPreferred != null ? pickedPreferred : extended[UnityEngine.Random.Range(0, extended.Length)];
+            GameObject prefab = pickedPreferred != null ? pickedPreferred : pool[UnityEngine.Random.Range(0, pool.Length)];
             GameObject spawned = DragonFx.SpawnLocal(prefab, pos, Quaternion.identity, null);
             UnityEngine.Object.Destroy(spawned, 3f);
             // The jaw stays open for the same 3 seconds the roar instance lives.

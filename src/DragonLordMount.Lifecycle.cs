@@ -91,7 +91,7 @@ namespace DragonLord
             if (Instance == this && (currentState == MountState.Flying ||
                 (currentState == MountState.Landing && landingKeepsRider)))
             {
-                RiderGraceUntil = Mathf.Max(RiderGraceUntil, Time.time + 15f);
+                RiderGraceUntil = Mathf.Max(RiderGraceUntil, Time.time + LostMountGrace);
             }
             // Self-null the static back-ref ONLY when it's still THIS instance, so a replacement
             // dragon is not erased by the old one's late OnDestroy.
@@ -293,11 +293,11 @@ namespace DragonLord
             try
             {
                 // -1 marks "no rider" for the smoothing measurements when not mounted.
-                float saddleYawDelta = isMounted
+                float riderError = isMounted
                     ? SyncRiderToSaddle(RiderFrameSync || rollDir != 0 || tailDir != 0, true)
                     : -1f;
                 UpdateCameraEase();
-                UpdateSmoothMeasurements(saddleYawDelta);
+                UpdateSmoothMeasurements(riderError);
             }
             catch (Exception e)
             {
@@ -337,7 +337,7 @@ namespace DragonLord
                     {
                         // A press counts as a tap only if released within 0.22 s; holding longer
                         // turns it into breath.
-                        bool withinWindow = (Time.time - shiftClickTime) <= 0.22f;
+                        bool withinWindow = (Time.time - shiftClickTime) <= ShiftClickWindow;
                         if (!wantsBlow)
                         {
                             shiftClick = false;
@@ -509,7 +509,7 @@ namespace DragonLord
             bool resumeMounted = currentState == MountState.Flying;
 
             // Horizontal landing speed, captured before flightVel is cleared below.
-            float stompLandSpeed = Mathf.Sqrt(flightVel.x * flightVel.x + flightVel.z * flightVel.z) * 2f;
+            float landFlatSpeed = Mathf.Sqrt(flightVel.x * flightVel.x + flightVel.z * flightVel.z) * FlightSpeedGain;
 
             if (cachedCharacter != null)
             {
@@ -550,7 +550,7 @@ namespace DragonLord
             // The state changes only after the rigidbody and facing are settled, so the next
             // Update sees a finished ground body.
             currentState = resumeMounted ? MountState.Mounted : MountState.Grounded;
-            LogTouchdown(resumeMounted, stompLandSpeed);
+            LogTouchdown(resumeMounted, landFlatSpeed);
             OnLandedGround(resumeMounted);
             if (!resumeMounted && brain != null)
             {
@@ -565,7 +565,7 @@ namespace DragonLord
             reinsTaken = false;
             reinsPilotOnly = false;
             riderAutoDescend = false;
-            RiderGraceUntil = Time.time + 3f;
+            RiderGraceUntil = Time.time + DismountGrace;
             // The grace window is set before placing the rider, so a dismount gets 3 s and an
             // interrupted flight 15 s.
             PlaceRiderOnGround(Player.m_localPlayer);
@@ -647,12 +647,12 @@ namespace DragonLord
                 {
                     bodyFlatFwd.Normalize();
                     desiredFlat.Normalize();
-                    float lookBank = Vector3.SignedAngle(bodyFlatFwd, desiredFlat, Vector3.up);
+                    float turnAngle = Vector3.SignedAngle(bodyFlatFwd, desiredFlat, Vector3.up);
                     // A 60 degree gap between facing and desired direction gives a full turn value
                     // of 1; 30 degrees gives 0.5.
-                    turnSpeed = Mathf.Clamp(lookBank / 60f, -1f, 1f);
+                    turnSpeed = Mathf.Clamp(turnAngle / 60f, -1f, 1f);
 
-                    float bankCmd = Mathf.Clamp(localVel.x / (denom * PlungeTouch), -1f, 1f);
+                    float bankCmd = Mathf.Clamp(localVel.x / (denom * 0.6f), -1f, 1f);
                     // The turn adds 35% to the bank, so a half turn with no sideways drift gives a
                     // bank of 0.175.
                     sidewaySpeed = Mathf.Clamp(bankCmd + turnSpeed * 0.35f, -1f, 1f);
@@ -663,8 +663,8 @@ namespace DragonLord
             if (flying && pilot.sprint && forwardSpeed > 2f)
             {
                 forwardSpeed = Mathf.Max(forwardSpeed, AnimGlide);
-                sidewaySpeed *= SharpTurnHold;
-                turnSpeed *= SharpTurnHold;
+                sidewaySpeed *= 0.15f;
+                turnSpeed *= 0.15f;
             }
 
             if (flying)
@@ -680,17 +680,17 @@ namespace DragonLord
                     {
                         // The dive blend grows from 6 to 16 degrees of descent, and from 50% to
                         // 80% of thrust speed, and needs both.
-                        float fallBlend = (Mathf.InverseLerp(6f, 16f, -pitchDeg))
+                        float fallBlend = (Mathf.InverseLerp(AnimPathStart, AnimPathFull, -pitchDeg))
                                         * Mathf.InverseLerp(denom * 0.5f, denom * 0.8f, worldSpeed);
                         forwardSpeed = Mathf.Lerp(forwardSpeed, Mathf.Max(forwardSpeed, AnimGlide), fallBlend);
-                        sidewaySpeed *= Mathf.Lerp(1f, SharpTurnHold, fallBlend);
-                        turnSpeed *= Mathf.Lerp(1f, SharpTurnHold, fallBlend);
+                        sidewaySpeed *= Mathf.Lerp(1f, 0.15f, fallBlend);
+                        turnSpeed *= Mathf.Lerp(1f, 0.15f, fallBlend);
                     }
                     else
                     {
                         // A climb of 16 degrees or more shows the forward speed clamped to 6..12;
                         // at 11 degrees it goes halfway there.
-                        float climbBlend = Mathf.InverseLerp(6f, 16f, pitchDeg);
+                        float climbBlend = Mathf.InverseLerp(AnimPathStart, AnimPathFull, pitchDeg);
                         forwardSpeed = Mathf.Lerp(forwardSpeed, Mathf.Clamp(worldSpeed, 6f, 12f), climbBlend);
                     }
                 }
@@ -726,8 +726,8 @@ namespace DragonLord
             // only the angle still left.
             BendTowardAim(neckBone, aim, 0.3f, 18f * reach, blendWeight);
             BendTowardAim(neck2Bone, aim, 0.4f, 18f * reach, blendWeight);
-            BendTowardAim(neck3Bone, aim, PlungeTouch, AnimGlide * reach, blendWeight);
-            BendTowardAim(headBone, aim, 1f, TreeGuardSeconds * reach, blendWeight);
+            BendTowardAim(neck3Bone, aim, 0.6f, 25f * reach, blendWeight);
+            BendTowardAim(headBone, aim, 1f, 30f * reach, blendWeight);
         }
 
         private void BendTowardAim(Transform bone, Vector3 aimWorldDir, float share, float maxAngleDeg, float blendWeight)
@@ -778,7 +778,7 @@ namespace DragonLord
             // Breathing fire holds the aim for as long as it lasts.
             if (!active && breath != null && breath.IsFiring) active = true;
             aimBlendWeight = Mathf.SmoothDamp(aimBlendWeight, active ? 1f : 0f, ref aimBlendRef,
-                SharpTurnHold);
+                0.15f);
             isAiming = aimBlendWeight > 0.1f;
         }
 

@@ -368,9 +368,9 @@ namespace DragonLord
             // Whole-metre rounding: for example, x 12.4 becomes 12, 12.5 becomes 13, and −3.6
             // becomes −4.
             var at = new Vector3(Mathf.Floor(point.x + 0.5f), point.y, Mathf.Floor(point.z + 0.5f));
-            // The rounded point may differ in height from the feet by up to RollAfterTakeoff (2.5
-            // m), which is looser than the 1.5 m allowed at the feet.
-            if (!Heightmap.GetHeight(at, out float atHeight) || Mathf.Abs(atHeight - point.y) > RollAfterTakeoff)
+            // The rounded point may differ in height from the feet by up to 2.5 m, which is
+            // looser than the 1.5 m allowed at the feet.
+            if (!Heightmap.GetHeight(at, out float atHeight) || Mathf.Abs(atHeight - point.y) > 2.5f)
             {
                 note = "no terrain right under its feet";
                 return false;
@@ -388,7 +388,7 @@ namespace DragonLord
             {
                 Vector3 apart = player.transform.position - centre;
                 apart.y = 0f;
-                if (apart.magnitude < paint + CraterMinSize)
+                if (apart.magnitude < paint + 2f)
                 {
                     note = "you are standing there";
                     return false;
@@ -417,7 +417,7 @@ namespace DragonLord
             }
             // Earlier digging or shaping is looked for only within radius − 1 of the centre. For
             // example, radius 10 means within 9 m.
-            float areaMargin = radius - CraterMinSize;
+            float areaMargin = radius - 2f;
             if (!CraterSurvey(centre, radius, paint, areaMargin + 1f, out float lowest, out bool shaped,
                               out bool noDig))
             {
@@ -490,8 +490,8 @@ namespace DragonLord
                 // client as owner.
                 TerrainComp comp = maps[i] != null ? TerrainComp.FindTerrainCompiler(maps[i].transform.position) : null;
                 if (comp == null) continue;
-                var za = comp.GetComponent<ZNetView>();
-                if (za == null || !za.IsValid())
+                var netView = comp.GetComponent<ZNetView>();
+                if (netView == null || !netView.IsValid())
                 {
                     maps.Clear();
                     note = "the terrain record there is not valid";
@@ -499,11 +499,11 @@ namespace DragonLord
                 }
                 // An unowned record is claimed first. A record still owned by someone else ends
                 // the attempt.
-                if (!za.HasOwner())
+                if (!netView.HasOwner())
                 {
-                    za.ClaimOwnership();
+                    netView.ClaimOwnership();
                 }
-                if (!za.IsOwner())
+                if (!netView.IsOwner())
                 {
                     maps.Clear();
                     note = "the ground there is another player's to change";
@@ -558,7 +558,7 @@ namespace DragonLord
             // the last step.
             float depth = pressFirst + done * CraterSinkStep;
             note = (radius * 2f).ToString("F0") + " m across, "
-                 + (depth > DismountLavaMask ? "pressed " + depth.ToString("F1") + " m into the ground"
+                 + (depth > 0.05f ? "pressed " + depth.ToString("F1") + " m into the ground"
                                              : "made flat")
                  + (done > 0 ? " (a bowl of " + done + " steps, its floor "
                                + ((radius - CraterSinkLip - (done - 1) * CraterSinkIn) * 2f).ToString("F0")
@@ -624,8 +624,8 @@ namespace DragonLord
                     if (!CraterZones.Contains(zone)) CraterZones.Add(zone);
                 }
             var distance = new SimulationDistance(0, 0, false);
-            int built = 0;
-            string aWall = null;
+            int blockers = 0;
+            string firstBlocker = null;
             for (int i = 0; i < CraterZones.Count; i++)
             {
                 Vector2s zone = CraterZones[i];
@@ -667,19 +667,19 @@ namespace DragonLord
                               || ((kind & KindTerrainEdit) != 0 && distanceTo <= paint + CraterEditMargin)
                               || ((kind & KindLocation) != 0 && distanceTo <= paint + CraterLocationMargin);
                     if (!holds) continue;
-                    built++;
-                    if (aWall == null)
+                    blockers++;
+                    if (firstBlocker == null)
                     {
                         var p = scene.GetPrefab(prefab);
-                        aWall = p != null ? p.name : "?";
+                        firstBlocker = p != null ? p.name : "?";
                     }
                 }
             }
             CraterZdos.Clear();
             CraterZones.Clear();
-            if (built > 0)
+            if (blockers > 0)
             {
-                note = built + " thing(s) a crater has to see are not there yet (the first: " + aWall + ")";
+                note = blockers + " thing(s) a crater has to see are not there yet (the first: " + firstBlocker + ")";
                 return false;
             }
             return true;
@@ -812,12 +812,12 @@ namespace DragonLord
                 go.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 TerrainOp op = go.AddComponent<TerrainOp>();
-                TerrainOp.Settings u = new TerrainOp.Settings();
+                TerrainOp.Settings settings = new TerrainOp.Settings();
                 // Every action starts off, and EnsureCraterOps turns on only what each op uses.
-                u.m_levelOffset = 0f; u.m_level = false; u.m_square = false;
-                u.m_raise = false; u.m_smooth = false; u.m_paintCleared = false;
-                u.m_rotation = false;
-                op.m_settings = u;
+                settings.m_levelOffset = 0f; settings.m_level = false; settings.m_square = false;
+                settings.m_raise = false; settings.m_smooth = false; settings.m_paintCleared = false;
+                settings.m_rotation = false;
+                op.m_settings = settings;
                 // The effect list is empty and nothing is spawned on placement, so the ops show no
                 // effects of their own.
                 op.m_onPlacedEffect = new EffectList();
