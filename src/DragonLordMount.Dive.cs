@@ -220,7 +220,7 @@ namespace DragonLord
         float now = Time.time;
         // The pause between dives is never under 1 s.
         if (now - lastDiveEnd < Mathf.Clamp(DiveCooldown,
-                1f, ProbeMaxDistance)) { refusal = "not yet"; return false; }
+                1f, 120f)) { refusal = "not yet"; return false; }
 
         // No dive while a tail sweep or a roll is still under way.
         if (tailDir != 0 || rollDir != 0) { refusal = "not yet"; return false; }
@@ -301,7 +301,7 @@ namespace DragonLord
         // The top of the climb is the dive height above the spot, times the Code Red height factor
         // for a Code Red, and never below the dragon. For example, a 40 m dive height and a factor
         // of 2 give 80 m above the spot.
-        diveTopY = Mathf.Max(spot.y + Mathf.Clamp(DiveHeight, StreamWingsFull, 150f)
+        diveTopY = Mathf.Max(spot.y + Mathf.Clamp(DiveHeight, 20f, 150f)
             * (big ? Mathf.Clamp(CodeRedHeight, 1f, 3f) : 1f), drop.y);
         diveFiring = false;
         diveAiming = false;
@@ -324,7 +324,7 @@ namespace DragonLord
             + (spot.y - drop.y).ToString("F0") + " m " + (spot.y >= drop.y ? "above" : "below")
             + " it, " + toPlayer.magnitude.ToString("F0") + " m from the player, the dive"
             + " starts " + (diveTopY - spot.y).ToString("F0") + " m over the spot, fall "
-            + Mathf.Clamp(DiveSpeed, StreamWingsFull, 90f).ToString("F0")
+            + Mathf.Clamp(DiveSpeed, 20f, 90f).ToString("F0")
                 + " m/s, blast " + DiveBlastOf(big).ToString("F0") + " m"
             + (big ? ", " + Mathf.Clamp(CodeRedDamage, 1f, 100f).ToString("F0")
                 + " times the damage" : ""));
@@ -364,15 +364,15 @@ namespace DragonLord
         Vector3 origin = cam.transform.position;
         Vector3 fwd = cam.transform.forward;
         Vector3 pos = player.transform.position;
-        float dist = Mathf.Clamp(DiveMaxDistance, StreamWingsFull, 77f);
+        float dist = Mathf.Clamp(DiveMaxDistance, 20f, 77f);
         // A Code Red comes down clear of its own blast.
-        float minDist = big ? DiveBlastOf(true) + 15f : 10f;
+        float minDist = big ? DiveBlastOf(true) + CodeRedKeepOff : DiveKeepOff;
         if (big)
         {
             // The reach is raised to at least 5 m past the minimum, so a Code Red can reach a spot
             // clear of its own blast, still within the 77 m cap.
             dist = Mathf.Clamp(Mathf.Max(dist, minDist + 5f),
-                StreamWingsFull, 77f);
+                20f, 77f);
         }
 
         // Hits on the dragon itself are skipped.
@@ -518,7 +518,7 @@ namespace DragonLord
         // Half a second into the dive, a flight key from the rider hands the
         // reins back, except during the plunge.
         if (diveStage != DiveStage.Plunge && diveTookReins
-            && now - diveStart > 0.5f && RiderFlightKeyDown())
+            && now - diveStart > DiveKeyGrace && RiderFlightKeyDown())
         {
             TellRider(DragonShouts.DisplayName + ": the reins are yours");
             EndDive("the rider took the controls");
@@ -541,11 +541,11 @@ namespace DragonLord
         // The ground can rise between the take-off and the plunge: keep
         // the top of the climb at least 14 m above it now.
         float clearance = Mathf.Max(0f, probeClearance);
-        if (clearance < 14f)
+        if (clearance < DiveLowClearance)
         {
             // The top of the climb is only ever raised, never lowered, so it keeps the highest
             // height that any earlier frame needed.
-            diveTopY = Mathf.Max(diveTopY, pos.y + (14f - clearance));
+            diveTopY = Mathf.Max(diveTopY, pos.y + (DiveLowClearance - clearance));
         }
         float rise = diveTopY - pos.y;
 
@@ -561,15 +561,15 @@ namespace DragonLord
                     // already ends high enough loses no frame of piloting.
                     goto case DiveStage.Over;
                 }
-                if (now - diveStageStart > 14f) { EndDive("the climb took too long"); return; }
+                if (now - diveStageStart > DiveRiseTimeout) { EndDive("the climb took too long"); return; }
                 // Climb at the angle that reaches the top over the spot,
                 // steeper while the nose still points away from it.
                 float climb = Mathf.Atan2(rise, Mathf.Max(hdist - 5f, 1f)) * Mathf.Rad2Deg;
-                climb = Mathf.Clamp(climb, AnimGlide, 85f);
+                climb = Mathf.Clamp(climb, 25f, 85f);
                 // The climb steepens towards 88 degrees as the nose points farther from the spot,
                 // reaching it once the angle is 50 degrees past the threshold.
                 float grad = Mathf.Lerp(climb, 88f,
-                    Mathf.Clamp01((angle - StreamWingsFull) / 50f));
+                    Mathf.Clamp01((angle - 20f) / 50f));
                 input.thrust = true;
                 input.pitch = grad;
                 input.hasHeading = true;
@@ -587,7 +587,7 @@ namespace DragonLord
                 float speed = vel.magnitude;
                 // The drop begins only once the dragon is within 5 m of the spot and has slowed to
                 // 10 m/s or less.
-                bool settled = hdist <= 5f && speed <= 10f;
+                bool settled = hdist <= DiveOverRadius && speed <= DiveOverSpeed;
                 // On time-out a dive bomb still drops if it is close enough
                 // for its height; a Code Red does not.
                 bool timedOut = now - diveStageStart > DiveOverTimeout;
@@ -599,11 +599,11 @@ namespace DragonLord
                 {
                     // A Code Red is called off when the player is inside its
                     // blast or a rider is aboard.
-                    Vector3 asked = player.transform.position - diveTarget;
-                    asked.y = 0f;
+                    Vector3 toPlayer = player.transform.position - diveTarget;
+                    toPlayer.y = 0f;
                     // The 3 m margin keeps a player standing right at the edge of the blast
                     // outside it.
-                    if (diveBig && (HasRider || asked.magnitude < DiveBlastOf(true) + 3f))
+                    if (diveBig && (HasRider || toPlayer.magnitude < DiveBlastOf(true) + CodeRedCallOff))
                     {
                         TellRider(DragonShouts.DisplayName + ": Code Red called off. You are too close");
                         EndDive("the player is inside the blast");
@@ -625,11 +625,11 @@ namespace DragonLord
                     return;
                 }
                 float overSpeed = Mathf.Min(Mathf.Clamp(DiveCruiseSpeed, 10f, 60f),
-                    Mathf.Max(3f, hdist * DiveBlastTall));
+                    Mathf.Max(3f, hdist * 1.1f));
                 // Slows the approach by up to 65% while the nose points away from the spot, so the
                 // dragon turns instead of overshooting.
-                overSpeed *= 1f - 0.65f * Mathf.Clamp01((angle - AnimGlide) / 65f);
-                input.thrust = hdist > RollAfterTakeoff;
+                overSpeed *= 1f - 0.65f * Mathf.Clamp01((angle - 25f) / 65f);
+                input.thrust = hdist > 2.5f;
                 input.brake = !input.thrust;
                 input.hasHeading = true;
                 input.heading = want;
@@ -642,7 +642,7 @@ namespace DragonLord
             }
             case DiveStage.Plunge:
             {
-                float fall = Mathf.Clamp(DiveSpeed, StreamWingsFull, 90f);
+                float fall = Mathf.Clamp(DiveSpeed, 20f, 90f);
                 // The time a straight fall at the plunge speed would take; the plunge is given
                 // four seconds beyond it. For example, a 90 m drop at 30 m/s gives 3 s, so the
                 // dive is ended after 7 s in the plunge.
@@ -662,12 +662,12 @@ namespace DragonLord
                 input.speedScale = fall / (speedRef * Mathf.Max(0.1f, sprintMultiplier));
                 // The breath fires once the dragon is within DiveFireFrom
                 // (times the Code Red height factor) of the ground.
-                float midair = Mathf.Clamp(DiveFireFrom, 0f, 400f)
+                float fireHeight = Mathf.Clamp(DiveFireFrom, 0f, 400f)
                     * (diveBig ? Mathf.Clamp(CodeRedHeight, 1f, 3f) : 1f);
                 // Fire starts only at a firing height above half a metre and only when the ground
                 // is within that height.
-                bool onFire = midair > 0.5f
-                    && clearance <= midair
+                bool onFire = fireHeight > 0.5f
+                    && clearance <= fireHeight
                     && breath != null && DragonBreath.Enabled;
                 Vector3 mouth = headBone != null ? headBone.position : pos + Vector3.up * 4f;
                 Vector3 aim = diveTarget - mouth;
@@ -759,7 +759,7 @@ namespace DragonLord
     {
         // For example, a 40 m/s fall pulls out from 18 m, and anything slower than about 26.7 m/s
         // from 12 m.
-        return Mathf.Max(12f, 0.45f * realSpeed);
+        return Mathf.Max(PlungePullMin, PlungePullSeconds * realSpeed);
     }
 
     /// <summary>
@@ -788,7 +788,7 @@ namespace DragonLord
         // within 1.5 m.
         bool resting = !sea && cachedCharacter != null && cachedRigidbody != null
             && cachedCharacter.IsOnGround() && !cachedRigidbody.IsSleeping()
-            && probeClearance <= 1.5f;
+            && probeClearance <= ContactClearanceMax;
         if (touchDist > PlungeTouch && !resting) return;
         // The slope angle from the ground normal. For example, a normal with an upward part of
         // 0.87 gives about 30 degrees.
@@ -832,7 +832,7 @@ namespace DragonLord
         if (land)
         {
             landReason = "dive bomb";
-            landBlendOnce = 0.35f;
+            landBlendOnce = DiveLandBlend;
             CompleteLanding();
             // CompleteLanding may leave the dragon still in the air, so whether it landed is read
             // back from the state rather than assumed.
@@ -852,11 +852,11 @@ namespace DragonLord
         bool big = diveBig;
         float blast = DiveBlastOf(big);
         DragonBlast.Look look = default(DragonBlast.Look);
-        look.Size = big ? 1.5f : Mathf.Clamp(DiveBlastLook, 0.5f, 4f);
+        look.Size = big ? CodeRedLook : Mathf.Clamp(DiveBlastLook, 0.5f, 4f);
         look.Height = DiveBlastTall;
         look.Flash = Mathf.Clamp(DiveFlash * (big ? 1.6f : 1f), 0f, 1.5f);
         look.Shake = Mathf.Clamp(DiveShake * (big ? 1.5f : 1f), 0f, 2f);
-        look.ShockSpeed = 60f;
+        look.ShockSpeed = DiveShockSpeed;
         DragonBlast.Detonate(pos, blast, look);
 
         try
@@ -874,7 +874,7 @@ namespace DragonLord
         bool craterLater = false;
         string craterResult = "it did not land";
         Vector3 craterPoint = pos;
-        float craterLevelY = 0f;
+        float reach = 0f;
         float craterSize = big ? CodeRedCraterSize : DiveCraterSize;
         float craterDepth = big ? CodeRedCraterDepth : DiveCraterDepth;
         // Any crater retry still pending from an earlier dive is dropped here; it is set again
@@ -885,7 +885,7 @@ namespace DragonLord
             try
             {
                 craterMade = TryDigCrater(pos, craterSize, craterDepth,
-                    out craterPoint, out craterLevelY, out craterResult, out craterLater);
+                    out craterPoint, out reach, out craterResult, out craterLater);
             }
             catch (Exception e)
             {
@@ -899,7 +899,7 @@ namespace DragonLord
         // buildings is allowed.
         bool sheltered = !DragonBreath.burnPlayerBuildings
             && EffectArea.IsPointInsideArea(pos, EffectArea.Type.PlayerBase,
-                blast + 8f) != null;
+                blast + DiveBaseMargin) != null;
         int blastCount = 0;
         int blastObjects = 0;
         string blastCrowd = "";
@@ -914,10 +914,9 @@ namespace DragonLord
         }
 
         int ignited = 0;
-        int fires = big ? CodeRedGroundFires : 8;
-        // Ground fires reach 80% of the blast radius for a dive bomb and the PlungeTouch fraction
-        // of it for a Code Red.
-        float fireReach = blast * (big ? PlungeTouch : 0.8f);
+        int fires = big ? CodeRedGroundFires : DiveGroundFires;
+        // Ground fires reach 80% of the blast radius for a dive bomb and 60% of it for a Code Red.
+        float fireReach = blast * (big ? 0.6f : 0.8f);
         bool wantsFire = breath != null
             && DragonBreath.Enabled && probeKind != GroundFloor.Water
             && !sheltered;
@@ -926,7 +925,7 @@ namespace DragonLord
         craterSettleAt = -1f;
         if (craterMade)
         {
-            StartCraterSettle(now, craterPoint, craterLevelY, wantsFire ? fireReach : 0f, fires);
+            StartCraterSettle(now, craterPoint, reach, wantsFire ? fireReach : 0f, fires);
         }
         else
         {
@@ -938,8 +937,8 @@ namespace DragonLord
             {
                 // The crater is tried again about every tenth of a second for up to 3 s, from this
                 // impact's point, size and depth.
-                craterTryUntil = now + 3f;
-                craterTryNext = now + 0.1f;
+                craterTryUntil = now + CraterWaitSeconds;
+                craterTryNext = now + CraterWaitStep;
                 craterTryFrom = now;
                 craterTryPoint = pos;
                 craterTrySize = craterSize;
@@ -961,7 +960,7 @@ namespace DragonLord
                 ? craterResult
                 : (craterLater
                     ? "not yet (" + craterResult + "): tried again for "
-                        + 3f.ToString("F0") + " s"
+                        + CraterWaitSeconds.ToString("F0") + " s"
                     : "none (" + craterResult + ")")));
         if (!land)
         {
@@ -976,14 +975,14 @@ namespace DragonLord
         // An unridden dragon is held still by its brain while it recovers.
         if (!HasRider && brain != null && DragonBrain.Enabled)
         {
-            float upTime;
-            float healTime;
-            float secondTilt;
-            bool gentle;
-            DiveGroundPlan(out gentle, out upTime, out healTime, out secondTilt);
-            // The hold lasts half a second longer than the second tilt of the ground plan, so the
+            float fireFrom;
+            float roarFrom;
+            float end;
+            bool canFire;
+            DiveGroundPlan(out canFire, out fireFrom, out roarFrom, out end);
+            // The hold lasts half a second longer than the end of the ground plan, so the
             // brain does not move the dragon before the recovery is over.
-            brain.HoldStill(secondTilt + 0.5f);
+            brain.HoldStill(end + 0.5f);
         }
         StopGround();
     }
@@ -991,8 +990,8 @@ namespace DragonLord
     private void StartCraterSettle(float now, Vector3 centre, float reach, float fireRadius, int fireCount)
     {
         // The settle runs 0.3 s after the impact.
-        craterSettleAt = now + 0.3f;
-        craterSettleUntil = now + RollAfterTakeoff;
+        craterSettleAt = now + CraterSettle;
+        craterSettleUntil = now + 2.5f;
         craterCentre = centre;
         craterReach = reach;
         craterFireRadius = fireRadius;

@@ -14,7 +14,7 @@ namespace DragonLord
             float t = Time.time;
             // The next try is scheduled before anything else, so the early return inside the retry
             // window still waits a tenth of a second before the next attempt.
-            craterTryNext = t + 0.1f;
+            craterTryNext = t + CraterWaitStep;
 
             // Give up if the mount is no longer planted, or has moved away from
             // the impact point.
@@ -27,7 +27,7 @@ namespace DragonLord
             {
                 gaveUp = "the dragon has left the ground";
             }
-            else if (moved.magnitude > 3f)
+            else if (moved.magnitude > CraterWaitDrift)
             {
                 gaveUp = "the dragon has moved on";
             }
@@ -36,13 +36,13 @@ namespace DragonLord
             bool retry = false;
             string reason = "";
             Vector3 placed = craterTryPoint;
-            float craterY = 0f;
+            float reach = 0f;
             if (gaveUp == null)
             {
                 try
                 {
                     succeeded = TryDigCrater(craterTryPoint, craterTrySize, craterTryDepth, out placed,
-                        out craterY, out reason, out retry);
+                        out reach, out reason, out retry);
                 }
                 catch (Exception e)
                 {
@@ -70,7 +70,7 @@ namespace DragonLord
 
             if (succeeded)
             {
-                StartCraterSettle(t, placed, craterY, 0f, 0);
+                StartCraterSettle(t, placed, reach, 0f, 0);
                 Debug.Log("[DragonLord][Dive] the crater, " + (t - craterTryFrom).ToString("F1")
                     + " s after the impact: " + reason);
             }
@@ -143,12 +143,12 @@ namespace DragonLord
             // Code Red hits harder.
             float dmgScale = big ? Mathf.Clamp(CodeRedDamage, 1f, 100f) : 1f;
             float blastDamage = Mathf.Max(0f, DiveBlastDamage) * dmgScale;
-            float worldDamage = 400f * dmgScale;
+            float worldDamage = DiveWorldDamage * dmgScale;
 
-            int wantedWorld = big ? CodeRedMaxWorld : DiveMaxWorld;
+            int maxWorld = big ? CodeRedMaxWorld : DiveMaxWorld;
 
             // Inside this radius the blast hits at full intensity.
-            float hustle = radius * 0.4f;
+            float coreRadius = radius * 0.4f;
 
             // Other creatures: every one in reach gets its share of the blast;
             // small survivors are thrown by the tail launch.
@@ -170,8 +170,8 @@ namespace DragonLord
                     continue;
                 }
                 // Full intensity near the centre down to 33% at the rim.
-                float touch = 1f - 0.67f * Mathf.Clamp01(
-                    (reach - hustle) / Mathf.Max(0.1f, radius - hustle));
+                float intensity = 1f - 0.67f * Mathf.Clamp01(
+                    (reach - coreRadius) / Mathf.Max(0.1f, radius - coreRadius));
 
                 Vector3 away = fromPoint;
                 away.y = 0f;
@@ -181,13 +181,12 @@ namespace DragonLord
                     ? (away.normalized + Vector3.up * 0.35f).normalized
                     : Vector3.up;
 
-                UnityEngine.Component rider = other;
-                ClaimForBlast(rider);
+                ClaimForBlast(other);
                 // Blunt and fire.
                 PrepareDiveHit(self, HitData.HitType.EnemyHit);
-                diveHit.m_damage.m_blunt = blastDamage * PlungeTouch * touch;
-                diveHit.m_damage.m_fire = blastDamage * 0.4f * touch;
-                diveHit.m_pushForce = Mathf.Max(0f, DiveBlastKnockback) * (big ? 2f : 1f) * touch;
+                diveHit.m_damage.m_blunt = blastDamage * 0.6f * intensity;
+                diveHit.m_damage.m_fire = blastDamage * 0.4f * intensity;
+                diveHit.m_pushForce = Mathf.Max(0f, DiveBlastKnockback) * (big ? 2f : 1f) * intensity;
                 diveHit.m_staggerMultiplier = 3f;
                 diveHit.m_point = o;
                 diveHit.m_dir = fling;
@@ -196,7 +195,7 @@ namespace DragonLord
 
                 // Uses the same clamped radius as the reach test; only living creatures of 1.6 m
                 // or less are launched.
-                if (Mathf.Clamp(other.GetRadius(), 0.3f, 6f) <= 1.6f && !other.IsDead())
+                if (Mathf.Clamp(other.GetRadius(), 0.3f, 6f) <= TailLaunchMaxRadius && !other.IsDead())
                 {
                     TailLaunch(other, fling);
                 }
@@ -250,7 +249,7 @@ namespace DragonLord
                 // old colliders.
                 bufferToUse[i] = null;
                 // Past the world cap the loop keeps running only to empty the remaining slots.
-                if (collider == null || world >= wantedWorld || collider.transform.IsChildOf(mine))
+                if (collider == null || world >= maxWorld || collider.transform.IsChildOf(mine))
                 {
                     continue;
                 }
@@ -263,11 +262,11 @@ namespace DragonLord
 
                 // Mining rocks are hit per collider, everything else once per
                 // object.
-                bool terrainHit = target is MineRock || target is MineRock5;
+                bool rockHit = target is MineRock || target is MineRock5;
                 // A mining rock is keyed by collider so each of its parts takes damage; everything
                 // else is keyed by its object, so several colliders on one object count as one
                 // hit.
-                int dedupKey = terrainHit
+                int dedupKey = rockHit
                     ? collider.GetInstanceID()
                     : mb.gameObject.GetInstanceID();
                 if (!diveSeen.Add(dedupKey))
@@ -298,7 +297,7 @@ namespace DragonLord
 
                     bool treeBlast = target is TreeBase || target is TreeLog
                         || target.GetDestructibleType() == DestructibleType.Tree;
-                    PrepareDiveHit(self, (HitData.HitType)CodeRedGroundFires);
+                    PrepareDiveHit(self, (HitData.HitType)20);
                     if (treeBlast)
                     {
                         diveHit.m_damage.m_chop = worldDamage;
@@ -306,7 +305,7 @@ namespace DragonLord
                         diveHit.m_pushForce = 6f;
                         NoteTreeHit();
                     }
-                    else if (terrainHit)
+                    else if (rockHit)
                     {
                         diveHit.m_damage.m_pickaxe = worldDamage;
                     }
@@ -323,7 +322,7 @@ namespace DragonLord
                     // needs.
                     diveHit.m_toolTier = 100;
                     // The world level is clamped into the byte range the field holds.
-                    diveHit.m_itemWorldLevel = (byte)Mathf.Clamp((int)Game.m_worldLevel, 0, 255);
+                    diveHit.m_itemWorldLevel = (byte)Mathf.Clamp(Game.m_worldLevel, 0, 255);
                     diveHit.m_point = hitPoint;
                     diveHit.m_dir = hitDir;
                     // A mine rock uses the struck collider to pick which part takes damage.
@@ -393,12 +392,12 @@ namespace DragonLord
         private void DiveGroundPlan(out bool canFire, out float fireFrom, out float roarFrom,
                                     out float end)
         {
-            // Between 0 and 4 sweeps; each lasts at least PlungeTouch and at most 3 s.
+            // Between 0 and 4 sweeps; each lasts at least 0.6 s and at most 3 s.
             int sweeps = Mathf.Clamp(Mathf.RoundToInt(DiveFireSweeps), 0, 4);
-            float sweep = Mathf.Clamp(DiveSweepSeconds, PlungeTouch, 3f);
+            float sweep = Mathf.Clamp(DiveSweepSeconds, 0.6f, 3f);
             canFire = sweeps > 0 && breath != null && DragonBreath.Enabled;
             float sweeping = canFire ? sweeps * sweep : 0f;
-            float roaring = DiveRoar && !diveRoarMissed ? 3f : 0f;
+            float roaring = DiveRoar && !diveRoarMissed ? DiveRoarHold : 0f;
             // The pause is only added when the roar comes first and fire follows it.
             float gap = DiveRoar && DiveRoarFirst && roaring > 0f && sweeping > 0f ? 0.45f : 0f;
             fireFrom = DiveSweepDelay + (DiveRoarFirst ? roaring + gap : 0f);
@@ -427,7 +426,7 @@ namespace DragonLord
             // During the 3 s roar window this returns early, so the sweep code below does not
             // touch the flame.
             if (DiveRoar && !diveRoarMissed && elapsed >= roarFrom
-                && elapsed < roarFrom + 3f)
+                && elapsed < roarFrom + DiveRoarHold)
             {
                 if (!diveGroundRoared)
                 {
@@ -442,7 +441,7 @@ namespace DragonLord
                         Debug.Log("[DragonLord][Dive] no roar on the ground: it had only just roared");
                     }
                 }
-                else if (diveTookReins && elapsed - roarFrom > 0.4f && RiderFlightKeyDown())
+                else if (diveTookReins && elapsed - roarFrom > DiveRoarKeyGrace && RiderFlightKeyDown())
                 {
                     TellRider(DragonShouts.DisplayName + ": the reins are yours");
                     EndDive("the rider took the controls");
@@ -451,11 +450,11 @@ namespace DragonLord
             }
 
             int sweeps = Mathf.Clamp(Mathf.RoundToInt(DiveFireSweeps), 0, 4);
-            float sweep = Mathf.Clamp(DiveSweepSeconds, PlungeTouch, 3f);
+            float sweep = Mathf.Clamp(DiveSweepSeconds, 0.6f, 3f);
             float progress = (elapsed - fireFrom) / sweep;
             // From 0.45 s before fireFrom up to fireFrom, progress is negative. The head is aimed
             // at the start of the arc (-55°), but no fire is lit.
-            if (!(canFire && progress < sweeps) || elapsed < fireFrom - 0.45f)
+            if (!(canFire && progress < sweeps) || elapsed < fireFrom - DiveSweepLead)
             {
                 // Outside the sweeps: the fire is off.
                 DiveFire(false, Vector3.zero, false);
@@ -600,13 +599,13 @@ namespace DragonLord
                     || currentState == MountState.FreeFlight))
             {
                 float pull = PlungePullHeight(Mathf.Clamp(DiveSpeed,
-                    StreamWingsFull, 90f));
+                    20f, 90f));
                 // With a pull height of 20 the fold is 0 at a clearance of 8 m or less, 0.5 at 14
                 // m and full at 20 m.
                 target = Mathf.InverseLerp(pull * 0.4f, pull, probeHoverClearance);
             }
             // A complete fold or unfold takes 0.22 s.
-            diveTuck = Mathf.MoveTowards(diveTuck, target, Time.deltaTime / 0.22f);
+            diveTuck = Mathf.MoveTowards(diveTuck, target, Time.deltaTime / DiveTuckTime);
 
             float fold = Mathf.SmoothStep(0f, 1f, diveTuck) * Mathf.Clamp01(DiveWingFold);
             // The bone search runs only once a fold is actually wanted.
@@ -641,10 +640,10 @@ namespace DragonLord
                     }
                     Vector3 f = DiveWingFolded[step];
                     Vector3 wanted = (chord * f.x + outward * f.y + up * f.z).normalized;
-                    Quaternion direction = Quaternion.FromToRotation(bone.up, wanted);
+                    Quaternion turn = Quaternion.FromToRotation(bone.up, wanted);
                     // The rotation is added on top of the current pose each frame, so it needs a
                     // freshly animated pose. Slerping from identity scales the turn by fold.
-                    bone.rotation = Quaternion.Slerp(Quaternion.identity, direction, fold)
+                    bone.rotation = Quaternion.Slerp(Quaternion.identity, turn, fold)
                                     * bone.rotation;
                 }
             }
@@ -796,11 +795,11 @@ namespace DragonLord
             // height is used.
             float feetY = hasCapsule ? Mathf.Min(sphereA.y, sphereB.y) - capsuleRadius : pos.y;
             float skin = hasCapsule
-                ? Mathf.Clamp(capsuleRadius * ProbeRadiusShrink, DismountLavaMask, SharpTurnHold) : 0f;
+                ? Mathf.Clamp(capsuleRadius * ProbeRadiusShrink, 0.05f, 0.15f) : 0f;
             float castRadius = hasCapsule ? capsuleRadius - skin : 0f;
             // The cast starts 0.1 m higher, so ground already touching the body is still hit; the
             // 0.1 is taken off again below.
-            Vector3 lift = Vector3.up * 0.1f;
+            Vector3 lift = Vector3.up * ProbeLift;
             float castDistance = 120.1f;
             int hitCount;
             if (hasCapsule && castRadius > 0.02f)
@@ -849,7 +848,7 @@ namespace DragonLord
                     normal = ProbeHits[nearest].normal;
                 }
                 // A hit at 2.3 m with a skin of 0.2 gives 2.3 - 0.1 - 0.2 = 2.0 m of clearance.
-                groundClearance = nearestDistance - 0.1f - skin;
+                groundClearance = nearestDistance - ProbeLift - skin;
                 groundY = feetY - groundClearance;
             }
 
@@ -860,7 +859,7 @@ namespace DragonLord
                 float seaLevel = zones.m_waterLevel;
                 // Water is only sampled with no ground hit, or ground less than 10 m above sea
                 // level.
-                if (!hit || groundY < seaLevel + 10f)
+                if (!hit || groundY < seaLevel + WaterProbeBand)
                 {
                     waterY = Floating.GetLiquidLevel(new Vector3(pos.x, seaLevel, pos.z), 1f, LiquidType.Water);
                 }
@@ -955,7 +954,7 @@ namespace DragonLord
             }
             if (GroundRunSpeed < 0f)
             {
-                GroundRunSpeed = Mathf.Max(origRunSpeed, 9f);
+                GroundRunSpeed = Mathf.Max(origRunSpeed, MinDefaultRunSpeed);
             }
             if (GroundBackSpeed < 0f)
             {
@@ -976,7 +975,7 @@ namespace DragonLord
 
         private static float TimeToTurn90(float turnSpeed)
         {
-            return MinDefaultTurnSpeed / Mathf.Max(turnSpeed, 1f);
+            return 180f / Mathf.Max(turnSpeed, 1f);
         }
 
         // Keep the monster AI from falling asleep under the rider.

@@ -46,8 +46,8 @@ namespace DragonLord
             // Back to cautious touchdown defaults
             TouchdownClearance   = 0.3f;
             TouchdownHold        = 0.25f;
-            TouchdownMaxSpeed    = RollAfterTakeoff;
-            TouchdownMaxSlope    = DiveSweepArc;
+            TouchdownMaxSpeed    = 2.5f;
+            TouchdownMaxSlope    = 55f;
             LandingAssistHeight  = 6f;
             LandingMinDescent    = 2f;
             SettleHeight         = 0.75f;
@@ -68,7 +68,7 @@ namespace DragonLord
             CameraEaseTime       = 0f;
 
             GroundSteerAngle     = 60f;
-            GroundFullSpeedAngle = AnimGlide;
+            GroundFullSpeedAngle = 25f;
             GroundTurnInPlaceAngle = 100f;
             GroundWalkSpeed      = -1f;
             GroundRunSpeed       = -1f;
@@ -112,7 +112,7 @@ namespace DragonLord
             if (boostActive)
             {
                 float elapsed = Time.time - takeoffTime;
-                float boostDecel = Mathf.Max(decelTime, DismountLavaMask);
+                float boostDecel = Mathf.Max(decelTime, 0.05f);
                 // Estimates the height the body still gains while the upward velocity decays over
                 // boostDecel. The result is doubled, and a negative estimate is ignored below.
                 float coastExtra = 2f * (flightVel.y * boostDecel + velocitySmoothRef.y * boostDecel * boostDecel * 0.25f);
@@ -120,7 +120,7 @@ namespace DragonLord
                 // The boost ends on any of three conditions: a push down, the time limit, or a
                 // predicted coast reaching within 0.3 m of the target height. Ending early lets
                 // the climb glide into the target instead of overshooting it.
-                if (vertical < -0.05f || elapsed > TakeoffBoostTime || predicted >= TakeoffBoostHeight - 0.3f)
+                if (vertical < -0.05f || elapsed > TakeoffBoostTime || predicted >= TakeoffBoostHeight - TakeoffBoostSlack)
                 {
                     boostActive = false;
                     Debug.Log($"[DragonLord][Ground] Take-off boost ended: clearance={hover:F2}m, glide to ~{predicted:F1}m (target {TakeoffBoostHeight:F1}m) after {elapsed:F2}s (limit {TakeoffBoostTime:F1}s{(vertical < -0.05f ? ", pilot pushes down" : "")})");
@@ -134,7 +134,7 @@ namespace DragonLord
                     smoothTime = Mathf.Min(smoothTime, accelTime);
                 }
             }
-            else if (settleSinking && Mathf.Abs(vertical) < DismountLavaMask)
+            else if (settleSinking && Mathf.Abs(vertical) < 0.05f)
             {
                 targetVel.y = -SettleSpeed / 2f;
                 smoothTime = Mathf.Min(smoothTime, accelTime);
@@ -144,7 +144,7 @@ namespace DragonLord
             {
                 // When the feet are below a water surface, the dragon is pushed up in proportion
                 // to depth, capped at 4 m/s. For example, 1.5 m under gives 1.5 m/s.
-                float byDepth = Mathf.Min(4f, (-hover) * 1f);
+                float byDepth = Mathf.Min(WaterLiftOutSpeed, (-hover) * WaterLiftGain);
                 if (targetVel.y < byDepth) { targetVel.y = byDepth; }
                 smoothTime = Mathf.Min(smoothTime, accelTime);
             }
@@ -220,7 +220,7 @@ namespace DragonLord
                 return;
             }
 
-            bool wantsUp = pl.vertical > DismountLavaMask;
+            bool wantsUp = pl.vertical > 0.05f;
             bool wantsDown = pl.vertical < -0.05f;
             float clearance = probeClearance;
             bool grace = boostActive || (Time.time - takeoffTime) < TakeoffGrace;
@@ -281,7 +281,7 @@ namespace DragonLord
             // A body the character reports as on the ground and awake may land from up to 1.5 m,
             // not just within TouchdownClearance.
             bool nearFloor = clearance <= TouchdownClearance
-                || (onGroundBody && clearance <= 1.5f);
+                || (onGroundBody && clearance <= ContactClearanceMax);
             if (grace || wantsUp || !deliberate || !nearFloor)
             {
                 // The hold timer decays at twice real time rather than resetting, so a brief
@@ -328,7 +328,7 @@ namespace DragonLord
         {
             takeoffTime = Time.time;
             // The boost is enabled only when height, speed and time all exceed the threshold.
-            boostActive = TakeoffBoostHeight > DismountLavaMask && TakeoffBoostSpeed > DismountLavaMask && TakeoffBoostTime > DismountLavaMask;
+            boostActive = TakeoffBoostHeight > 0.05f && TakeoffBoostSpeed > 0.05f && TakeoffBoostTime > 0.05f;
             settleTimer = 0f;
             settleSinking = false;
             touchTimer = 0f;
@@ -601,7 +601,7 @@ namespace DragonLord
             {
                 // Over water the first press is refused with a warning. A second press within 4 s
                 // passes, because the warning time has just been set.
-                if (OwnerSafeguards && probeKind == GroundFloor.Water && Time.time - lastWaterWarningTime > 4f)
+                if (OwnerSafeguards && probeKind == GroundFloor.Water && Time.time - lastWaterWarningTime > WaterConfirmSeconds)
                 {
                     lastWaterWarningTime = Time.time;
                     Debug.Log($"[DragonLord][Ground] Dismount over deep water: asked once more (clearance={clearance:F1}m)");
@@ -692,7 +692,7 @@ namespace DragonLord
                     // so the rider can stand there.
                     if (Physics.CheckCapsule(ground + Vector3.up * 0.65f, ground + Vector3.up * 1.4f, 0.45f, dismountMask, QueryTriggerInteraction.Ignore)) { continue; }
 
-                    Vector3 place = ground + Vector3.up * DismountLavaMask;
+                    Vector3 place = ground + Vector3.up * 0.05f;
                     float lowering = player.transform.position.y - place.y;
 
                     Rigidbody body = player.GetComponent<Rigidbody>();
@@ -728,12 +728,12 @@ namespace DragonLord
         {
             ZoneSystem zone = ZoneSystem.instance;
             // Ground more than 1 m under the world water level is unsafe.
-            if (zone != null && ground.y < zone.m_waterLevel - 1f)
+            if (zone != null && ground.y < zone.m_waterLevel - DismountMaxWade)
             {
                 return true;
             }
-            Heightmap lavaShore = floor != null ? floor.GetComponent<Heightmap>() : null;
-            return lavaShore != null && lavaShore.GetLava(ground) > DismountLavaMask;
+            Heightmap heightmap = floor != null ? floor.GetComponent<Heightmap>() : null;
+            return heightmap != null && heightmap.GetLava(ground) > DismountLavaMask;
         }
 
         public string DescribeGround()

@@ -163,7 +163,7 @@ namespace DragonLord
             float now = Time.time;
             // A requested sweep uses the configured cooldown, held within 0.5..30 s. A
             // self-started one waits at least 8 s.
-            float cooldown = asked ? Mathf.Clamp(TailSweepCooldown, 0.5f, 30f) : Mathf.Max(8f, TailSweepCooldown);
+            float cooldown = asked ? Mathf.Clamp(TailSweepCooldown, 0.5f, 30f) : Mathf.Max(TailSelfPause, TailSweepCooldown);
             if (now - lastTailEnd < cooldown)
             {
                 refusal = "not yet";
@@ -235,7 +235,7 @@ namespace DragonLord
             // The world is struck only in sweeps that were asked for. It is also left alone when a
             // player base lies within reach plus 8 m, unless burning buildings is allowed.
             tailWorld = TailSweepWorld && asked;
-            if (tailWorld && !DragonBreath.burnPlayerBuildings && EffectArea.IsPointInsideArea(pivot, EffectArea.Type.PlayerBase, tailReach + 8f) != null)
+            if (tailWorld && !DragonBreath.burnPlayerBuildings && EffectArea.IsPointInsideArea(pivot, EffectArea.Type.PlayerBase, tailReach + TailBaseMargin) != null)
             {
                 tailWorld = false;
                 baseNear = true;
@@ -276,9 +276,9 @@ namespace DragonLord
             float now = Time.time;
             if (now < nextTailSelfCheck) return;
             // The scan runs at most every 0.35 s. After a failure it waits 5 s.
-            nextTailSelfCheck = now + 0.35f;
+            nextTailSelfCheck = now + TailSelfCheck;
 
-            if (now - lastTailEnd < 8f || !BrainActive || !DragonCombat.GuardEnabled || brain.Order == DragonOrder.Stay || brain.ShowActive) return;
+            if (now - lastTailEnd < TailSelfPause || !BrainActive || !DragonCombat.GuardEnabled || brain.Order == DragonOrder.Stay || brain.ShowActive) return;
             if (cachedCharacter == null) return;
 
             try
@@ -294,7 +294,7 @@ namespace DragonLord
 
                     Vector3 offset = c.GetCenterPoint() - center;
                     // Only creatures between 3 m below and 6 m above are considered.
-                    if (offset.y < -3f || offset.y > 6f) continue;
+                    if (offset.y < -TailBandBelow || offset.y > TailBandAbove) continue;
                     offset.y = 0f;
                     if (offset.magnitude - Mathf.Clamp(c.GetRadius(), 0.3f, 6f) > reach) continue;
 
@@ -434,7 +434,7 @@ namespace DragonLord
             if (self == null) return;
 
             Vector3 pivot = transform.TransformPoint(tailPivot);
-            float below = tailAir ? 6f : 3f;
+            float below = tailAir ? TailBandBelowAir : TailBandBelow;
             Character attacker = self;
             HitData.HitType hitType = HitData.HitType.EnemyHit;
             Player local = Player.m_localPlayer;
@@ -457,7 +457,7 @@ namespace DragonLord
                 offset.y = 0f;
                 float radius = Mathf.Clamp(c.GetRadius(), 0.3f, 6f);
                 float dist = offset.magnitude;
-                if (dist - radius > tailReach || height < -below || height > 6f) continue;
+                if (dist - radius > tailReach || height < -below || height > TailBandAbove) continue;
 
                 float bearing = dist > 0.05f ? Mathf.Atan2(offset.x, offset.z) * Mathf.Rad2Deg : tailStartBearing;
                 // The angular half-width of the target, so its near edge is struck before its
@@ -485,8 +485,8 @@ namespace DragonLord
 
                 // Only small creatures are thrown. The force is applied only where this client
                 // owns the body.
-                if (radius <= 1.6f && !c.IsDead()) TailLaunch(c, dir);
-                if (tailSparks < 6)
+                if (radius <= TailLaunchMaxRadius && !c.IsDead()) TailLaunch(c, dir);
+                if (tailSparks < TailMaxSparks)
                 {
                     tailSparks++;
                     SpawnTailFx(tailSparkFx, point);
@@ -578,7 +578,7 @@ namespace DragonLord
                 float dist = offset.magnitude;
                 // Uses the same height band as creature hits: 3 m below on the ground, 6 m below
                 // in the air, and 6 m above.
-                if (dist > tailReach || height < -(tailAir ? 6f : 3f) || height > 6f) continue;
+                if (dist > tailReach || height < -(tailAir ? TailBandBelowAir : TailBandBelow) || height > TailBandAbove) continue;
 
                 TailWorldTarget target = default(TailWorldTarget);
                 target.collider = col;
@@ -614,19 +614,19 @@ namespace DragonLord
                     HitData hit = tailHit;
                     if (target.tree)
                     {
-                        hit.m_damage.m_chop = 400f;
+                        hit.m_damage.m_chop = TailWorldDamage;
                         hit.m_pushForce = 6f;
                         NoteTreeHit();
                     }
                     else if (target.rock)
                     {
-                        hit.m_damage.m_pickaxe = 400f;
+                        hit.m_damage.m_pickaxe = TailWorldDamage;
                     }
                     else
                     {
-                        hit.m_damage.m_blunt = 400f;
+                        hit.m_damage.m_blunt = TailWorldDamage;
                         hit.m_damage.m_chop = 200f;
-                        hit.m_damage.m_pickaxe = 400f;
+                        hit.m_damage.m_pickaxe = TailWorldDamage;
                         hit.m_radius = 4f;
                     }
                     // A tool tier of 100 lets the hit pass any tier check that asks for less.
@@ -698,7 +698,7 @@ namespace DragonLord
         public void LandingThud()
         {
             // The thud follows the landing by 0.3 s.
-            if (HeavySteps) thudAt = Time.time + 0.3f;
+            if (HeavySteps) thudAt = Time.time + LandingThudDelay;
         }
 
         private void FindFootsteps()

@@ -18,7 +18,7 @@ namespace DragonLord
             // Neither key, or both keys in the same frame, is not a tap.
             if (left == right) return;
             float t = Time.time;
-            float window = Mathf.Clamp(RollDoubleTapWindow, SharpTurnHold, PlungeTouch);
+            float window = Mathf.Clamp(RollDoubleTapWindow, 0.15f, 0.6f);
             int dir = 0;
             if (left)
             {
@@ -69,7 +69,7 @@ namespace DragonLord
             // For example, a double tap 0.8 s after the last roll ended is refused silently,
             // because the asked-for cooldown is 1 s. Without a double tap, RollCooldown applies
             // instead. The take-off cooldown applies in both cases.
-            if (now - lastRollEnd < (asked ? 1f : RollCooldown) || now - takeoffTime < RollAfterTakeoff) return false;
+            if (now - lastRollEnd < (asked ? AskedRollPause : RollCooldown) || now - takeoffTime < RollAfterTakeoff) return false;
             // a roll swings the whole model around: refused too close to the ground
             if (GroundClearance < RollMinClearance)
             {
@@ -157,9 +157,9 @@ namespace DragonLord
             if (animator == null) return 0f;
             // A one-shot blend length, when set, overrides LandBlendTime. It is reset to -1 so it
             // applies to this landing only.
-            float length = landBlendOnce > DismountLavaMask ? landBlendOnce : LandBlendTime;
+            float length = landBlendOnce > 0.05f ? landBlendOnce : LandBlendTime;
             landBlendOnce = -1f;
-            if (length > DismountLavaMask)
+            if (length > 0.05f)
             {
                 try
                 {
@@ -261,11 +261,11 @@ namespace DragonLord
             // its cooldown while the sweep owns the pose.
             Quaternion spin = RollStep();
             if (TailSweepStep()) return;
-            Quaternion flare;
-            bool flaring = TailAirTurn(out flare);
-            bool mode = currentState == MountState.Flying || currentState == MountState.FreeFlight;
-            bool smooth = SmoothAttitude && mode && attitudeSteps >= 2;
-            if (!smooth && rollDir == 0 && !flaring)
+            Quaternion tailTurn;
+            bool tailTurning = TailAirTurn(out tailTurn);
+            bool inFlight = currentState == MountState.Flying || currentState == MountState.FreeFlight;
+            bool smooth = SmoothAttitude && inFlight && attitudeSteps >= 2;
+            if (!smooth && rollDir == 0 && !tailTurning)
             {
                 // plain flight: put the body back once
                 if (visualPosed) ReleaseFlightVisual();
@@ -284,7 +284,7 @@ namespace DragonLord
             // swings around it. For example, with the pivot at (0,3,0) and the rest at (0,0,0),
             // half a roll puts the Visual at (0,6,0).
             if (rollDir != 0) pivot = rollPivot + spin * (visualRestPos - rollPivot);
-            else if (flaring) { spin = flare; pivot = tailPivot + flare * (visualRestPos - tailPivot); }
+            else if (tailTurning) { spin = tailTurn; pivot = tailPivot + tailTurn * (visualRestPos - tailPivot); }
             else spin = Quaternion.identity;
             rollVisual.localRotation = SafeRot(show * spin, Quaternion.identity);
             // The position is turned by the attitude too, so the pivot offset follows the shown
@@ -394,7 +394,7 @@ namespace DragonLord
             cameraEaseRestoresMax = false;
             if (!haveLive) return; // nothing readable to ease
 
-            if (CameraEaseTime > DismountLavaMask)
+            if (CameraEaseTime > 0.05f)
             {
                 cameraEasing = true;
                 cameraEaseTarget = mountCameraDistance;
@@ -422,7 +422,7 @@ namespace DragonLord
             // restore.
             if (!cameraWasModified || cam == null || savedCameraDistance <= 0f) { cameraEasing = false; return; }
             float live;
-            if (CameraEaseTime > DismountLavaMask && TryGetCameraDistance(cam, out live))
+            if (CameraEaseTime > 0.05f && TryGetCameraDistance(cam, out live))
             {
                 cameraEasing = true;
                 cameraEaseRestoresMax = true;
@@ -452,11 +452,11 @@ namespace DragonLord
             float live;
             if (cam == null || !TryGetCameraDistance(cam, out live)) { cameraEasing = false; return; }
             // A negative last-written value disables grab detection.
-            bool grabbed = cameraLastWritten >= 0f && Mathf.Abs(live - cameraLastWritten) > DismountLavaMask;
+            bool grabbed = cameraLastWritten >= 0f && Mathf.Abs(live - cameraLastWritten) > 0.05f;
             // Unscaled delta time keeps the ease running while game time is paused or slowed. The
             // smooth time is half the configured ease time.
-            float next = Mathf.SmoothDamp(live, cameraEaseTarget, ref cameraEaseVelocity, Mathf.Max(DismountLavaMask, CameraEaseTime * 0.5f), float.PositiveInfinity, Time.unscaledDeltaTime);
-            bool arrived = Mathf.Abs(next - cameraEaseTarget) < DismountLavaMask;
+            float next = Mathf.SmoothDamp(live, cameraEaseTarget, ref cameraEaseVelocity, Mathf.Max(0.05f, CameraEaseTime * 0.5f), float.PositiveInfinity, Time.unscaledDeltaTime);
+            bool arrived = Mathf.Abs(next - cameraEaseTarget) < 0.05f;
             if (!grabbed)
             {
                 // On arrival the exact target is written, so no small remainder is left.
@@ -578,7 +578,7 @@ namespace DragonLord
                 {
                     // Readings come 0.2 s apart, for example at +0.0, +0.2 and +0.4 s, until
                     // PoseSeriesSeconds have passed.
-                    poseNext = now + 0.2f;
+                    poseNext = now + PoseSeriesInterval;
                     LogPose(now - poseStart);
                 }
             }
@@ -640,20 +640,20 @@ namespace DragonLord
                 float spd = cachedRigidbody.linearVelocity.magnitude;
                 // The span is at least 1 m/s, so the division stays finite. For example, with a
                 // start of 10 and full speed of 30, 20 m/s gives 0.5.
-                float full = Mathf.Max(1f, StreamFullSpeed - StreamStartSpeed);
-                target = Mathf.Clamp01((spd - StreamStartSpeed) / full);
+                float span = Mathf.Max(1f, StreamFullSpeed - StreamStartSpeed);
+                target = Mathf.Clamp01((spd - StreamStartSpeed) / span);
                 // Counts as truly fast from 80 % of the stream start speed.
                 bool physical = spd >= StreamStartSpeed * 0.8f;
                 if (StreamsOnlyGliding)
                 {
                     // scaled by how far the wing animation has built up
-                    float wings = Mathf.InverseLerp(16f, StreamWingsFull, animForwardSpeed);
-                    if (physical) target = Mathf.Max(target, PlungeTouch);
+                    float wings = Mathf.InverseLerp(StreamWingsFrom, StreamWingsFull, animForwardSpeed);
+                    if (physical) target = Mathf.Max(target, 0.6f);
                     target *= wings;
                 }
                 else if (pilot.sprint && physical)
                 {
-                    target = Mathf.Max(target, PlungeTouch);
+                    target = Mathf.Max(target, 0.6f);
                 }
             }
 
@@ -663,8 +663,8 @@ namespace DragonLord
             if (!streamsBuilt && !(target > 0.001f)) return;
             if (!streamsBuilt && !BuildStreams()) return;
 
-            // The strength moves toward the target by RollAfterTakeoff units per second.
-            float fade = Time.deltaTime * RollAfterTakeoff;
+            // The strength moves toward the target by 2.5 units per second.
+            float fade = Time.deltaTime * 2.5f;
             streamStrength = Mathf.MoveTowards(streamStrength, target, fade);
             // Separate on and off thresholds stop the trails flickering when the target hovers
             // near one value.
@@ -678,7 +678,7 @@ namespace DragonLord
                 StreamPoint sp = streamPoints[i];
                 if (sp.bone == null || sp.trail == null) continue;
                 // point 4 belongs to the tail arc while it runs
-                if (i == 4 && tailDir != 0) continue;
+                if (i == TailStream && tailDir != 0) continue;
                 Vector3 w = sp.bone.TransformPoint(sp.localTip);
                 // an invalid point keeps the trail's last known place
                 if (float.IsNaN(w.x) || float.IsNaN(w.y) || float.IsNaN(w.z)) continue;
@@ -711,12 +711,12 @@ namespace DragonLord
                 {
                     // Index 4 of StreamBones is the tail tip, the same index the stream points
                     // use.
-                    if (all[i] != null && all[i].name == StreamBones[4]) { tailTipBone = all[i]; break; }
+                    if (all[i] != null && all[i].name == StreamBones[TailStream]) { tailTipBone = all[i]; break; }
                 }
             }
             if (tailTipBone != null)
             {
-                Vector3 w = tailTipBone.TransformPoint(StreamTips[4]);
+                Vector3 w = tailTipBone.TransformPoint(StreamTips[TailStream]);
                 if (!float.IsNaN(w.x) && !float.IsNaN(w.y) && !float.IsNaN(w.z)) return w;
             }
             // Nine metres behind the origin along the heading, for a model without the bone or
@@ -734,8 +734,8 @@ namespace DragonLord
             if (!AirStreams) return null;
             if (!streamsBuilt && !BuildStreams()) return null;
             // Point 4 must exist. A failed build leaves an empty array, which ends up here.
-            if (streamPoints == null || streamPoints.Length <= 4) return null;
-            StreamPoint sp = streamPoints[4];
+            if (streamPoints == null || streamPoints.Length <= TailStream) return null;
+            StreamPoint sp = streamPoints[TailStream];
             return sp != null && sp.bone != null && sp.trail != null && sp.holder != null ? sp : null;
         }
 
@@ -753,7 +753,7 @@ namespace DragonLord
             sp.holder.transform.position = sp.lastPos;
             sp.trail.Clear();
             sp.trail.startWidth = TailArcWidth;
-            sp.trail.time = 0.4f;
+            sp.trail.time = TailArcSeconds;
             sp.trail.emitting = true;
         }
 
@@ -763,8 +763,8 @@ namespace DragonLord
         /// </summary>
         private void MoveTailArc()
         {
-            if (!streamsBuilt || streamPoints == null || streamPoints.Length <= 4) return;
-            StreamPoint sp = streamPoints[4];
+            if (!streamsBuilt || streamPoints == null || streamPoints.Length <= TailStream) return;
+            StreamPoint sp = streamPoints[TailStream];
             if (sp == null || sp.bone == null || sp.trail == null || sp.holder == null || !sp.trail.emitting) return;
             Vector3 w = sp.bone.TransformPoint(sp.localTip);
             if (float.IsNaN(w.x) || float.IsNaN(w.y) || float.IsNaN(w.z)) return;
@@ -777,8 +777,8 @@ namespace DragonLord
         /// </summary>
         private void StopTailArc()
         {
-            if (!streamsBuilt || streamPoints == null || streamPoints.Length <= 4) return;
-            StreamPoint sp = streamPoints[4];
+            if (!streamsBuilt || streamPoints == null || streamPoints.Length <= TailStream) return;
+            StreamPoint sp = streamPoints[TailStream];
             // While the streams themselves emit, point 4 keeps emitting as an ordinary stream.
             if (sp != null && sp.trail != null && !streamsEmitting) sp.trail.emitting = false;
         }
