@@ -158,8 +158,8 @@ namespace DragonLord
         private float dFlat;                      // horizontal distance dragon -> player
         private float dVert;                      // dragon.y - player.y
         /// <summary>
-        /// A metre of height difference weighs 2.5 times a metre of flat distance, because the
-        /// factor is ObstacleProbeRadius (2.5). For example, 10 m flat and 20 m below gives dEff =
+        /// A metre of height difference weighs 2.5 times a metre of flat distance.
+        /// For example, 10 m flat and 20 m below gives dEff =
         /// max(10, 50) = 50.
         /// </summary>
         private float dEff;                       // max(dFlat, |dVert| * 2.5)
@@ -930,11 +930,10 @@ namespace DragonLord
             dVert = rel.y;
             rel.y = 0f;
             dFlat = rel.magnitude;
-            // Uses ObstacleProbeRadius (2.5) as the vertical weight, so changing the probe radius
-            // also changes every dEff threshold. With dFlat 10 m and dVert -20 m, dEff is max(10,
+            // Uses 2.5 as the vertical weight. With dFlat 10 m and dVert -20 m, dEff is max(10,
             // 20 * 2.5) = 50 m, so the dragon takes off (FlyDistance 65 m) only once that passes
             // 65.
-            dEff = Mathf.Max(dFlat, Mathf.Abs(dVert) * ObstacleProbeRadius);
+            dEff = Mathf.Max(dFlat, Mathf.Abs(dVert) * 2.5f);
         }
 
         /// <summary>
@@ -1708,13 +1707,13 @@ namespace DragonLord
                 vTarget = Mathf.Min(cruise, Mathf.Max(ArriveGain() * dGoal, MinApproachSpeed));
             }
 
-            UpdateLookahead(now, toGoal, dist, 5f);
+            UpdateLookahead(now, toGoal, dist, EngageMinClearance);
             vTarget = Mathf.Min(vTarget, laSpeedCap);
-            PlanAltitude(tp.y + h, 5f, dt);
+            PlanAltitude(tp.y + h, EngageMinClearance, dt);
 
             if (vTarget > 0.8f)
             {
-                Steer(toGoal, vTarget, sprintFar && dGoal > ComeHereFlyDistance);
+                Steer(toGoal, vTarget, sprintFar && dGoal > 25f);
             }
             else
             {
@@ -1745,7 +1744,7 @@ namespace DragonLord
         /// </summary>
         private void UpdateFiringState()
         {
-            bool now = false;
+            bool inPosition = false;
             if (activity == Activity.Engage && mount.currentState == DragonLordMount.MountState.FreeFlight)
             {
                 Character target = engageTarget;
@@ -1761,15 +1760,15 @@ namespace DragonLord
                     {
                         // Hysteresis: once firing, range may stretch to 108 % and aim error to
                         // 1.8x the face angle (36 deg). Starting needs 95 % range and 20 deg.
-                        now = dist <= range * 1.08f && error <= EngageFaceAngle * 1.8f;
+                        inPosition = dist <= range * 1.08f && error <= EngageFaceAngle * 1.8f;
                     }
                     else
                     {
-                        now = dist <= range * 0.95f && error <= EngageFaceAngle;
+                        inPosition = dist <= range * 0.95f && error <= EngageFaceAngle;
                     }
                 }
             }
-            inFiring = now;
+            inFiring = inPosition;
         }
 
         private float BreathRange()
@@ -1961,8 +1960,8 @@ namespace DragonLord
             float downSpeed = c > FlareHeight ? maxDown : Mathf.Lerp(MinTouchdownSpeed, LandDescentSpeed, Mathf.Clamp01(c / FlareHeight));
             // The minimum down command is min(0.15, max(0.05, 4 / unit vertical)). A weak vertical
             // force still makes the dragon sink.
-            float gain = Mathf.Min(MinDescendCommand, Mathf.Max(0.05f, 4f / UnitVertical()));
-            pilot.vertical = -Mathf.Clamp(downSpeed / UnitVertical(), gain, 1f);
+            float minCommand = Mathf.Min(MinDescendCommand, Mathf.Max(0.05f, 4f / UnitVertical()));
+            pilot.vertical = -Mathf.Clamp(downSpeed / UnitVertical(), minCommand, 1f);
 
             // Fallback touchdown: near ground and nearly still over land
             if (c < LandedClearance && speedFlat < 3f && OverLand(pos))
@@ -2195,13 +2194,13 @@ namespace DragonLord
                     return false;                   // on top of the player
                 }
                 // Not far above or below the player's own height
-                if (landCenterIsPlayer && Mathf.Abs(ground - playerPos.y) * ObstacleProbeRadius > FlyDistance * 0.75f)
+                if (landCenterIsPlayer && Mathf.Abs(ground - playerPos.y) * 2.5f > FlyDistance * 0.75f)
                 {
                     return false;
                 }
             }
             // The cross half-width is at least 3.15 m at the defaults (0.7 * 4.5).
-            float R = Mathf.Max(ObstacleProbeRadius, LandClearRadius * 0.7f);
+            float R = Mathf.Max(2.5f, LandClearRadius * 0.7f);
             float gE, gW, gN, gS;
             if (!zs.GetGroundHeight(p + new Vector3(R, 0f, 0f), out gE) ||
                 !zs.GetGroundHeight(p + new Vector3(-R, 0f, 0f), out gW) ||
@@ -2446,15 +2445,15 @@ namespace DragonLord
 
             // Where the breath line, pitched down by StrafeLookDown, meets the
             // prey's height, measured along the run from the prey
-            float gl = Mathf.Clamp(StrafeLookDown, 15f, 75f) * Mathf.Deg2Rad;
+            float lookDownRad = Mathf.Clamp(StrafeLookDown, 15f, 75f) * Mathf.Deg2Rad;
             Vector3 breathOrigin = mount.breath != null ? mount.breath.Origin : pos + Vector3.up * 4f;
             float heightDelta = Mathf.Max(1f, breathOrigin.y - strafeAnchor.y);
             Vector3 toOrigin = breathOrigin - strafeAnchor;
             toOrigin.y = 0f;
             // Where the breath, pitched down by StrafeLookDown, meets the prey's height, measured
             // along the run. Origin 10 m above at 40 deg lands about 11.9 m ahead of the origin.
-            float predictedMid = Vector3.Dot(toOrigin, manDir) + heightDelta / Mathf.Tan(gl);
-            strafeAim = (fwdFlat * Mathf.Cos(gl) + Vector3.down * Mathf.Sin(gl)).normalized;
+            float predictedMid = Vector3.Dot(toOrigin, manDir) + heightDelta / Mathf.Tan(lookDownRad);
+            strafeAim = (fwdFlat * Mathf.Cos(lookDownRad) + Vector3.down * Mathf.Sin(lookDownRad)).normalized;
             bool aimed = side < 8f && Vector3.Angle(fwdFlat, manDir) < 25f;
             // Fires only on the line (under 8 m off, 25 deg), with the predicted impact between
             // StrafeLead before the prey and StrafeTrail past it.
@@ -2777,14 +2776,14 @@ namespace DragonLord
 
         private float ArriveGain()
         {
-            // Proportional gain of one think interval per acceleration time, capped at 0.55 /s.
+            // Proportional gain of 0.25 per acceleration time, capped at 0.55 /s.
             // With accelTime 1 s a 20 m gap asks for 5 m/s.
-            return Mathf.Min(0.55f, ThinkInterval / Mathf.Max(mount.accelTime, 0.1f));
+            return Mathf.Min(0.55f, 0.25f / Mathf.Max(mount.accelTime, 0.1f));
         }
 
         private float AltitudeGain()
         {
-            return Mathf.Min(0.55f, ThinkInterval / Mathf.Max(mount.accelTime, 0.1f));
+            return Mathf.Min(0.55f, 0.25f / Mathf.Max(mount.accelTime, 0.1f));
         }
 
         /// <summary>
@@ -2848,7 +2847,7 @@ namespace DragonLord
             }
             // Speed scale falls linearly from 1 at 30 deg heading error to the 0.15 floor at about
             // 81 deg. 60 deg gives 0.5.
-            float s = Mathf.Max(MinDescendCommand, 1f - Mathf.Clamp01((err - 30f) / 60f));
+            float s = Mathf.Max(0.15f, 1f - Mathf.Clamp01((err - 30f) / 60f));
             float vEff = vTarget * s;
             if (!thrustOk || vEff < 0.8f)
             {
@@ -4159,10 +4158,10 @@ namespace DragonLord
                     showRollPending = false;
                 }
             }
-            bool out0 = now - showPhaseStart > ShowFlyOutTimeout;
-            if (dist < 16f || out0)
+            bool timeout = now - showPhaseStart > ShowFlyOutTimeout;
+            if (dist < 16f || timeout)
             {
-                if (out0)
+                if (timeout)
                 {
                     Debug.Log(Tag + string.Format("show: the start of the line was not reached in {0:F0} s ({1:F0} m off): turning in from here",
                         ShowFlyOutTimeout, dist));
@@ -4198,10 +4197,10 @@ namespace DragonLord
             }
             ShowSteer(ShowKeepClose(toGoal, pos), Mathf.Min(ShowSpeed * 0.5f, Mathf.Max(laSpeedCap, 6f)));
             pilot.attackRun = true;
-            bool out0 = now - showPhaseStart > ShowTurnInTimeout;
-            if (angle < 20f || out0)
+            bool timeout = now - showPhaseStart > ShowTurnInTimeout;
+            if (angle < 20f || timeout)
             {
-                if (out0)
+                if (timeout)
                 {
                     Debug.Log(Tag + string.Format("show: the turn was not finished in {0:F0} s (nose {1:F0} deg off the spot): running from here",
                         ShowTurnInTimeout, angle));
@@ -4470,11 +4469,11 @@ namespace DragonLord
             // distance of 34 m.
             Vector3 aimPoint = ShowGroundBelow(showAnchor + Quaternion.AngleAxis(sweep, Vector3.up) * outward * ShowHoverShort);
             Vector3 origin = mount.breath != null ? mount.breath.Origin : pos + Vector3.up * 4f;
-            Vector3 ap = aimPoint - origin;
-            float apDist = ap.magnitude;
-            Vector3 aim = apDist > 0.1f ? ap / apDist : fwdFlat;
+            Vector3 toAim = aimPoint - origin;
+            float aimDist = toAim.magnitude;
+            Vector3 aim = aimDist > 0.1f ? toAim / aimDist : fwdFlat;
             bool facing = toSpot.sqrMagnitude < 0.01f || Vector3.Angle(fwdFlat, toSpot) < 30f;
-            bool want = facing && apDist <= BreathRange() * 0.98f && !mount.IsRolling;
+            bool want = facing && aimDist <= BreathRange() * 0.98f && !mount.IsRolling;
             ShowFire(want, aim, true);
             if (want)
             {
@@ -4737,13 +4736,13 @@ namespace DragonLord
                 }
                 point = reference + flat * maxRange;
             }
-            Vector3 out1 = point - reference;
-            out1.y = 0f;
+            Vector3 flatOffset = point - reference;
+            flatOffset.y = 0f;
             // A hit beyond range is pulled back along its bearing to the range, then put on the
             // ground.
-            if (out1.magnitude > maxRange)
+            if (flatOffset.magnitude > maxRange)
             {
-                point = reference + out1.normalized * maxRange;
+                point = reference + flatOffset.normalized * maxRange;
             }
             spot = ShowGroundBelow(point);
             return true;
@@ -4790,7 +4789,7 @@ namespace DragonLord
             Vector3 rightOfFront = new Vector3(-front.z, 0f, front.x);
             Vector3 pos = tf.position;
             float turn = Mathf.Max(mount.turnRate, 10f);
-            float fwd = ShowLimit(ShowFrontDistance, 0.27f);
+            float frontDistance = ShowLimit(ShowFrontDistance, 0.27f);
             float fireStart = ShowFireStart();
             float settle = fireStart + ShowRunSettle;
             float startMax = ShowLimit(ShowStartLimit, 0.52f);
@@ -4813,7 +4812,7 @@ namespace DragonLord
             showPrey = prey;
             showPreyPass = prefer;
             float bestScore = float.MaxValue;
-            Vector3 bestCenter = prefer ? preyGround : ShowGroundBelow(showAnchor + front * fwd);
+            Vector3 bestCenter = prefer ? preyGround : ShowGroundBelow(showAnchor + front * frontDistance);
             Vector3 bestDir = prefer ? preyDir : rightOfFront;
             float bestRunIn = settle;
             for (int c = 0; c < ShowCandidates; c++)
@@ -4829,7 +4828,7 @@ namespace DragonLord
                 {
                     Vector3 jitter = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), Vector3.up) *
                                      Vector3.forward * UnityEngine.Random.Range(0f, ShowFrontJitter);
-                    center = ShowGroundBelow(showAnchor + front * fwd + jitter);
+                    center = ShowGroundBelow(showAnchor + front * frontDistance + jitter);
                     wantDir = Quaternion.AngleAxis(UnityEngine.Random.Range(-ShowTiltMax, ShowTiltMax), Vector3.up) * rightOfFront;
                 }
                 for (int side = 0; side < (showBurn ? 1 : 2); side++)
