@@ -614,24 +614,24 @@ namespace DragonLord
         private const float DefSoundVolume = 0.8f;
 
         // Burning damage per second to every enemy in the cone.
-        public static float fireDamagePerSecond = 1400f;
+        public static float fireDamagePerSecond = DefFireDamagePerSecond;
 
         // Extra instant (blunt) damage per second.
-        public static float blastDamagePerSecond = 285f;
+        public static float blastDamagePerSecond = DefBlastDamagePerSecond;
         // Reach of the damage cone, before the dragon's scale is applied.
-        public static float baseRange = 60f;
+        public static float baseRange = DefBaseRange;
         /// <summary>
         /// Clamped to 1..80 degrees wherever the cone is built.
         /// </summary>
-        public static float coneHalfAngle = 30f;
+        public static float coneHalfAngle = DefConeHalfAngle;
         // The aim is clamped around the body's forward direction: at most aimLimitAngle to the side and
         // upward, aimDownLimit downward (degrees).
-        public static float aimLimitAngle = 120f;
+        public static float aimLimitAngle = DefAimLimitAngle;
         /// <summary>
         /// ClampAim clamps aimLimitAngle to 5..170 and this value to 5..89. Upward pitch is limited
         /// to min(aimLimitAngle, 89).
         /// </summary>
-        public static float aimDownLimit = 80f;
+        public static float aimDownLimit = DefAimDownLimit;
         // The breath wrecks the world: trees come down, rock and ore break, the world's own buildings burn.
         public static bool damageWorldObjects = true;
         // Damage per second against world objects.
@@ -648,18 +648,18 @@ namespace DragonLord
         /// <summary>
         /// Floored at 1 s where used. Zero or less turns the ground fire off entirely.
         /// </summary>
-        public static float groundFireSeconds = 10f;
+        public static float groundFireSeconds = DefGroundFireSeconds;
         // Size of one patch, as a multiple of the vanilla burning-house fire.
-        public static float groundFireSize = 1.6f;
+        public static float groundFireSize = DefGroundFireSize;
         /// <summary>
         /// Rounded where used. Below 1 disables ground fire. The cap is clamped to 40 patches, or
         /// 60 with ShowBoost (which triples it).
         /// </summary>
         public static float groundFireMax = DefGroundFireMax;
         // Burning damage per second to enemies that stand in a patch.
-        public static float groundFireDamagePerSecond = 60f;
+        public static float groundFireDamagePerSecond = DefGroundFireDamage;
         // Smoke over the burning ground (and a last puff when a patch goes out); 0 = none.
-        public static float groundSmoke = 1.5f;
+        public static float groundSmoke = DefGroundSmoke;
         // Rider: bends the stream from the mouth onto the point under the crosshair.
         public static bool aimAtCrosshair = true;
 
@@ -668,13 +668,13 @@ namespace DragonLord
         public static int visualSource = SourceAuto;
 
         // Visual tuning, all relative to whichever source was loaded.
-        public static float flameSize = 2f;              // Particle size multiplier
-        public static float flameSpeed = 1.5f;           // Particle speed multiplier
-        public static float flameLifetime = 1.5f;        // Particle lifetime multiplier
-        public static float flameDensity = 2f;           // Emission rate multiplier
+        public static float flameSize = DefFlameSize;    // Particle size multiplier
+        public static float flameSpeed = DefFlameSpeed;  // Particle speed multiplier
+        public static float flameLifetime = DefFlameLifetime;  // Particle lifetime multiplier
+        public static float flameDensity = DefFlameDensity;  // Emission rate multiplier
         public static float mouthWidth = DefMouthWidth;   // Width of the jet at the mouth, in meters
         // Width of the jet 5 m from the mouth, in meters; 0 = the vanilla growth.
-        public static float jetSwell = 3f;
+        public static float jetSwell = DefJetSwell;
         // Plume width multiplier, and the focused jet that replaces the plume and ends where it is aimed.
         public static float flameThickness = DefFlameThickness;
         public static bool jetFocus = DefJetFocus;
@@ -692,8 +692,8 @@ namespace DragonLord
         /// <summary>
         /// Clamped to 3..40 m where used, then multiplied by the dragon scale.
         /// </summary>
-        public static float coreLength = 13f;
-        public static float inheritFlightSpeed = 1.33f;  // Share of the flight speed along the stream added to the flames
+        public static float coreLength = DefCoreLength;
+        public static float inheritFlightSpeed = DefInheritFlightSpeed;  // Share of the flight speed along the stream added to the flames
 
         // Names of the palettes ApplyPalette picks from, in index order.
         public static readonly string[] PaletteNames = new string[] { "Campfire", "Cultist", "Lava", "Frostfire", "Fader" };

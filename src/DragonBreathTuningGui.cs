@@ -19,15 +19,15 @@ namespace DragonLord
         {
             if (source == SourceCold)
             {
-                flameSize = 0.8f;
-                flameSpeed = 1.0f;
-                flameLifetime = 1.0f;
+                flameSize = DefColdSize;
+                flameSpeed = DefColdSpeed;
+                flameLifetime = DefColdLifetime;
             }
             else
             {
-                flameSize = 2.0f;
-                flameSpeed = 1.5f;
-                flameLifetime = 1.5f;
+                flameSize = DefFlameSize;
+                flameSpeed = DefFlameSpeed;
+                flameLifetime = DefFlameLifetime;
             }
             // Anything other than the cold breath counts as the Fader flames.
             tunedForSource = source == SourceCold ? SourceCold : SourceFader;

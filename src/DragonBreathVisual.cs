@@ -102,9 +102,6 @@ namespace DragonLord
         private const float FocusHold = 0.45f;
         private const float FocusFadeFrom = 0.8f;
         private const float FocusRate = 1.5f;
-        /// <summary>
-        /// Also the shortest life ApplyFocusLife allows.
-        /// </summary>
         private const float FocusSpeedSpread = 0.08f;
         private const float FocusMinLength = 10f;
         private const float FocusLengthRate = 110f;
@@ -497,12 +494,12 @@ namespace DragonLord
             }
 
             // Every non-particle renderer; the recolorable ParticleSystemRenderers stay.
-            Renderer[] rends2 = root.GetComponentsInChildren<Renderer>(true);
-            for (int i = 0; i < rends2.Length; i++)
+            Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
+            for (int i = 0; i < renderers.Length; i++)
             {
-                if (rends2[i] != null && !(rends2[i] is ParticleSystemRenderer))
+                if (renderers[i] != null && !(renderers[i] is ParticleSystemRenderer))
                 {
-                    rends2[i].enabled = false;
+                    renderers[i].enabled = false;
                     rends++;
                 }
             }
@@ -690,8 +687,8 @@ namespace DragonLord
             {
                 // The shape's own rotation is applied to +Z in world space, then brought back into
                 // the clone root's local frame.
-                Vector3 wd = chosen.ps.transform.rotation * (Quaternion.Euler(chosen.ps.shape.rotation) * Vector3.forward);
-                detectedAxis = root.transform.InverseTransformDirection(wd).normalized;
+                Vector3 worldDirection = chosen.ps.transform.rotation * (Quaternion.Euler(chosen.ps.shape.rotation) * Vector3.forward);
+                detectedAxis = root.transform.InverseTransformDirection(worldDirection).normalized;
             }
             else
             {
@@ -831,15 +828,15 @@ namespace DragonLord
                     }
                     else
                     {
-                        float tmul = Mathf.Clamp(flameThickness, 0.3f, 4f);
+                        float thickness = Mathf.Clamp(flameThickness, 0.3f, 4f);
                         UnfocusJet(p);
-                        main.startSize = ScaleAdd(p.size, size * tmul, 0f);
-                        ParticleSystem.LimitVelocityOverLifetimeModule llol = p.ps.limitVelocityOverLifetime;
+                        main.startSize = ScaleAdd(p.size, size * thickness, 0f);
+                        ParticleSystem.LimitVelocityOverLifetimeModule limit = p.ps.limitVelocityOverLifetime;
                         // Drag is divided by the square of the thickness: a plume twice as thick
                         // gets a quarter of the vanilla drag.
-                        llol.drag = ScaleAdd(p.drag, 1f / (tmul * tmul), 0f);
+                        limit.drag = ScaleAdd(p.drag, 1f / (thickness * thickness), 0f);
                         main.startColor = heat > 0.001f ? LiftStart(p, 1f) : p.startColor;
-                        ShapeJet(p, mouth, size * tmul, life, dragonScale, tmul, heat);
+                        ShapeJet(p, mouth, size * thickness, life, dragonScale, thickness, heat);
                     }
                 }
             }
@@ -1038,7 +1035,7 @@ namespace DragonLord
             float speed = Mathf.Max(1f, p.avgSpeed * Mathf.Max(0.01f, flameSpeed * DragonScale()) + appliedInheritedSpeed);
             // The life that carries a particle the length at mean speed. For example, 60 m at 30
             // m/s gives 60 / 21 = 2.86 s. It is clamped to 0.08..6 s.
-            float life = Mathf.Clamp(length / (speed * FocusMeanSpeed), FocusSpeedSpread, 6f);
+            float life = Mathf.Clamp(length / (speed * FocusMeanSpeed), 0.08f, 6f);
             // Without force, changes under 3 percent are skipped, so the module is not rewritten
             // every frame.
             if (!force && p.focusLife > 0f && Mathf.Abs(life - p.focusLife) < 0.03f * p.focusLife)
