@@ -911,9 +911,9 @@ namespace DragonLord {
             wasManeuvering = false;
             // The first maneuver roll can come 0.3 s after acquiring; after that the pause is
             // taken from maneuverPauseMin to maneuverPauseMax.
-            nextManeuverRoll = now + RampagePickInterval;
-            Player pl = Player.m_localPlayer;
-            float distFromPlayer = pl != null ? Vector3.Distance(target.transform.position, pl.transform.position) : -1f;
+            nextManeuverRoll = now + 0.3f;
+            Player player = Player.m_localPlayer;
+            float distFromPlayer = player != null ? Vector3.Distance(target.transform.position, player.transform.position) : -1f;
             float distFromDragon = Vector3.Distance(target.transform.position, dragonTransform.position);
             // The give-up budget grows with the distance to fly. A target 40 m off gives 20 + 40 /
             // 8 = 25 s.
@@ -929,8 +929,8 @@ namespace DragonLord {
                 if (roarOnEngage) {
                     mount.Roar();
                 }
-                if (!byPlayer && announceFights && pl != null) {
-                    pl.Message(MessageHud.MessageType.TopLeft, "DragonLord attacks " + targetLabel, 0, null, false);
+                if (!byPlayer && announceFights && player != null) {
+                    player.Message(MessageHud.MessageType.TopLeft, "DragonLord attacks " + targetLabel, 0, null, false);
                 }
             }
         }

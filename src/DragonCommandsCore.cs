@@ -333,13 +333,13 @@ namespace DragonLord {
             Vector3 dir = view.forward;
             float reach = Mathf.Max(1f, DragonCombat.attackRayRange);
             Transform self = transform;
-            Transform me = player.transform;
+            Transform playerTransform = player.transform;
 
             // The nearest solid surface (not the dragon, not the player) ends the search.
             int count = Physics.RaycastNonAlloc(origin, dir, aimHits, reach, blockMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++) {
                 Collider hit = aimHits[i].collider;
-                if (hit == null || hit.transform.IsChildOf(self) || hit.transform.IsChildOf(me)) {
+                if (hit == null || hit.transform.IsChildOf(self) || hit.transform.IsChildOf(playerTransform)) {
                     continue;
                 }
                 reach = Mathf.Min(reach, aimHits[i].distance);

@@ -895,9 +895,7 @@ namespace DragonLord
                }
 
                string showResult;
-               bool showStarted = brain.BeginShow(out showResult);
-
-               if (!showStarted)
+               if (!brain.BeginShow(out showResult))
                {
                   Say(DisplayName + ": " + showResult);
                   return;
