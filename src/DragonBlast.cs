@@ -139,39 +139,39 @@ namespace DragonLord
                 float listenerDist = hasListener ? Vector3.Distance(listener, point) : 0f;
                 // The same speed feeds the listener's arrival time, the sound delay and the ring,
                 // so all three stay in step.
-                float _surfacedShockSpeed = DragonBlastFx.IsFinite(how.ShockSpeed) && how.ShockSpeed >= 1f
+                float shockSpeed = DragonBlastFx.IsFinite(how.ShockSpeed) && how.ShockSpeed >= 1f
                     ? how.ShockSpeed : 30f;
-                float shockOf = DragonBlastFront.Arrival(listenerDist, radius, _surfacedShockSpeed);
+                float shockArrival = DragonBlastFront.Arrival(listenerDist, radius, shockSpeed);
                 // Size and height settings that are non-finite or not positive fall back to 1.
                 // Otherwise they are held to 0.25..6 and 0.25..4.
-                float sizeOf = Usable(how.Size, 1f, 0.25f, 6f);
-                float heightOf = Usable(how.Height, 1f, 0.25f, 4f);
-                float boom = radius * sizeOf;
-                bool deferred = false;
-                if (hasListener && boom > radius)
+                float sizeSetting = Usable(how.Size, 1f, 0.25f, 6f);
+                float heightSetting = Usable(how.Height, 1f, 0.25f, 4f);
+                float lookSize = radius * sizeSetting;
+                bool heldBack = false;
+                if (hasListener && lookSize > radius)
                 {
                     // Close viewers cap the look at ViewerRoom times their distance, but never
                     // below the real radius. For example, radius 40 and size 3 give 120 m; a
                     // viewer 50 m away caps it at max(40, 65) = 65 m.
-                    float capLocal = Mathf.Max(radius, ViewerRoom * listenerDist);
-                    if (boom > capLocal)
+                    float viewerCap = Mathf.Max(radius, ViewerRoom * listenerDist);
+                    if (lookSize > viewerCap)
                     {
-                        boom = capLocal;
-                        deferred = true;
+                        lookSize = viewerCap;
+                        heldBack = true;
                     }
                 }
                 // The final look is held to 5..MaxLook m whether or not it was capped for a
                 // viewer.
-                boom = Mathf.Clamp(boom, 5f, MaxLook);
+                lookSize = Mathf.Clamp(lookSize, 5f, MaxLook);
                 // Time scale grows with the square root of the look size: 40 m gives 1, 160 m
                 // gives 2. Durations below are multiplied by it.
-                float tau = Mathf.Sqrt(boom / 40f);
+                float tau = Mathf.Sqrt(lookSize / 40f);
                 // The ground effects follow the true radius, not the look size, so the ring and
                 // rumble timing do not change when the look is held back.
                 float tauGround = Mathf.Sqrt(radius / 40f);
                 // For example, a 160 m look on a 40 m radius draws the ring sqrt(4) = 2 times
                 // wider.
-                float ringScale = Mathf.Sqrt(boom / radius);   // how much wider the ground ring is drawn
+                float ringScale = Mathf.Sqrt(lookSize / radius);   // how much wider the ground ring is drawn
                 groupRoot = new GameObject("DragonLordBlast");
                 // The root stays inactive while it is built. Cloned systems set to play on awake
                 // then do not start before they are scaled, tidied and given the rig's plan. It is
@@ -179,11 +179,11 @@ namespace DragonLord
                 groupRoot.SetActive(false);
                 groupRoot.transform.SetPositionAndRotation(point, Quaternion.identity);
                 rig = groupRoot.AddComponent<DragonBlastRig>();
-                GameObject asset = new GameObject("DragonLordBlastFireball");
-                asset.transform.SetParent(groupRoot.transform, false);
+                GameObject fireball = new GameObject("DragonLordBlastFireball");
+                fireball.transform.SetParent(groupRoot.transform, false);
                 // The fireball and all effect layers, halo and lights hang off this child, so the
                 // rig can lift them together.
-                asset.transform.localPosition = Vector3.up * (FireballStart * boom);
+                fireball.transform.localPosition = Vector3.up * (FireballStart * lookSize);
                 var notes = new System.Text.StringBuilder(256);
                 var materials = new Dictionary<Material, Material>();
                 var tidy = default(Tidy);
@@ -200,7 +200,7 @@ namespace DragonLord
                     // The first layer that is found always gets unlimited room, so a blast shows
                     // at least one effect even when earlier blasts have used the whole budget;
                     // later layers share what is left.
-                    int used = AddLayer(asset.transform, rig, Layers[i], boom, layers == 0 ? int.MaxValue : room - peak,
+                    int used = AddLayer(fireball.transform, rig, Layers[i], lookSize, layers == 0 ? int.MaxValue : room - peak,
                         materials, ref tidy, ref hazeKept, ref longest, notes);
                     if (used < 0) continue;
                     peak += used;
@@ -216,7 +216,7 @@ namespace DragonLord
                     // the layers.
                     if (room - peak >= 50)
                     {
-                        ground = DragonBlastSmoke.AddColumn(groupRoot.transform, rig, point, boom, tau, heightOf, out int gp, out groundNote);
+                        ground = DragonBlastSmoke.AddColumn(groupRoot.transform, rig, point, lookSize, tau, heightSetting, out int gp, out groundNote);
                         peak += gp;
                     }
                 }
@@ -241,13 +241,13 @@ namespace DragonLord
                     ringNote = "none (" + e.GetType().Name + ": " + e.Message + ")";
                 }
                 string haloNote;
-                float _fv = how.Flash;
+                float flashSetting = how.Flash;
                 // A non-finite flash setting counts as 1 for the halo, the white-out and the log.
-                if (!DragonBlastFx.IsFinite(_fv))
-                    _fv = 1f;
+                if (!DragonBlastFx.IsFinite(flashSetting))
+                    flashSetting = 1f;
                 try
                 {
-                    haloNote = AddHalo(asset.transform, rig, boom, _fv, gentle);
+                    haloNote = AddHalo(fireball.transform, rig, lookSize, flashSetting, gentle);
                 }
                 catch (Exception e)
                 {
@@ -257,10 +257,10 @@ namespace DragonLord
                 // from the count.
                 if (haloNote.StartsWith("on", StringComparison.Ordinal)) peak++;
 
-                float flashRange = Mathf.Clamp(FlashRangePerRadius * boom, 30f, FlashRangeMax);
-                float glowRange = Mathf.Clamp(GlowRangePerRadius * boom, 20f, FlashRangeMax);
-                Light flashLight = AddLight(asset.transform, "DragonLordBlastFlashLight", boom, flashRange);
-                Light glowLight = AddLight(asset.transform, "DragonLordBlastGlow", boom, glowRange);
+                float flashRange = Mathf.Clamp(FlashRangePerRadius * lookSize, 30f, FlashRangeMax);
+                float glowRange = Mathf.Clamp(GlowRangePerRadius * lookSize, 20f, 400f);
+                Light flashLight = AddLight(fireball.transform, "DragonLordBlastFlashLight", lookSize, flashRange);
+                Light glowLight = AddLight(fireball.transform, "DragonLordBlastGlow", lookSize, glowRange);
 
                 // This blast's peak count is logged against its start time so that blasts within
                 // the next BudgetWindow seconds count it. Halo, column and ring are included;
@@ -271,7 +271,7 @@ namespace DragonLord
                 float soundTail = 0f;   // how long the sound runs on
                 try
                 {
-                    sounds = DragonBlastSound.Add(groupRoot.transform, point, radius, shockOf, sound, out soundTail);
+                    sounds = DragonBlastSound.Add(groupRoot.transform, point, radius, shockArrival, sound, out soundTail);
                 }
                 catch (Exception e)
                 {
@@ -304,10 +304,10 @@ namespace DragonLord
                     Tau = tau,
                     GroundTau = tauGround,
                     Gentle = gentle,
-                    Lifetime = Mathf.Clamp(Mathf.Max(Mathf.Max(longest, columnDur), Mathf.Max(soundTail, shockOf + rumbleFor)) + 1f, 6f, 90f),
-                    Fireball = asset.transform,
-                    RiseFrom = FireballStart * boom,
-                    RiseHeight = RiseHeight * boom * heightOf,
+                    Lifetime = Mathf.Clamp(Mathf.Max(Mathf.Max(longest, columnDur), Mathf.Max(soundTail, shockArrival + rumbleFor)) + 1f, 6f, 90f),
+                    Fireball = fireball.transform,
+                    RiseFrom = FireballStart * lookSize,
+                    RiseHeight = RiseHeight * lookSize * heightSetting,
                     RiseSeconds = RiseSeconds,
                     RiseDelay = RiseDelay,
                     Flash = flashLight,
@@ -319,14 +319,14 @@ namespace DragonLord
                     ColumnFrom = 0.4f * tau,
                     ColumnUntil = 15f * tau,
                     Ring = ring,
-                    ShockSpeed = _surfacedShockSpeed,
+                    ShockSpeed = shockSpeed,
                     RingEnd = 2f * radius,
                     RingPerSquareMetre = DragonBlastSmoke.RingPerSquareMetre(radius),
                     RingWidth = 0.26f * radius * ringScale,
                     RingLife = 2.1f * tauGround * ringScale,
                     RingDrift = 5f * tauGround,
                     WaterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f,
-                    Arrival = shockOf,
+                    Arrival = shockArrival,
                     ShakeScale = shakeScale,
                     Tremor = ShakeTremor,
                     Jolt = ShakeJolt,
@@ -336,14 +336,14 @@ namespace DragonLord
                 };
                 rig.Setup(plan);
                 DragonBlastFx.Activate(groupRoot);
-                float flashStrength = DragonBlastFlash.Show(point, boom, _fv, gentle);
+                float flashStrength = DragonBlastFlash.Show(point, lookSize, flashSetting, gentle);
 
                 var player = Player.m_localPlayer;
                 Debug.Log("[DragonLord][Blast] at " + DragonBlastFx.Vec(point) + " radius=" + DragonBlastFx.Num(radius, 1)
-                    + ": looks like a blast of " + DragonBlastFx.Num(boom, 1) + " m (x" + DragonBlastFx.Num(boom / radius, 2)
-                    + "; ExplosionSize " + DragonBlastFx.Num(sizeOf, 2)
-                    + (deferred ? ", held back for a viewer " + DragonBlastFx.Num(listenerDist, 1) + " m away" : "")
-                    + "; ExplosionHeight " + DragonBlastFx.Num(heightOf, 2)
+                    + ": looks like a blast of " + DragonBlastFx.Num(lookSize, 1) + " m (x" + DragonBlastFx.Num(lookSize / radius, 2)
+                    + "; ExplosionSize " + DragonBlastFx.Num(sizeSetting, 2)
+                    + (heldBack ? ", held back for a viewer " + DragonBlastFx.Num(listenerDist, 1) + " m away" : "")
+                    + "; ExplosionHeight " + DragonBlastFx.Num(heightSetting, 2)
                     + "), effects " + layers + "/" + Layers.Length
                     + " [" + notes.ToString() + "], " + peak + " particles of " + ParticleBudget
                     + ", tidied [" + tidy.BlobsOff + " blob system(s) off, " + tidy.StreaksTamed
@@ -352,11 +352,11 @@ namespace DragonLord
                     + " other drawn after the smoke], fireball rises " + DragonBlastFx.Num(DragonBlastRig.Lift(3f * tau, plan.RiseHeight, RiseSeconds, RiseDelay, tau), 1)
                     + " m in " + DragonBlastFx.Num(3f * tau, 1) + " s, column=" + groundNote
                     + ", ring=" + ringNote + ", halo=" + haloNote
-                    + ", white-out " + DragonBlastFx.Num(flashStrength, 2) + " (FlashStrength " + DragonBlastFx.Num(_fv, 2)
+                    + ", white-out " + DragonBlastFx.Num(flashStrength, 2) + " (FlashStrength " + DragonBlastFx.Num(flashSetting, 2)
                     + "), lights " + DragonBlastFx.Num(flashRange, 0) + " / " + DragonBlastFx.Num(glowRange, 0) + " m"
                     + (gentle ? " (reduced flashing: one soft pulse)" : "")
-                    + ", shock front reaches the listener (" + (hasListener ? DragonBlastFx.Num(listenerDist, 1) + " m" : "none found") + ") after " + DragonBlastFx.Num(shockOf, 2)
-                    + " s at " + DragonBlastFx.Num(_surfacedShockSpeed, 0) + " m/s, sounds " + sounds + "/" + DragonBlastSound.LayerCount
+                    + ", shock front reaches the listener (" + (hasListener ? DragonBlastFx.Num(listenerDist, 1) + " m" : "none found") + ") after " + DragonBlastFx.Num(shockArrival, 2)
+                    + " s at " + DragonBlastFx.Num(shockSpeed, 0) + " m/s, sounds " + sounds + "/" + DragonBlastSound.LayerCount
                     + " [" + sound.ToString() + "], shake tremor " + DragonBlastFx.Num(ShakeTremor * shakeScale, 2)
                     + " then jolt " + DragonBlastFx.Num(ShakeJolt * shakeScale, 2)
                     + " then rumble " + DragonBlastFx.Num(ShakeRumble * shakeScale, 2) + " for "
@@ -379,7 +379,7 @@ namespace DragonLord
             }
         }
 
-        private static int AddLayer(Transform asset, DragonBlastRig owner, Layer layer, float radius,
+        private static int AddLayer(Transform fireball, DragonBlastRig owner, Layer layer, float radius,
             int room, Dictionary<Material, Material> materials, ref Tidy tidy, ref bool hazeKept,
             ref float longest, System.Text.StringBuilder note)
         {
@@ -391,7 +391,7 @@ namespace DragonLord
                 return -1;
             }
             // Clones are made at the fireball's position under it, so they rise with it.
-            GameObject clone = DragonFx.SpawnLocal(prefab, asset.position, Quaternion.identity, asset);
+            GameObject clone = DragonFx.SpawnLocal(prefab, fireball.position, Quaternion.identity, fireball);
             if (clone == null)
             {
                 note.Append(layer.Prefab).Append(" could not be cloned");
@@ -545,9 +545,9 @@ namespace DragonLord
                 else if (shader.StartsWith("Particles/Standard Unlit", StringComparison.Ordinal))
                 {
                     // The haze draws last, after the sparks.
-                    bool substrate = material.name.IndexOf("distortion", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool haze = material.name.IndexOf("distortion", StringComparison.OrdinalIgnoreCase) >= 0;
                     copy = new Material(material);
-                    copy.renderQueue = material.renderQueue + (substrate ? HazeQueueStep : SparkQueueStep);
+                    copy.renderQueue = material.renderQueue + (haze ? HazeQueueStep : SparkQueueStep);
                     tidy.OtherCopies++;
                 }
                 materials[material] = copy;
@@ -557,13 +557,13 @@ namespace DragonLord
                 renderer.sharedMaterial = copy;
         }
 
-        private static string AddHalo(Transform asset, DragonBlastRig owner, float radius, float flashSetting, bool gentle)
+        private static string AddHalo(Transform fireball, DragonBlastRig owner, float radius, float flashSetting, bool gentle)
         {
             // This is written so that a NaN setting also reads as off.
             if (!(flashSetting > 0.001f)) return "off (FlashStrength 0)";
             GameObject prefab = DragonBlastFx.FindChild(HaloPrefab, HaloChild);
             if (prefab == null) return "none ('" + HaloPrefab + "/" + HaloChild + "' is not in this game)";
-            GameObject clone = DragonFx.SpawnLocal(prefab, asset.position, Quaternion.identity, asset);
+            GameObject clone = DragonFx.SpawnLocal(prefab, fireball.position, Quaternion.identity, fireball);
             if (clone == null) return "none (it could not be cloned)";
             try
             {
@@ -578,12 +578,12 @@ namespace DragonLord
                     return "none (no particle system on it)";
                 }
                 // Its own copy, drawn late and tinted warm.
-                Material burst = new Material(shown.sharedMaterial);
-                owner.Own(burst);
-                burst.renderQueue = HaloQueue;
-                if (burst.HasProperty("_Color"))
-                    burst.SetColor("_Color", HaloColor);
-                shown.sharedMaterial = burst;
+                Material haloMaterial = new Material(shown.sharedMaterial);
+                owner.Own(haloMaterial);
+                haloMaterial.renderQueue = HaloQueue;
+                if (haloMaterial.HasProperty("_Color"))
+                    haloMaterial.SetColor("_Color", HaloColor);
+                shown.sharedMaterial = haloMaterial;
                 shown.maxParticleSize = Mathf.Max(shown.maxParticleSize, 100f);
                 ParticleSystem.MainModule main = system.main;
                 main.loop = false;
@@ -634,10 +634,10 @@ namespace DragonLord
             }
         }
 
-        private static Light AddLight(Transform asset, string name, float radius, float range)
+        private static Light AddLight(Transform fireball, string name, float radius, float range)
         {
             GameObject holder = new GameObject(name);
-            holder.transform.SetParent(asset, false);
+            holder.transform.SetParent(fireball, false);
             holder.transform.localPosition = Vector3.up * (LightAboveFireball * radius);
             Light light = holder.AddComponent<Light>();
             light.type = LightType.Point;

@@ -458,12 +458,12 @@ namespace DragonLord
             if (!(plan.ShakeScale > 0f) || UnityEngine.Time.deltaTime <= 0f)
                 return;
 
-            float origin;
+            float level;
 
             if (age < plan.Arrival)
             {
                 //the tremor builds up until the wave arrives
-                origin = plan.Tremor * UnityEngine.Mathf.Clamp01(age / UnityEngine.Mathf.Max(0.05f, 0.6f * plan.Arrival));
+                level = plan.Tremor * UnityEngine.Mathf.Clamp01(age / UnityEngine.Mathf.Max(0.05f, 0.6f * plan.Arrival));
             }
             else
             {
@@ -478,13 +478,13 @@ namespace DragonLord
 
                 // The rumble falls linearly from RumbleFrom; once it is at or below the threshold
                 // after scaling, nothing is sent.
-                origin = plan.RumbleFrom - plan.RumbleFadePerSecond * (age - plan.Arrival) / plan.GroundTau;
+                level = plan.RumbleFrom - plan.RumbleFadePerSecond * (age - plan.Arrival) / plan.GroundTau;
             }
 
-            float amplitude = origin * plan.ShakeScale;
+            float amplitude = level * plan.ShakeScale;
 
-            // LightOff is reused here as the smallest amplitude worth sending.
-            if (amplitude > LightOff)
+            // 0.02 is the smallest amplitude worth sending.
+            if (amplitude > 0.02f)
                 DragonBlastFx.ShakeTo(amplitude, plan.ShakeCarrier, true);
         }
     }

@@ -257,7 +257,7 @@ namespace DragonLord
                 if (burst.cycleCount != 1 && burst.repeatInterval > 0.0001f)
                 {
                     float fired = Mathf.Floor(Mathf.Min(life, main.duration) / burst.repeatInterval) + 1f;
-                    cycles = burst.cycleCount > 1 ? Mathf.Min((float)burst.cycleCount, fired) : fired;
+                    cycles = burst.cycleCount > 1 ? Mathf.Min(burst.cycleCount, fired) : fired;
                 }
 
                 peak += Max(burst.count) * cycles;

@@ -45,9 +45,9 @@ internal static class DragonBlastSmoke
     internal static ParticleSystem AddColumn(Transform rig, DragonBlastRig owner, Vector3 point, float radius, float tau, float tall, out int count, out string note)
     {
         count = 0;
-        // Near-fade distance grows with the blast: 4 m at radius 40 or less, up to RingNearFade
+        // Near-fade distance grows with the blast: 4 m at radius 40 or less, up to 20 m
         // for radius 200 and above.
-        ParticleSystem system = Copy(rig, owner, point, "DragonLordBlastColumn", Mathf.Clamp(4f * radius / 40f, 4f, RingNearFade), out note);
+        ParticleSystem system = Copy(rig, owner, point, "DragonLordBlastColumn", Mathf.Clamp(4f * radius / 40f, 4f, 20f), out note);
         if (system == null)
         {
             return null;
@@ -132,10 +132,10 @@ internal static class DragonBlastSmoke
 
             var main = system.main;
             Loop(main);
-            float life = Mathf.Clamp(DragonBlastFx.IsFinite(grow) ? grow : 1f, 0.25f, 4f);
-            main.startLifetime = RingLife * tau * life;
+            float scale = Mathf.Clamp(DragonBlastFx.IsFinite(grow) ? grow : 1f, 0.25f, 4f);
+            main.startLifetime = RingLife * tau * scale;
             main.startSpeed = 0f;
-            main.startSize = RingWidthPerRadius * radius * life;
+            main.startSize = RingWidthPerRadius * radius * scale;
             // A tiny negative gravity lets the ring puffs lift very slowly instead of hanging
             // perfectly flat.
             main.gravityModifier = -0.01f;
@@ -165,7 +165,7 @@ internal static class DragonBlastSmoke
             Fade(system, 0.12f, 0.5f, 0.8f);
 
             count = RingPuffs;
-            note += ", " + RingPuffs + " puffs up to " + DragonBlastFx.Num(RingWidthPerRadius * radius * life, 1) + " m wide, out to " + DragonBlastFx.Num(RingEndRadii * radius, 0) + " m";
+            note += ", " + RingPuffs + " puffs up to " + DragonBlastFx.Num(RingWidthPerRadius * radius * scale, 1) + " m wide, out to " + DragonBlastFx.Num(RingEndRadii * radius, 0) + " m";
             return system;
         }
         catch (Exception exception)

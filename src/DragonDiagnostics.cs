@@ -194,8 +194,7 @@ namespace DragonLord
                 + " spawnerPresent=" + B(DragonLordSpawner.Instance != null));
             if (mount != null)
             {
-                Vector3 p = mount.transform.position;
-                Write(k, "meta position=" + V(p) + " yaw=" + F(mount.transform.eulerAngles.y));
+                Write(k, "meta position=" + V(mount.transform.position) + " yaw=" + F(mount.transform.eulerAngles.y));
             }
         }
 
@@ -1147,7 +1146,7 @@ namespace DragonLord
                     watching = true;
                 }
             }
-            catch (Exception e) { Exception ex = e; UnityEngine.Debug.LogWarning("[DragonLord][Diag] preflight failed: " + ex.GetType().Name + " " + ex.Message); }
+            catch (Exception e) { UnityEngine.Debug.LogWarning("[DragonLord][Diag] preflight failed: " + e.GetType().Name + " " + e.Message); }
 
             // The loop never ends; it lives as long as the plugin's MonoBehaviour.
             while (true)
@@ -1166,7 +1165,7 @@ namespace DragonLord
                     QuatErrorWatch.Flush();
                     LifecycleWatch.Tick();
                 }
-                catch (Exception e) { Exception ex = e; UnityEngine.Debug.LogWarning("[DragonLord][Diag] watcher failed: " + ex.GetType().Name + " " + ex.Message); }
+                catch (Exception e) { UnityEngine.Debug.LogWarning("[DragonLord][Diag] watcher failed: " + e.GetType().Name + " " + e.Message); }
             }
         }
 
