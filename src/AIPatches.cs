@@ -29,7 +29,7 @@ namespace DragonLord
             {
                 // The game's tilt code runs whenever there is no player, no eye transform, or no
                 // rider up vector from the mount.
-                if (player == null || player.m_eye == null || !DragonLordMount.RiderCameraUp(player, out Vector3 normal))
+                if (player == null || player.m_eye == null || !DragonLordMount.RiderCameraUp(player, out Vector3 riderUp))
                 {
                     return true;
                 }
@@ -52,7 +52,7 @@ namespace DragonLord
                     speedSeconds = Mathf.Lerp(__instance.m_tiltSmoothnessShipMin, __instance.m_tiltSmoothnessShipMax, t);
                     // Even at the farthest distance this goes only halfway toward world up. With t
                     // at 0.25, the blend factor is 0.125.
-                    chase = Vector3.Lerp(normal, Vector3.up, t * 0.5f);
+                    chase = Vector3.Lerp(riderUp, Vector3.up, t * 0.5f);
                 }
                 // The 99 speed cap is high enough that only the smoothing time limits how fast the
                 // up vector turns.

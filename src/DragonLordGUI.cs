@@ -956,11 +956,11 @@ namespace DragonLord
                 }
                 if (mountPt != null)
                 {
-                    Vector3 msPos = mountPt.localPosition;
-                    msPos.x = DrawRow("Seat X", msPos.x, -0.02f, 0.02f, 0.0005f, "F4");
-                    msPos.y = DrawRow("Seat Y", msPos.y, -0.02f, 0.02f, 0.0005f, "F4");
-                    msPos.z = DrawRow("Seat Z", msPos.z, -0.02f, 0.02f, 0.0005f, "F4");
-                    mountPt.localPosition = msPos;
+                    Vector3 seatPos = mountPt.localPosition;
+                    seatPos.x = DrawRow("Seat X", seatPos.x, -0.02f, 0.02f, 0.0005f, "F4");
+                    seatPos.y = DrawRow("Seat Y", seatPos.y, -0.02f, 0.02f, 0.0005f, "F4");
+                    seatPos.z = DrawRow("Seat Z", seatPos.z, -0.02f, 0.02f, 0.0005f, "F4");
+                    mountPt.localPosition = seatPos;
                     seatRot.x = DrawRow("Seat Pitch", seatRot.x, 0f, 360f, 5f);
                     seatRot.y = DrawRow("Seat Yaw", seatRot.y, 0f, 360f, 5f);
                     seatRot.z = DrawRow("Seat Roll", seatRot.z, 0f, 360f, 5f);

@@ -265,8 +265,8 @@ namespace DragonLord
             // Wire Tameable's private fields via reflection.
             if (cachedAI != null)
             {
-                FieldInfo faiField = AccessTools.Field(typeof(Tameable), "m_monsterAI");
-                if (faiField != null) faiField.SetValue(tameable, cachedAI);
+                FieldInfo monsterAIField = AccessTools.Field(typeof(Tameable), "m_monsterAI");
+                if (monsterAIField != null) monsterAIField.SetValue(tameable, cachedAI);
             }
             FieldInfo chField = AccessTools.Field(typeof(Tameable), "m_character");
             if (chField != null && character != null) chField.SetValue(tameable, character);
@@ -289,13 +289,13 @@ namespace DragonLord
             }
 
             // Rebind BaseAI.m_tamable to our Tameable.
-            BaseAI baid = mount.GetComponent<BaseAI>();
-            if (baid != null)
+            BaseAI baseAI = mount.GetComponent<BaseAI>();
+            if (baseAI != null)
             {
                 FieldInfo tamField = AccessTools.Field(typeof(BaseAI), "m_tamable");
                 // Makes BaseAI refer to the same Tameable configured above, including when one was
                 // newly added.
-                if (tamField != null) tamField.SetValue(baid, tameable);
+                if (tamField != null) tamField.SetValue(baseAI, tameable);
                 Debug.Log("[DragonLord] BaseAI.m_tamable cache updated");
             }
 
@@ -357,10 +357,10 @@ namespace DragonLord
             }
 
             // Activate the visual root if it is inactive.
-            Transform vis0 = mount.transform.Find("Visual");
+            Transform visual = mount.transform.Find("Visual");
             // The visual root is activated here and then given three frames before any bone
             // lookups.
-            if (vis0 != null && !vis0.gameObject.activeSelf) vis0.gameObject.SetActive(true);
+            if (visual != null && !visual.gameObject.activeSelf) visual.gameObject.SetActive(true);
             yield return null;
             yield return null;
             yield return null;
@@ -385,20 +385,20 @@ namespace DragonLord
             }
 
             // The saddle is parented under the Spine1 bone (falling back to Spine, then the root).
-            Transform hipsBone = null;
+            Transform saddleBone = null;
             Transform spineParent = null;
-            if (vis0 != null)
-                hipsBone = vis0.Find("Armature/Root/Hips/Spine/Spine1");
+            if (visual != null)
+                saddleBone = visual.Find("Armature/Root/Hips/Spine/Spine1");
             // The order matters because matching is by substring. "Spine" would also match
             // "Spine1" or whichever spine bone comes first, so the more specific name is tried
             // first.
-            if (hipsBone == null)
-                hipsBone = FindBoneRecursive(mount.transform, "Spine1");
-            if (hipsBone == null)
-                hipsBone = FindBoneRecursive(mount.transform, "Spine");
-            spineParent = hipsBone != null ? hipsBone : mount.transform;
+            if (saddleBone == null)
+                saddleBone = FindBoneRecursive(mount.transform, "Spine1");
+            if (saddleBone == null)
+                saddleBone = FindBoneRecursive(mount.transform, "Spine");
+            spineParent = saddleBone != null ? saddleBone : mount.transform;
 
-            Debug.Log($"[DragonLord] Saddle bone: {(hipsBone != null ? GetBonePath(hipsBone) : "FALLBACK to root")}");
+            Debug.Log($"[DragonLord] Saddle bone: {(saddleBone != null ? GetBonePath(saddleBone) : "FALLBACK to root")}");
 
             GameObject saddleGO = new GameObject("DragonLordSaddle");
             saddleGO.transform.parent = spineParent;
@@ -448,10 +448,10 @@ namespace DragonLord
             FieldInfo nvField = AccessTools.Field(typeof(Sadle), "m_nview");
             FieldInfo chField = AccessTools.Field(typeof(Sadle), "m_character");
             FieldInfo tamField = AccessTools.Field(typeof(Sadle), "m_tambable");
-            FieldInfo faiField = AccessTools.Field(typeof(Sadle), "m_monsterAI");
+            FieldInfo monsterAIField = AccessTools.Field(typeof(Sadle), "m_monsterAI");
             // Only logs whether Sadle's private references are filled in. Nothing is assigned
             // here.
-            Debug.Log($"[DragonLord] Sadle wiring: nview={nvField != null && nvField.GetValue(sadle) != null}, char={chField != null && chField.GetValue(sadle) != null}, tamb={tamField != null && tamField.GetValue(sadle) != null}, ai={faiField != null && faiField.GetValue(sadle) != null}");
+            Debug.Log($"[DragonLord] Sadle wiring: nview={nvField != null && nvField.GetValue(sadle) != null}, char={chField != null && chField.GetValue(sadle) != null}, tamb={tamField != null && tamField.GetValue(sadle) != null}, ai={monsterAIField != null && monsterAIField.GetValue(sadle) != null}");
 
             // Wire Sadle to Tameable
             if (tameable != null)
@@ -471,51 +471,51 @@ namespace DragonLord
             saddleVisualTransform = CreateSaddleVisual(saddleGO.transform);
             
             // Add DragonLordMount component to main prefab
-            DragonLordMount llMount = mount.AddComponent<DragonLordMount>();
-            llMount.animator = mount.GetComponentInChildren<Animator>();
+            DragonLordMount mountScript = mount.AddComponent<DragonLordMount>();
+            mountScript.animator = mount.GetComponentInChildren<Animator>();
 
             // Find neck bones for head aiming
-            FindAndAssignNeckBones(mount, llMount);
+            FindAndAssignNeckBones(mount, mountScript);
 
             // Apply saved GUI values
-            DragonLordGUI.ApplySavedValues(llMount);
+            DragonLordGUI.ApplySavedValues(mountScript);
             // Runs after ApplySavedValues, because the colours are read from the DragonLordMount
             // instance those values were just applied to.
             ApplyDragonColors(mount);
             
             // Preload fire-breath prefabs
-            llMount.PreloadFireBreath();
+            mountScript.PreloadFireBreath();
             
             // Configure ground stomp audio from the gathered refs
             if (stompFootSteps != null)
-                llMount.ConfigureGroundStomp(stompFootSteps, stompAnimEvents, stompAudioSources, stompOrigMute, stompOrigVol);
+                mountScript.ConfigureGroundStomp(stompFootSteps, stompAnimEvents, stompAudioSources, stompOrigMute, stompOrigVol);
 
             // Attach breath/melee/brain/combat/commands on top of this mount.
             try
             {
-                llMount.breath = mount.AddComponent<DragonBreath>();
-                llMount.breath.Init(llMount);
-                llMount.melee = mount.AddComponent<DragonMelee>();
-                llMount.melee.Init(llMount);
-                llMount.brain = mount.AddComponent<DragonBrain>();
-                llMount.brain.Init(llMount);
-                llMount.combat = mount.AddComponent<DragonCombat>();
-                llMount.combat.Init(llMount, llMount.brain, llMount.breath);
-                llMount.commands = mount.AddComponent<DragonCommands>();
-                llMount.commands.Init(llMount, llMount.brain, llMount.combat);
+                mountScript.breath = mount.AddComponent<DragonBreath>();
+                mountScript.breath.Init(mountScript);
+                mountScript.melee = mount.AddComponent<DragonMelee>();
+                mountScript.melee.Init(mountScript);
+                mountScript.brain = mount.AddComponent<DragonBrain>();
+                mountScript.brain.Init(mountScript);
+                mountScript.combat = mount.AddComponent<DragonCombat>();
+                mountScript.combat.Init(mountScript, mountScript.brain, mountScript.breath);
+                mountScript.commands = mount.AddComponent<DragonCommands>();
+                mountScript.commands.Init(mountScript, mountScript.brain, mountScript.combat);
             }
             catch (Exception ex)
             {
                 Debug.LogError("[DragonLord] v2 component setup failed (the dragon still works as a mount): " + ex);
             }
 
-            llMount.currentState = DragonLordMount.MountState.Summoning;
+            mountScript.currentState = DragonLordMount.MountState.Summoning;
             // isSpawning is cleared before the descent. During the descent, repeat presses are
             // handled by the currentMount check, which dismisses the dragon.
             isSpawning = false;
             
             if (DragonLordPlugin.DiagnosticsEnabled.Value)
-                LogDiagnostics(mount, llMount.animator, hipsBone);
+                LogDiagnostics(mount, mountScript.animator, saddleBone);
 
             // Glide down to 1 m above the ground (or above the player's height).
             float landingY = hasGround ? groundY + 1f : player.transform.position.y + 1f;
@@ -924,7 +924,7 @@ namespace DragonLord
             Transform vis = mount.transform.Find("Visual");
             if (vis == null) return;
 
-            DragonLordMount ll = DragonLordMount.Instance;
+            DragonLordMount mountScript = DragonLordMount.Instance;
             foreach (var renderer in vis.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
                 string rname = renderer.gameObject.name.ToLower();
@@ -939,10 +939,10 @@ namespace DragonLord
                 // renderer.material gives this renderer its own material copy, so tinting does not
                 // change the shared prefab material.
                 Material mat = renderer.material;
-                if (mat.HasProperty("_Color")) mat.SetColor("_Color", ll.bodyTintColor);
-                if (mat.HasProperty("_Hue")) mat.SetFloat("_Hue", ll.hueShift);
-                if (mat.HasProperty("_Saturation")) mat.SetFloat("_Saturation", ll.saturationShift);
-                if (mat.HasProperty("_Value")) mat.SetFloat("_Value", ll.valueShift);
+                if (mat.HasProperty("_Color")) mat.SetColor("_Color", mountScript.bodyTintColor);
+                if (mat.HasProperty("_Hue")) mat.SetFloat("_Hue", mountScript.hueShift);
+                if (mat.HasProperty("_Saturation")) mat.SetFloat("_Saturation", mountScript.saturationShift);
+                if (mat.HasProperty("_Value")) mat.SetFloat("_Value", mountScript.valueShift);
             }
             Debug.Log("[DragonLord] Dragon colors applied");
         }
