@@ -297,7 +297,7 @@ namespace DragonLord
 
                     bool treeBlast = target is TreeBase || target is TreeLog
                         || target.GetDestructibleType() == DestructibleType.Tree;
-                    PrepareDiveHit(self, (HitData.HitType)20);
+                    PrepareDiveHit(self, HitData.HitType.CinderFire);
                     if (treeBlast)
                     {
                         diveHit.m_damage.m_chop = worldDamage;

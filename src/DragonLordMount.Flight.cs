@@ -225,7 +225,7 @@ namespace DragonLord
 
             // Follow the player (only if very far away)
             float dist = Vector3.Distance(transform.position, p.transform.position);
-            // The dragon walks only when the player is farther than 20. Closer than
+            // The dragon walks only when the player is farther than 20 m. Closer than
             // that, it stays where it is.
             if (dist > 20f)
             {

@@ -225,7 +225,7 @@ namespace DragonLord
             float clearance = probeClearance;
             bool grace = boostActive || (Time.time - takeoffTime) < TakeoffGrace;
             // Horizontal speed is doubled before it is compared with TouchdownMaxSpeed.
-            float flatSpeed = Mathf.Sqrt(flightVel.x * flightVel.x + flightVel.z * flightVel.z) * 2f;
+            float flatSpeed = Mathf.Sqrt(flightVel.x * flightVel.x + flightVel.z * flightVel.z) * FlightSpeedGain;
 
             bool stilling = !pl.thrust && pl.reverse <= 0.001f && !wantsUp && !wantsDown;
             bool settlePose = false;
