@@ -296,7 +296,7 @@ namespace DragonLord
 
                 // The column's 25·tau run counts toward the blast's life only when the column was
                 // actually built.
-                float columnDur = ground != null ? 25f * tau : 0f;
+                float columnDur = ground != null ? DragonBlastSmoke.ColumnGone * tau : 0f;
                 var plan = new DragonBlastRig.Plan
                 {
                     Point = point,
@@ -316,15 +316,15 @@ namespace DragonLord
                     GlowPeak = GlowPeak * (gentle ? GentleLights : 1f),
                     GlowSeconds = GlowSeconds * tau,
                     Column = ground,
-                    ColumnFrom = 0.4f * tau,
-                    ColumnUntil = 15f * tau,
+                    ColumnFrom = DragonBlastSmoke.ColumnFrom * tau,
+                    ColumnUntil = DragonBlastSmoke.ColumnUntil * tau,
                     Ring = ring,
                     ShockSpeed = shockSpeed,
-                    RingEnd = 2f * radius,
+                    RingEnd = DragonBlastSmoke.RingEndRadii * radius,
                     RingPerSquareMetre = DragonBlastSmoke.RingPerSquareMetre(radius),
-                    RingWidth = 0.26f * radius * ringScale,
-                    RingLife = 2.1f * tauGround * ringScale,
-                    RingDrift = 5f * tauGround,
+                    RingWidth = DragonBlastSmoke.RingWidthPerRadius * radius * ringScale,
+                    RingLife = DragonBlastSmoke.RingLife * tauGround * ringScale,
+                    RingDrift = DragonBlastSmoke.RingDrift * tauGround,
                     WaterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f,
                     Arrival = shockArrival,
                     ShakeScale = shakeScale,

@@ -32,7 +32,7 @@ internal static class DragonBlastSmoke
 
     internal static float RingPerSquareMetre(float radius)
     {
-        float inner = 0.4f;
+        float inner = DragonBlastFront.StartRadii;
         // Area of the ring's band from 0.4 radius out to its edge, plus a corner allowance of
         // 4(√2-1) radii², giving a puff density per square metre. With radius 10 that is about
         // 314*(0.84+1.66) ≈ 784 m², so 150 puffs give about 0.19 per m².

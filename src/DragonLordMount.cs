@@ -410,7 +410,7 @@ namespace DragonLord
                 note = "no terrain there";
                 return false;
             }
-            if (map.GetLava(centre) > DismountLavaMask)
+            if (map.GetLava(centre) > 0.05f)
             {
                 note = "lava";
                 return false;
@@ -536,7 +536,7 @@ namespace DragonLord
             // The level offset and the 500 m lift are fixed for every step and do not scale with
             // the radius. What each step does to the ground comes from TerrainComp's own raise and
             // smooth code, which is why the sinks are gated by CraterSinksKnown.
-            sSettings.m_levelOffset = -CraterPressMax * 1000f;
+            sSettings.m_levelOffset = -1000f;
             sSettings.m_raiseDelta = CraterSinkStep;
             int done = 0;
             for (int i = 0; i < steps && sSettings.m_raiseDelta > 0.01f; i++)
