@@ -102,7 +102,6 @@ namespace DragonLord
         private const float FocusHold = 0.45f;
         private const float FocusFadeFrom = 0.8f;
         private const float FocusRate = 1.5f;
-        private const float FocusSpeedSpread = 0.08f;
         private const float FocusMinLength = 10f;
         private const float FocusLengthRate = 110f;
         private const float FocusPastHit = 3f;
